@@ -1,0 +1,13 @@
+namespace Radzen.Design;
+
+public enum DatabaseType
+{
+    /// <summary>
+    /// Database providers a project can target.
+    /// </summary>
+    MSSQL,
+    MySQL,
+    Postgre,
+    Oracle,
+    SQLite
+}

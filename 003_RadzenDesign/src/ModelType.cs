@@ -1,0 +1,9 @@
+namespace Radzen.Design;
+
+public enum ModelType
+{
+    /// <summary>
+    /// Template used to create a new page.
+    /// </summary>
+    EmptyPage
+}

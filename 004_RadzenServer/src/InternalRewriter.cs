@@ -1,0 +1,76 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+
+namespace Radzen.Server
+{
+    public class InternalRewriter : CSharpSyntaxRewriter
+    {
+        private static bool IsInternal(MethodDeclarationSyntax node)
+        {
+            // Explicit interface implementations have no modifiers but are not treated as
+            // internal; protected internal is left alone.
+            return (node.ExplicitInterfaceSpecifier == null && node.Modifiers.Count == 0) || (node.Modifiers.Any(m => m.ValueText == "internal") && !node.Modifiers.Any(m => m.ValueText == "protected"));
+        }
+
+        /// <summary>
+        /// A class with no modifiers counts as internal, but ReplaceInternalWithPublic only swaps
+        /// an explicit internal keyword.
+        /// </summary>
+        private static bool IsInternal(ClassDeclarationSyntax node)
+        {
+            return node.Modifiers.Count == 0 || (node.Modifiers.Any(m => m.ValueText == "internal") && !node.Modifiers.Any(m => m.ValueText == "protected"));
+        }
+
+        private static bool IsInternal(InterfaceDeclarationSyntax node)
+        {
+            return node.Modifiers.Count == 0 || (node.Modifiers.Any(m => m.ValueText == "internal") && !node.Modifiers.Any(m => m.ValueText == "protected"));
+        }
+
+        private static SyntaxTokenList ReplaceInternalWithPublic(SyntaxTokenList syntaxTokens)
+        {
+            // Only the first internal keyword is replaced; the other modifiers keep their order
+            // and trivia.
+            var index = syntaxTokens.IndexOf(SyntaxKind.InternalKeyword);
+
+            if (index == -1)
+            {
+                return syntaxTokens; // No 'internal' found
+            }
+
+            return syntaxTokens.Replace(syntaxTokens[index], SyntaxFactory.Token(SyntaxKind.PublicKeyword));
+        }
+
+        public override SyntaxNode? VisitMethodDeclaration(MethodDeclarationSyntax node)
+        {
+            if (IsInternal(node))
+            {
+                return node.WithModifiers(ReplaceInternalWithPublic(node.Modifiers));
+            }
+
+            return node;
+        }
+
+        public override SyntaxNode? VisitClassDeclaration(ClassDeclarationSyntax node)
+        {
+            // The node is returned without visiting it further, so the declarations it contains
+            // are returned unchanged.
+            if (IsInternal(node))
+            {
+                return node.WithModifiers(ReplaceInternalWithPublic(node.Modifiers));
+            }
+
+            return node;
+        }
+
+        public override SyntaxNode? VisitInterfaceDeclaration(InterfaceDeclarationSyntax node)
+        {
+            if (IsInternal(node))
+            {
+                return node.WithModifiers(ReplaceInternalWithPublic(node.Modifiers));
+            }
+
+            return node;
+        }
+    }
+}

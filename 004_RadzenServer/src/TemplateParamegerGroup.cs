@@ -1,0 +1,12 @@
+namespace Radzen.Server
+{
+    /// <summary>
+    /// Title and position of a group of template parameters.
+    /// </summary>
+    public class TemplateParamegerGroup
+    {
+        public string Title { get; set; }
+        public string Row { get; set; }
+        public string Column { get; set; }
+    }
+}
