@@ -64,11 +64,11 @@ public static class EntityExtensions
                     args.Add($@"Filter = $@""i => {string.Join(" || ", filterProperties.Select(p => $@"i.{p}.Contains(@0)"))}"", FilterParameters = new object[] {{ search }}");
                 }
 
-                var expandableProperties = entity.Properties.Where(p => !string.IsNullOrEmpty(p.EntitySetName)).Select(p => p.Name);
+                var expandable = entity.Properties.Where(p => !string.IsNullOrEmpty(p.EntitySetName)).Select(p => p.Name);
 
-                if (expandableProperties.Any())
+                if (expandable.Any())
                 {
-                    args.Add($@"Expand = ""{string.Join(",", expandableProperties)}""");
+                    args.Add($@"Expand = ""{string.Join(",", expandable)}""");
                 }
 
                 // With no search and no navigation properties, Read is called with no arguments.

@@ -333,7 +333,7 @@ namespace Radzen.Design
             return $"{{{variable}}}";
         }
 
-        public static string MakeClrType(string type, string @namespace)
+        public static string MakeClrType(this string type, string @namespace)
         {
             var result = ClrType(type, @namespace);
 

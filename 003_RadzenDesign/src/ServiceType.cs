@@ -8,5 +8,6 @@ public enum ServiceType
     Database,
     Rest,
     OData,
-    OpenApi
+    OpenApi,
+    Collection
 }

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Razor.Language.Intermediate;
 using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;

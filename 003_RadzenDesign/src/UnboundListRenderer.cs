@@ -11,7 +11,7 @@ namespace Radzen.Design
         private readonly string itemType;
         private readonly string typeArgument;
 
-        public UnboundListRenderer(string itemType, string typeArgument)
+        public UnboundListRenderer(string itemType, string typeArgument = null)
         {
             this.itemType = itemType;
             this.typeArgument = typeArgument;

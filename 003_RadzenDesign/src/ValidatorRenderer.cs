@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Razor.Language.Intermediate;
 using System.Linq;
 using System.Reflection;
 using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;

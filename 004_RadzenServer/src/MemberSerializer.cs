@@ -56,7 +56,7 @@ namespace Radzen.Server
         /// </summary>
         public static ITypeSymbol ResolveTypeSymbol(ref CSharpCompilation compilation, string defaultNamespace, string typeName, IEnumerable<string> usings = null)
         {
-            var type = compilation.GetTypeByMetadataName(typeName);
+            ITypeSymbol type = compilation.GetTypeByMetadataName(typeName);
 
             if (type == null)
             {

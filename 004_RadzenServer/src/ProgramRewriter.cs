@@ -7,7 +7,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using System.Reflection;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using Radzen.Generators;
 
 namespace Radzen.Server
 {

@@ -155,7 +155,7 @@ public static class RazorProjectEngineExtensions
 
         return null;
     }
-    public static RazorProjectEngine CreateProjectEngine(DefaultMetadataReferenceFeature metadataReferenceFeature, InjectMetadataFeature injectMetadata, string rootNamespace, string rootDirectoryPath)
+    public static RazorProjectEngine CreateProjectEngine(this DefaultMetadataReferenceFeature metadataReferenceFeature, InjectMetadataFeature injectMetadata, string rootNamespace, string rootDirectoryPath)
     {
         return RazorProjectEngine.Create(RazorConfiguration.Default, RazorProjectFileSystem.Create(rootDirectoryPath), (builder) =>
         {
@@ -182,7 +182,7 @@ public static class RazorProjectEngineExtensions
     /// This engine uses the MVC Razor extensions for views rather than the component compiler
     /// features.
     /// </summary>
-    public static RazorProjectEngine CreateTemplateProjectEngine(DefaultMetadataReferenceFeature metadataReferenceFeature, string rootNamespace, string rootDirectoryPath)
+    public static RazorProjectEngine CreateTemplateProjectEngine(this DefaultMetadataReferenceFeature metadataReferenceFeature, string rootNamespace, string rootDirectoryPath)
     {
         return RazorProjectEngine.Create(RazorConfiguration.Default, RazorProjectFileSystem.Create(rootDirectoryPath), (builder) =>
         {

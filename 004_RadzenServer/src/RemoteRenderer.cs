@@ -12,7 +12,7 @@ namespace Radzen.Server
     /// Renders components off-screen and sends each encoded batch to the editor over the circuit
     /// connection.
     /// </summary>
-    public class RemoteRenderer : Renderer
+    public class RemoteRenderer : Microsoft.AspNetCore.Components.RenderTree.Renderer
     {
         public override Dispatcher Dispatcher { get; } = new NullDispatcher();
 
@@ -32,7 +32,7 @@ namespace Radzen.Server
         private static readonly MethodInfo cachedInfosClear = cachedInfos.FieldType.GetMethod("Clear", BindingFlags.Instance | BindingFlags.Public);
         private static readonly object paramInfoCache = typeof(System.Linq.Expressions.Expression).Assembly.GetType("System.Dynamic.Utils.TypeExtensions").GetField("s_paramInfoCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
         private static readonly FieldInfo paramInfoCacheEntriesField = paramInfoCache.GetType().GetField("_entries", BindingFlags.Instance | BindingFlags.NonPublic);
-        private static readonly FieldInfo eventBindingsField = typeof(Renderer).GetField("_eventBindings", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo eventBindingsField = typeof(Microsoft.AspNetCore.Components.RenderTree.Renderer).GetField("_eventBindings", BindingFlags.Instance | BindingFlags.NonPublic);
 
         static RemoteRenderer()
         {

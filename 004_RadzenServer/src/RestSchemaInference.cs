@@ -12,7 +12,7 @@ public class RestSchemaInferResult
 {
     public IDictionary<string, RestSchema> Schemas { get; set; }
 
-    [JsonConverter(typeof(RestConverter<ISchemaReference>))]
+    [JsonConverter(typeof(RestSchemaConverter))]
     public ISchemaReference Schema { get; set; }
 }
 

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.MSBuild;
 using Radzen.Design;
-using Radzen.Design.Serialization;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;

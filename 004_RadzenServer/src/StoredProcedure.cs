@@ -56,7 +56,7 @@ namespace Radzen.Server
         {
             var result = new List<StoredProcedure>();
 
-            DatabaseService.ExecuteReader(DatabaseType.SqlServer, connectionString, @"
+            DatabaseService.ExecuteReader(DatabaseType.MSSQL, connectionString, @"
 SELECT ROUTINE_SCHEMA, ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES
 WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME != '' AND CHARINDEX('aspnet',ROUTINE_NAME) = 0 ORDER BY ROUTINE_NAME;", reader => {
             if (reader.HasRows)
@@ -113,7 +113,7 @@ WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME != '' AND CHARINDEX('aspnet',R
             // return value.
             try
             {
-            DatabaseService.ExecuteReader(DatabaseType.SqlServer, connectionString, @$"
+            DatabaseService.ExecuteReader(DatabaseType.MSSQL, connectionString, @$"
     SELECT PARAMETER_NAME, DATA_TYPE, CAST(IIF(PARAMETER_MODE LIKE '%OUT%',1,0) AS BIT) AS OUTPUT, CAST(IIF(PARAMETER_MODE LIKE '%IN%',1,0) AS BIT) AS INPUT, CHARACTER_MAXIMUM_LENGTH
     FROM INFORMATION_SCHEMA.PARAMETERS
     WHERE SPECIFIC_SCHEMA = '{escapedSchema}' AND SPECIFIC_NAME = '{escapedName}';",
@@ -153,7 +153,7 @@ WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME != '' AND CHARINDEX('aspnet',R
             var procedure = $"[{schema?.Replace("]", "]]")}].[{name?.Replace("]", "]]")}]".Replace("'", "''");
 
             // Describes only the first result set, without running the procedure.
-            DatabaseService.ExecuteReader(DatabaseType.SqlServer, connectionString, $"EXEC dbo.sp_describe_first_result_set N'{procedure}';", reader => {
+            DatabaseService.ExecuteReader(DatabaseType.MSSQL, connectionString, $"EXEC dbo.sp_describe_first_result_set N'{procedure}';", reader => {
             if (reader.HasRows)
             {
                 while (reader.Read())

@@ -60,7 +60,7 @@ namespace Radzen.Server
 
                 // Stays Unsupported unless a case below replaces it, which also happens when the
                 // type check fails.
-                var symbol = new Design.UnsupportedSymbol();
+                Design.SymbolData symbol = new Design.UnsupportedSymbol();
 
                 if (!result.Contains(symbol))
                 {

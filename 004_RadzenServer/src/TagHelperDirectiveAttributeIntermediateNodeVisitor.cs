@@ -28,6 +28,10 @@ internal class TagHelperDirectiveAttributeIntermediateNodeVisitor : Intermediate
         this.line = line;
     }
 
+    public TagHelperDirectiveAttributeIntermediateNodeVisitor(Utf8JsonWriter writer, string source, bool bindable, int line) : this(writer, source, bindable, null, false, line)
+    {
+    }
+
     private void WriteLocation(TagHelperDirectiveAttributeIntermediateNode node)
     {
         // Falls back to the first HTML content child when the attribute node itself has no source

@@ -32,7 +32,7 @@ public class TemplateEngine
         this.writer = writer;
     }
 
-    public static async Task<IDictionary<string, TemplateConfig>> GetTemplates(IEnumerable<string> tags)
+    public static async Task<IDictionary<string, TemplateConfig>> GetTemplates(params IEnumerable<string> tags)
     {
         var result = new Dictionary<string, TemplateConfig>();
 

@@ -15,7 +15,7 @@ using Radzen.Server;
 
 namespace Radzen.Server
 {
-    public class Analyzer
+    public partial class Analyzer
     {
         public static async Task<List<ClassDeclarationSyntax>> GetClassDeclarationSyntax(Compilation compilation, string name)
         {

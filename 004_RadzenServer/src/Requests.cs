@@ -1,0 +1,187 @@
+using Radzen.Design;
+
+namespace Radzen.Server
+{
+    /// <summary>
+    /// A request about one file. The older command endpoint sends a command with its arguments in
+    /// the same class.
+    /// </summary>
+    public class Request
+    {
+        public string FileName { get; set; }
+
+        public string Command { get; set; }
+
+        public IDictionary<string, object> Arguments { get; set; }
+
+        public static Request Parse(string body) => Newtonsoft.Json.JsonConvert.DeserializeObject<Request>(body);
+    }
+
+    public class ActionRequest
+    {
+        public string FileName { get; set; }
+        public string Source { get; set; }
+        public TextRange Range { get; set; }
+        public string Action { get; set; }
+    }
+
+    public class DeployRequest
+    {
+        public string FileName { get; set; }
+        public string Type { get; set; }
+    }
+
+    public class EntityRequest
+    {
+        public Entity Entity { get; set; }
+    }
+
+    public class FindRequest
+    {
+        public string Value { get; set; }
+    }
+
+    public class GenerateRequest
+    {
+        public string Source { get; set; }
+        public string Dest { get; set; }
+        public bool Overwrite { get; set; }
+        public IDictionary<string, object> Parameters { get; set; }
+        public bool SkipBuild { get; set; }
+    }
+
+    public class GetCandidatesRequest
+    {
+        public string FileName { get; set; }
+        public string Name { get; set; }
+        public string Type { get; set; }
+    }
+
+    public class GetExpressionPropertiesRequest
+    {
+        public string FileName { get; set; }
+        public string Expression { get; set; }
+    }
+
+    public class GetPropertiesRequest
+    {
+        public string FileName { get; set; }
+        public string Type { get; set; }
+    }
+
+    public class GetTemplatesRequest
+    {
+        public IEnumerable<string> Tags { get; set; }
+    }
+
+    public class GetThemeRequest
+    {
+        public string FileName { get; set; }
+        public string WWWRoot { get; set; }
+    }
+
+    public class InferGenericRequest
+    {
+        public string FileName { get; set; }
+        public string Value { get; set; }
+        public string Name { get; set; }
+    }
+
+    public class InferODataRequest
+    {
+        public string Name { get; set; }
+        public string Data { get; set; }
+    }
+
+    public class InferOpenApiRequest
+    {
+        public string Name { get; set; }
+        public string SpecificationUrl { get; set; }
+        public string Data { get; set; }
+    }
+
+    public class InferRequest
+    {
+        public string FileName { get; set; }
+        public string Value { get; set; }
+    }
+
+    public class InferSchemasRequest
+    {
+        public string Namespace { get; set; }
+        public string Name { get; set; }
+        public object Data { get; set; }
+    }
+
+    public class MembersRequest
+    {
+        public string FileName { get; set; }
+        public string Filter { get; set; }
+    }
+
+    public class MethodsRequest
+    {
+        public string FileName { get; set; }
+    }
+
+    public class MiminizeRequest
+    {
+        public string FileName { get; set; }
+        public string Type { get; set; }
+    }
+
+    public class OpenApplicationRequest
+    {
+        public string FileName { get; set; }
+        public bool OverrideLifeCycle { get; set; }
+    }
+
+    public class OpenFileRequest
+    {
+        public string FileName { get; set; }
+        public bool Cache { get; set; }
+    }
+
+    public class ReadDirectoryRequest
+    {
+        public string Path { get; set; }
+    }
+
+    public class SignatureRequest
+    {
+        public string FileName { get; set; }
+        public string Source { get; set; }
+        public int Line { get; set; }
+        public int Column { get; set; }
+    }
+
+    public class StatementsRequest
+    {
+        public string FileName { get; set; }
+        public string Method { get; set; }
+    }
+
+    public class SymbolsRequest
+    {
+        public string FileName { get; set; }
+        public string Token { get; set; }
+        public string Filter { get; set; }
+        public int Offset { get; set; }
+        public string Source { get; set; }
+    }
+
+    // Filled by the databases issue (10).
+    public class GetDatabasesRequest
+    {
+    }
+
+    // Filled by the databases issue (10).
+    public class InferDatabaseRequest
+    {
+    }
+
+    // Filled by the localization issue (12).
+    public class LocalizationRequest
+    {
+    }
+}
