@@ -180,8 +180,12 @@ namespace Radzen.Server
     {
     }
 
-    // Filled by the localization issue (12).
-    public class LocalizationRequest
+    /// <summary>
+    /// The localized values of a file to write into the .resx files beside it: culture → key →
+    /// value.
+    /// </summary>
+    public class LocalizationRequest : Request
     {
+        public IDictionary<string, IDictionary<string, string>> Values { get; set; }
     }
 }
