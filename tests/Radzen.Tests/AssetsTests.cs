@@ -1,0 +1,123 @@
+using System.Net;
+using Xunit;
+
+namespace Radzen.Tests;
+
+[Collection("Server")]
+public class AssetsTests(ServerFixture server)
+{
+    // A copy of the sample with an image, a German resource file of Home and a Radzen theme,
+    // opened once for the tests of this class (they run one after another).
+    static string sample;
+
+    async Task<string> SampleAsync()
+    {
+        if (sample == null)
+        {
+            var copy = ServerFixture.CopySample();
+            Directory.CreateDirectory(Path.Combine(copy, "wwwroot", "img"));
+            File.WriteAllBytes(Path.Combine(copy, "wwwroot", "img", "logo.png"), [137, 80, 78, 71]);
+            File.WriteAllText(Path.Combine(copy, "Components", "Pages", "Home.de.resx"), "<root><data name=\"Title\"><value>Hallo</value></data><data name=\"Text\"><value>Welt</value></data></root>");
+            await server.OpenAsync(Path.Combine(copy, "SampleApp.csproj"));
+            sample = copy;
+        }
+
+        return sample;
+    }
+
+    [Fact]
+    public async Task AssetsOfTheHostPage()
+    {
+        var sample = await SampleAsync();
+        var assets = await server.PostJsonAsync("/assets", new { fileName = Path.Combine(sample, "SampleApp.csproj") });
+
+        Assert.Equal("""["app.css","SampleApp.styles.css"]""", assets["styleSheets"].ToJsonString());
+        Assert.Equal("""["_framework/blazor.web.js"]""", assets["scripts"].ToJsonString());
+        Assert.Null(assets["theme"]);
+    }
+
+    [Fact]
+    public async Task SetThemeRenamesTheThemeOfEitherForm()
+    {
+        var sample = await SampleAsync();
+        var app = Path.Combine(sample, "Components", "App.razor");
+        var index = Path.Combine(sample, "wwwroot", "index.html");
+        var source = File.ReadAllText(app);
+
+        try
+        {
+            File.WriteAllText(app, source.Replace("<HeadOutlet />", "<HeadOutlet /><RadzenTheme Theme=\"material\" />"));
+            var theme = (await server.PostJsonAsync("/assets", new { fileName = app }))["theme"];
+            Assert.Equal(("material", app, false), ((string)theme["name"], (string)theme["location"], (bool)theme["outdated"]));
+
+            await server.PostTextAsync("/setTheme", new { fileName = app, theme, value = "material-dark" });
+            Assert.Contains("<RadzenTheme Theme=\"material-dark\" />", File.ReadAllText(app));
+
+            // Without App.razor the index.html of the given wwwroot hosts the app, with the link form.
+            File.Delete(app);
+            File.WriteAllText(index, "<link href=\"_content/Radzen.Blazor/css/material-dark-base.css\" rel=\"stylesheet\"><link rel=\"icon\" href=\"icon.png\">");
+            theme = (await server.PostJsonAsync("/assets", new { fileName = app, wwwRoot = Path.GetDirectoryName(index) }))["theme"];
+            Assert.Equal(("material-dark", true), ((string)theme["name"], (bool)theme["outdated"]));
+
+            await server.PostTextAsync("/setTheme", new { fileName = app, theme, value = "fluent" });
+            Assert.Contains("css/fluent-base.css", File.ReadAllText(index));
+        }
+        finally
+        {
+            File.WriteAllText(app, source);
+            File.Delete(index);
+        }
+    }
+
+    [Fact]
+    public async Task ImagesOfWwwroot()
+    {
+        var sample = await SampleAsync();
+        var images = await server.PostJsonAsync("/images", new { });
+
+        Assert.Equal($$"""[{"url":"img/logo.png","fileName":{{System.Text.Json.JsonSerializer.Serialize(Path.Combine(sample, "wwwroot", "img", "logo.png"))}}}]""", images.ToJsonString());
+    }
+
+    [Fact]
+    public async Task CulturesAndLocalizationOfAPage()
+    {
+        var sample = await SampleAsync();
+        var home = Path.Combine(sample, "Components", "Pages", "Home.razor");
+
+        Assert.Equal("""["de"]""", (await server.PostJsonAsync("/cultures", new { fileName = home })).ToJsonString());
+        Assert.Equal("""{"de":{"Title":"Hallo","Text":"Welt"},"fr":{}}""", (await server.PostJsonAsync("/localization", new { fileName = home, cultures = new[] { "de", "fr" } })).ToJsonString());
+    }
+
+    [Fact]
+    public async Task SaveLocalizationChangesAndAddsValues()
+    {
+        var sample = await SampleAsync();
+        var counter = Path.Combine(sample, "Components", "Pages", "Counter.razor");
+        File.WriteAllText(Path.ChangeExtension(counter, "de.resx"), "<root><data name=\"Title\"><value>Zähler</value></data><data name=\"Kept\"><value>bleibt</value></data></root>");
+
+        await server.PostTextAsync("/saveLocalization", new { fileName = counter, values = new { de = new { Title = "Zählwerk", Click = "Klick" }, fr = new { Title = "Compteur" } } });
+
+        Assert.Equal("""{"de":{"Title":"Zählwerk","Kept":"bleibt","Click":"Klick"},"fr":{"Title":"Compteur"}}""", (await server.PostJsonAsync("/localization", new { fileName = counter, cultures = new[] { "de", "fr" } })).ToJsonString());
+        File.Delete(Path.ChangeExtension(counter, "de.resx"));
+        File.Delete(Path.ChangeExtension(counter, "fr.resx"));
+    }
+
+    [Fact]
+    public async Task ThemePropertiesOfAStyleSheet()
+    {
+        var css = Path.Combine(Path.GetTempPath(), "radzen-tests", Guid.NewGuid().ToString("N") + ".css");
+        Directory.CreateDirectory(Path.GetDirectoryName(css));
+        File.WriteAllText(css, "h1 { color: red; }\n");
+
+        await server.PostTextAsync("/setThemeProperty", new { fileName = css, properties = new Dictionary<string, string> { ["--rz-primary"] = "#ff0000", ["--my-var"] = "1px" } });
+        await server.PostTextAsync("/setThemeProperty", new { fileName = css, properties = new Dictionary<string, string> { ["--rz-primary"] = "#00ff00", ["--rz-base"] = "#fff" } });
+        Assert.Equal("""{"--rz-primary":"#00ff00","--rz-base":"#fff"}""", (await server.PostJsonAsync("/getThemeProperties", new { fileName = css })).ToJsonString());
+
+        await server.PostTextAsync("/removeThemeProperty", new { fileName = css, name = "--rz-base" });
+        Assert.Equal("""{"--rz-primary":"#00ff00"}""", (await server.PostJsonAsync("/getThemeProperties", new { fileName = css })).ToJsonString());
+
+        await server.PostTextAsync("/resetTheme", new { fileName = css });
+        Assert.Equal("h1 { color: red; }\n\n:root {\n    --my-var: 1px;\n}", File.ReadAllText(css).ReplaceLineEndings("\n"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.PostAsync("/getThemeProperties", new { fileName = css + ".missing" })).StatusCode);
+    }
+}
