@@ -54,8 +54,9 @@ namespace Radzen.Server
         public override SyntaxNode? VisitClassDeclaration(ClassDeclarationSyntax node)
         {
             // The node is returned without visiting it further, so the declarations it contains
-            // are returned unchanged.
-            if (IsInternal(node))
+            // are returned unchanged. The SDK's EmbeddedAttribute must stay internal, or the
+            // compiler rejects it.
+            if (IsInternal(node) && node.Identifier.ValueText != "EmbeddedAttribute")
             {
                 return node.WithModifiers(ReplaceInternalWithPublic(node.Modifiers));
             }

@@ -20,8 +20,7 @@ public class ProjectServer
     /// </summary>
     public static string Probe(params string[] paths) => paths.FirstOrDefault(File.Exists);
 
-    // Filled by the project and file issue (3).
-    public Task<string> OpenFileAsync(string fileName, bool cache) => throw new NotImplementedException();
+    public Task<string> OpenFileAsync(string fileName, bool cache) => Context.OpenFileAsync(fileName, null, cache);
 
     // Filled by the editor queries issue (5).
     public Task<IEnumerable<Member>> GetMembers(string fileName, string filter = null, MemberKind kind = MemberKind.All) => throw new NotImplementedException();

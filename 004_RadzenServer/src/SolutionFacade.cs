@@ -1,5 +1,7 @@
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Radzen.Design;
+using System.Text.Json;
 
 namespace Radzen.Server;
 
@@ -7,8 +9,10 @@ namespace Radzen.Server;
 /// What the IDE asks of the opened solution: its projects, files, code and data sources. One
 /// ProjectServer serves each project of the SolutionContext.
 /// </summary>
-public partial class SolutionFacade
+public partial class SolutionFacade : IDesignTimeContext
 {
+    private IList<ProjectServer> servers = new List<ProjectServer>();
+
     public SolutionFacade(SolutionContext context)
     {
         Context = context;
@@ -18,82 +22,180 @@ public partial class SolutionFacade
 
     public event EventHandler<ProjectContext> ProjectChanged;
 
-    // Filled by the project and file issue (3).
-    public Task<IEnumerable<ProjectResult>> LoadProject(string fileName, bool overrideLifeCycle = false, bool flatProject = false) => throw new NotImplementedException();
-    public void ChangeFramework(string fileName, string framework, bool overrideLifeCycle) => throw new NotImplementedException();
-    public Task<IEnumerable<string>> GetRelatedFiles(string fileName) => throw new NotImplementedException();
-    public Task<string> OpenFileAsync(string fileName, bool cache) => throw new NotImplementedException();
-    public void UpdateFile(string fileName, string source) => throw new NotImplementedException();
-    public void CloseFile(string fileName) => throw new NotImplementedException();
-    public Task SaveFile(string fileName, string source) => throw new NotImplementedException();
-    public void Delete(string fileName) => throw new NotImplementedException();
-    public string Routes(string fileName) => throw new NotImplementedException();
-    public ProjectServer ServerOf(string path) => throw new NotImplementedException();
-    public Project WebAssemblyProject() => throw new NotImplementedException();
-    public string Toolbox(string fileName) => throw new NotImplementedException();
-    public IEnumerable<string> GetExportedTypes(string fileName) => throw new NotImplementedException();
-    public string Find(string value) => throw new NotImplementedException();
-    public Task DispatchWhenReadyToRender(string fileName, Func<ProjectServer, Task> action) => throw new NotImplementedException();
+    /// <summary>
+    /// Opens a .csproj or .sln with one ProjectServer per project and builds it. The IDE gets the
+    /// end of the build from the hub; a flat project (the analyzer's) is built before this returns
+    /// and a build error throws.
+    /// </summary>
+    public async Task<IEnumerable<ProjectResult>> LoadProject(string fileName, bool overrideLifeCycle = false, bool flatProject = false)
+    {
+        servers = new List<ProjectServer>();
 
-    // Filled by the design canvas issue (4).
-    public Task<CircuitHost> Connect(string fileName, CircuitClientProxy proxy) => throw new NotImplementedException();
-    public void Collect() => throw new NotImplementedException();
-    public Task Render(string fileName, string source, bool layout) => throw new NotImplementedException();
-    public Task<IEnumerable<string>> Layouts(string fileName) => throw new NotImplementedException();
+        await Context.OpenAsync(fileName, overrideLifeCycle, this, Activate);
 
-    // Filled by the editor queries issue (5).
-    public Task<string> MinimizeType(string fileName, string type) => throw new NotImplementedException();
-    public Task<string> InferType(string fileName, string value) => throw new NotImplementedException();
-    public Task<string> InferGeneric(string fileName, string value, string name) => throw new NotImplementedException();
-    public Task<IEnumerable<SymbolData>> GetSymbols(string fileName, string token, string filter, int offset, string source) => throw new NotImplementedException();
-    public Task<IEnumerable<SymbolData>> GetSymbols(string type) => throw new NotImplementedException();
-    public Task<IDictionary<string, IEnumerable<MethodSymbol>>> GetCollectionSymbols(string fileName) => throw new NotImplementedException();
-    public Task<IEnumerable<MethodData>> GetMethods(string fileName) => throw new NotImplementedException();
-    public Task<IEnumerable<MethodData>> GetOverrides(string fileName) => throw new NotImplementedException();
-    public Task<IEnumerable<Member>> GetMembers(string fileName, string filter) => throw new NotImplementedException();
-    public Task<IEnumerable<SymbolData>> GetProperties(string fileName, string type) => throw new NotImplementedException();
-    public Task<IEnumerable<SymbolData>> GetExpressionProperties(string fileName, string expression) => throw new NotImplementedException();
-    public IEnumerable<string> GetCandidates(string fileName, string name, string type) => throw new NotImplementedException();
+        await Context.BuildAsync(fileName, flatProject, null);
 
-    // Filled by the code editor issue (6).
-    public Task<IEnumerable<CompletionItem>> Complete(CompletionRequest request) => throw new NotImplementedException();
-    public Task<CompletionItem> Resolve(ResolveRequest request) => throw new NotImplementedException();
-    public Task<QuickInfoResponse> QuickInfo(SignatureRequest request) => throw new NotImplementedException();
-    public Task<object> Signature(SignatureRequest request) => throw new NotImplementedException();
-    public Task<IEnumerable<string>> GetActions(string fileName, string source, TextRange range) => throw new NotImplementedException();
-    public Task<object> Action(string fileName, string source, TextRange range, string action) => throw new NotImplementedException();
-    public Task<object> GetDiagnostics(Request request) => throw new NotImplementedException();
+        return await Context.GetProjectFiles();
+    }
 
-    // Filled by the statements issue (7).
-    public Task<IEnumerable<Statement>> GetStatements(string fileName, string method) => throw new NotImplementedException();
+    private void Activate(ProjectContext context)
+    {
+        // Each build of the project raises ProjectChanged, once its output exists.
+        context.ProjectReady = () =>
+        {
+            ProjectChanged?.Invoke(this, context);
 
-    // Filled by the build and deploy issue (9).
-    public IDictionary<string, string> GetConnectionStrings(string fileName) => throw new NotImplementedException();
-    public Task<object> GetDeploymentProfiles(string fileName, IEnumerable<TemplateConfig> templates) => throw new NotImplementedException();
+            return Task.CompletedTask;
+        };
 
-    // Filled by the databases issue (10).
-    public Task<IEnumerable<Database>> GetDatabases(string fileName) => throw new NotImplementedException();
-    public InferDatabaseResult InferDatabase(DatabaseService databaseService, InferDatabaseRequest request) => throw new NotImplementedException();
-    public IEnumerable<Entity> GetEntities() => throw new NotImplementedException();
-    public Task<IEnumerable<string>> GetRoles() => throw new NotImplementedException();
+        servers = servers.Where(server => server.Context.Project.FilePath != context.Project.FilePath).Append(new ProjectServer(Context, context)).ToList();
+    }
 
-    // Filled by the OData, OpenAPI and REST issue (11).
-    public ODataService InferOData(string name, string data) => throw new NotImplementedException();
-    public OpenApiService InferOpenApi(string name, string specificationUrl, string data) => throw new NotImplementedException();
-    public IEnumerable<RestService> GetRestServices(string fileName) => throw new NotImplementedException();
-    public IEnumerable<ODataService> GetODataServices(string fileName) => throw new NotImplementedException();
-    public IEnumerable<OpenApiService> GetOpenApiServices(string fileName) => throw new NotImplementedException();
+    public void ChangeFramework(string fileName, string framework, bool overrideLifeCycle)
+    {
+        Context.ChangeFramework(fileName, framework, overrideLifeCycle, this, context =>
+        {
+            Activate(context);
 
-    // Filled by the theme, assets and localization issue (12).
-    public AssetsResult GetAssets(string fileName, string wwwRoot) => throw new NotImplementedException();
-    public IEnumerable<Image> GetImages() => throw new NotImplementedException();
-    public Task<IEnumerable<string>> GetCultures(string fileName) => throw new NotImplementedException();
-    public Task SetCultureAsync(string fileName, string culture) => throw new NotImplementedException();
-    public object GetLocalization(GetLocalizationRequest request) => throw new NotImplementedException();
-    public Task SaveLocalization(LocalizationRequest request) => throw new NotImplementedException();
-    public Task SetTheme(string fileName, Theme theme, string value) => throw new NotImplementedException();
-    public Task ResetTheme(string fileName) => throw new NotImplementedException();
-    public Task RemoveThemeProperty(string fileName, string name) => throw new NotImplementedException();
-    public Task SetThemeProperty(string fileName, IDictionary<string, string> properties) => throw new NotImplementedException();
-    public Task<IDictionary<string, string>> GetThemeProperties(string fileName) => throw new NotImplementedException();
+            _ = context.Rebuild();
+        });
+    }
+
+    /// <summary>
+    /// The project whose folder holds the path, or null.
+    /// </summary>
+    public ProjectServer ServerOf(string path)
+    {
+        return servers.Where(server => path.StartsWith(server.Context.ProjectPath + Path.DirectorySeparatorChar))
+            .OrderByDescending(server => server.Context.ProjectPath.Length)
+            .FirstOrDefault();
+    }
+
+    public Project WebAssemblyProject() => Context.GetWebAssemblyProject();
+
+    public IEnumerable<PropertyDescriptor> GetProperties(string type)
+    {
+        var symbol = servers.Select(server => server.Context.Compilation?.GetTypeByMetadataName(type)).FirstOrDefault(symbol => symbol != null);
+
+        return symbol?.GetMembers().OfType<IPropertySymbol>().Select(property => new PropertyDescriptor { Name = property.Name, Type = property.Type.ToDisplayString() }) ?? Enumerable.Empty<PropertyDescriptor>();
+    }
+
+    public async Task<string> OpenFileAsync(string fileName, bool cache)
+    {
+        try
+        {
+            var server = ServerOf(fileName);
+
+            return server != null ? await server.OpenFileAsync(fileName, cache) : await File.ReadAllTextAsync(fileName);
+        }
+        catch (IOException ex)
+        {
+            throw new ApplicationException($"Cannot open {fileName}.", ex);
+        }
+    }
+
+    public void UpdateFile(string fileName, string source) => ServerOf(fileName)?.Context.UpdateFile(fileName, source);
+
+    public void CloseFile(string fileName) => ServerOf(fileName)?.Context.CloseFile(fileName);
+
+    /// <summary>
+    /// Writes the file; the project's watcher then reports the change and rebuilds.
+    /// </summary>
+    public async Task SaveFile(string fileName, string source)
+    {
+        await File.WriteAllTextAsync(fileName, source);
+
+        UpdateFile(fileName, source);
+    }
+
+    public void Delete(string fileName)
+    {
+        if (Directory.Exists(fileName))
+        {
+            Directory.Delete(fileName, true);
+        }
+        else
+        {
+            File.Delete(fileName);
+        }
+
+        CloseFile(fileName);
+    }
+
+    /// <summary>
+    /// The other files of the same component: the .razor file and its code-behind, the scoped
+    /// .razor.css and .razor.js, and other files declaring the same partial class.
+    /// </summary>
+    public async Task<IEnumerable<string>> GetRelatedFiles(string fileName)
+    {
+        var razor = fileName.EndsWith(".razor.cs") ? fileName[..^3] : fileName;
+        var files = new[] { razor, razor + ".cs", razor + ".css", razor + ".js" }.Where(File.Exists).ToList();
+        var compilation = ServerOf(fileName)?.Context.Compilation;
+        var tree = compilation?.SyntaxTrees.FirstOrDefault(tree => tree.FilePath == fileName);
+
+        if (tree != null)
+        {
+            foreach (var declaration in (await tree.GetRootAsync()).DescendantNodes().OfType<ClassDeclarationSyntax>())
+            {
+                declaration.TryGetFullName(out var fullName);
+
+                var classes = await Analyzer.GetClassDeclarationSyntax(compilation, fullName);
+
+                files.AddRange(classes.Select(c => c.SyntaxTree.FilePath).Where(path => File.Exists(path) && !path.EndsWith(".g.cs")));
+            }
+        }
+
+        return files.Where(path => path != fileName).Distinct().ToList();
+    }
+
+    /// <summary>
+    /// The @page routes of the project's components as a JSON array of route and type.
+    /// </summary>
+    public string Routes(string fileName)
+    {
+        var compilation = ServerOf(fileName).Context.Compilation;
+        var routes = Analyzer.GetExportedTypes(compilation, false)
+            .Select(name => compilation.GetTypeByMetadataName(name))
+            .Where(type => type != null)
+            .SelectMany(type => type.GetAttributes()
+                .Where(attribute => attribute.AttributeClass?.ToDisplayString() == "Microsoft.AspNetCore.Components.RouteAttribute")
+                .Select(attribute => new { Route = attribute.ConstructorArguments[0].Value as string, Type = type.ToDisplayString() }));
+
+        return JsonSerializer.Serialize(routes, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+    }
+
+    public string Toolbox(string fileName)
+    {
+        var context = ServerOf(fileName).Context;
+
+        return context.RawProjectEngine.SerializeComponentDescriptors(context.Compilation);
+    }
+
+    public IEnumerable<string> GetExportedTypes(string fileName) => Analyzer.GetExportedTypes(ServerOf(fileName).Context.Compilation, false);
+
+    /// <summary>
+    /// The path of the referenced assembly with that name, or null.
+    /// </summary>
+    public string Find(string value)
+    {
+        return servers.SelectMany(server => server.Context.Compilation?.References ?? Enumerable.Empty<MetadataReference>())
+            .OfType<PortableExecutableReference>()
+            .Select(reference => reference.FilePath)
+            .FirstOrDefault(path => Path.GetFileNameWithoutExtension(path) == value);
+    }
+
+    /// <summary>
+    /// Runs the action on the file's project once it has been built for rendering.
+    /// </summary>
+    public async Task DispatchWhenReadyToRender(string fileName, Func<ProjectServer, Task> action)
+    {
+        var server = ServerOf(fileName);
+
+        while (!server.Context.IsReadyToRender)
+        {
+            await Task.Delay(100);
+        }
+
+        await action(server);
+    }
 }

@@ -1,0 +1,146 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace Radzen.Tests;
+
+[Collection("Server")]
+public class ProjectTests(ServerFixture server)
+{
+    [Fact]
+    public async Task OpenProjectListsItAndBuildsIt()
+    {
+        var sample = ServerFixture.CopySample();
+        var project = Path.Combine(sample, "SampleApp.csproj");
+
+        var listing = (await server.OpenAsync(project)).AsArray().Single();
+
+        Assert.Equal(project, (string)listing["filePath"]);
+        Assert.Equal("net10.0", (string)listing["framework"]);
+        Assert.Equal("SampleApp", (string)listing["namespace"]);
+        Assert.Contains(Path.Combine(sample, "Program.cs"), listing["files"].AsArray().Select(file => (string)file));
+        Assert.Contains(Path.Combine(sample, "Components"), listing["directories"].AsArray().Select(file => (string)file));
+    }
+
+    [Fact]
+    public async Task AnUnsupportedFrameworkIsABadRequest()
+    {
+        var sample = ServerFixture.CopySample();
+        var project = Path.Combine(sample, "SampleApp.csproj");
+        File.WriteAllText(project, File.ReadAllText(project).Replace("net10.0", "net5.0"));
+
+        var response = await server.PostAsync("/openProject", new { fileName = project });
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("targets unsupported framework net5.0", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task UpdateKeepsTheBufferUntilClose()
+    {
+        var file = Path.Combine(await server.SampleAsync(), "Components", "Pages", "Home.razor");
+        var disk = File.ReadAllText(file);
+
+        await server.PostTextAsync("/updateFile", new { fileName = file, source = "<h1>draft</h1>" });
+
+        Assert.Equal("<h1>draft</h1>", await server.PostTextAsync("/openFile", new { fileName = file, cache = true }));
+        Assert.Equal(disk, File.ReadAllText(file));
+
+        await server.PostTextAsync("/closeFile", new { fileName = file });
+
+        Assert.Equal(disk, await server.PostTextAsync("/openFile", new { fileName = file, cache = true }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.PostAsync("/openFile", new { fileName = file + ".missing", cache = true })).StatusCode);
+    }
+
+    [Fact]
+    public async Task SaveWritesTheFileAndTheHubHearsOfIt()
+    {
+        var file = Path.Combine(await server.SampleAsync(), "wwwroot", "saved.css");
+        var changes = await ListenAsync("didChangeFiles");
+
+        await server.PostTextAsync("/saveFile", new { fileName = file, source = "h1 { color: red; }" });
+
+        Assert.Equal("h1 { color: red; }", File.ReadAllText(file));
+        Assert.Contains(file, await changes.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task DeleteRemovesFilesAndFolders()
+    {
+        var folder = Path.Combine(await server.SampleAsync(), "wwwroot", "old");
+        var file = Path.Combine(folder, "old.txt");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(file, "old");
+        await Task.Delay(500);
+        var deleted = await ListenAsync("didDeleteFilePaths");
+
+        await server.PostTextAsync("/delete", new { fileName = file });
+
+        Assert.False(File.Exists(file));
+        Assert.Contains(file, await deleted.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+
+        await server.PostTextAsync("/delete", new { fileName = folder });
+
+        Assert.False(Directory.Exists(folder));
+    }
+
+    [Fact]
+    public async Task RelatedFilesPairThePageWithItsCodeBehind()
+    {
+        var page = Path.Combine(await server.SampleAsync(), "Components", "Pages", "OrdersPage.razor");
+
+        var related = (await server.PostJsonAsync("/relatedFiles", new { fileName = page })).AsArray().Select(file => (string)file);
+        var back = (await server.PostJsonAsync("/relatedFiles", new { fileName = page + ".cs" })).AsArray().Select(file => (string)file);
+
+        Assert.Equal(new[] { page + ".cs" }, related);
+        Assert.Equal(new[] { page }, back);
+    }
+
+    [Fact]
+    public async Task RoutesListThePagesOfTheProject()
+    {
+        var program = Path.Combine(await server.SampleAsync(), "Program.cs");
+
+        var routes = JsonNode.Parse(await server.PostTextAsync("/routes", new { fileName = program })).AsArray();
+
+        Assert.Contains(routes, route => (string)route["route"] == "/orders" && (string)route["type"] == "SampleApp.Components.Pages.OrdersPage");
+        Assert.Contains(routes, route => (string)route["route"] == "/counter");
+    }
+
+    [Fact]
+    public async Task ToolboxHoldsComponentsButNoPage()
+    {
+        var program = Path.Combine(await server.SampleAsync(), "Program.cs");
+
+        var names = JsonNode.Parse(await server.PostTextAsync("/toolbox", new { fileName = program })).AsArray().Select(item => (string)item["name"]).ToList();
+
+        Assert.Contains("SampleApp.Components.OrderList", names);
+        Assert.DoesNotContain("SampleApp.Components.Pages.OrdersPage", names);
+        Assert.DoesNotContain("SampleApp.Components.Layout.MainLayout", names);
+    }
+
+    [Fact]
+    public async Task AnalyzerLoadOfABrokenProjectEndsWithErrors()
+    {
+        var sample = ServerFixture.CopySample();
+        File.AppendAllText(Path.Combine(sample, "Program.cs"), "class Broken {");
+
+        var (exitCode, output) = await ServerFixture.RunAsync("analyze", Path.Combine(sample, "SampleApp.csproj"), "--load");
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Analyzing", output);
+        Assert.Contains("Finished with errors.", output);
+    }
+
+    private async Task<TaskCompletionSource<string[]>> ListenAsync(string message)
+    {
+        var hub = await server.ConnectAsync("/projectHub");
+        var heard = new TaskCompletionSource<string[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        hub.On<string[]>(message, paths => heard.TrySetResult(paths));
+        _ = heard.Task.ContinueWith(_ => hub.DisposeAsync());
+
+        return heard;
+    }
+}
