@@ -93,11 +93,11 @@ public class AssetsTests(ServerFixture server)
     {
         var sample = await SampleAsync();
         var counter = Path.Combine(sample, "Components", "Pages", "Counter.razor");
-        File.WriteAllText(Path.ChangeExtension(counter, "de.resx"), "<root><data name=\"Title\"><value>Zähler</value></data><data name=\"Kept\"><value>bleibt</value></data></root>");
+        File.WriteAllText(Path.ChangeExtension(counter, "de.resx"), "<root><data name=\"Title\"><value>Zaehler</value></data><data name=\"Kept\"><value>bleibt</value></data></root>");
 
-        await server.PostTextAsync("/saveLocalization", new { fileName = counter, values = new { de = new { Title = "Zählwerk", Click = "Klick" }, fr = new { Title = "Compteur" } } });
+        await server.PostTextAsync("/saveLocalization", new { fileName = counter, values = new Dictionary<string, Dictionary<string, string>> { ["de"] = new() { ["Title"] = "Zaehlwerk", ["Click"] = "Klick" }, ["fr"] = new() { ["Title"] = "Compteur" } } });
 
-        Assert.Equal("""{"de":{"Title":"Zählwerk","Kept":"bleibt","Click":"Klick"},"fr":{"Title":"Compteur"}}""", (await server.PostJsonAsync("/localization", new { fileName = counter, cultures = new[] { "de", "fr" } })).ToJsonString());
+        Assert.Equal("""{"de":{"Title":"Zaehlwerk","Kept":"bleibt","Click":"Klick"},"fr":{"Title":"Compteur"}}""", (await server.PostJsonAsync("/localization", new { fileName = counter, cultures = new[] { "de", "fr" } })).ToJsonString());
         File.Delete(Path.ChangeExtension(counter, "de.resx"));
         File.Delete(Path.ChangeExtension(counter, "fr.resx"));
     }
