@@ -1,3 +1,7 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+
 namespace Radzen.Server
 {
     /// <summary>
@@ -12,11 +16,45 @@ namespace Radzen.Server
             this.facade = facade;
         }
 
+        /// <summary>
+        /// Opens the project and waits for its build.
+        /// </summary>
+        public void LoadProject(string projectPath)
+        {
+            facade.LoadProject(projectPath, flatProject: true).GetAwaiter().GetResult();
+        }
+
+        public async Task<IDictionary<string, object>> GetMethods(string fileName, string @namespace, string @class)
+        {
+            var methods = await FindMethodsAsync(facade.ServerOf(fileName).Context.Compilation, $"{@namespace}.{@class}", fileName);
+
+            return new Dictionary<string, object> { ["methods"] = methods };
+        }
+
+        /// <summary>
+        /// The type of the expression inside the class, with the usings added; with argsType it is
+        /// the result of a lambda of args.
+        /// </summary>
+        public async Task<IDictionary<string, object>> Infer(string fileName, string @namespace, string @class, string[] usings, string resultType, string argsType, string expression)
+        {
+            var compilation = facade.ServerOf(fileName).Context.Compilation;
+            var tree = (await GetClassDeclarationSyntax(compilation, $"{@namespace}.{@class}")).Last().SyntaxTree;
+            var root = (CompilationUnitSyntax)await tree.GetRootAsync();
+            var scoped = tree.WithRootAndOptions(root.AddUsings(usings.Select(name => SyntaxFactory.UsingDirective(SyntaxFactory.ParseName(name))).ToArray()), tree.Options);
+
+            compilation = compilation.ReplaceSyntaxTree(tree, scoped);
+
+            var type = string.IsNullOrEmpty(argsType) ? Infer(compilation, scoped, expression) : (Infer(compilation, scoped, $"({argsType} args) => {expression}") as INamedTypeSymbol)?.TypeArguments.Last();
+
+            return new Dictionary<string, object> { ["type"] = type?.ToDisplayString() };
+        }
+
+        public Task<IDictionary<string, object>> GetSchemas()
+        {
+            return Task.FromResult<IDictionary<string, object>>(new Dictionary<string, object> { ["schemas"] = facade.GetEntities() });
+        }
+
         // Filled by the older command endpoint issue (13).
-        public void LoadProject(string projectPath) => throw new NotImplementedException();
         public Task<IDictionary<string, object>> AutoComplete(string fileName, string @namespace, string @class, string[] usings, string code, string filter) => throw new NotImplementedException();
-        public Task<IDictionary<string, object>> Infer(string fileName, string @namespace, string @class, string[] usings, string resultType, string argsType, string expression) => throw new NotImplementedException();
-        public Task<IDictionary<string, object>> GetMethods(string fileName, string @namespace, string @class) => throw new NotImplementedException();
-        public Task<IDictionary<string, object>> GetSchemas() => throw new NotImplementedException();
     }
 }
