@@ -563,6 +563,9 @@ namespace Radzen.Server {
                 }
 
                 return Json(result);
+            } catch (ArgumentException ex) {
+                // A missing or invalid template parameter.
+                return BadRequest(new { Error = ex.Message });
             } finally {
                 if (server != null) {
                     server.Solution.Resume();
