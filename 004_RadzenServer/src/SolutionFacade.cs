@@ -62,11 +62,11 @@ public partial class SolutionFacade : IDesignTimeContext
     }
 
     /// <summary>
-    /// The project whose folder holds the path, or null.
+    /// The project whose folder is or holds the path, or null.
     /// </summary>
     public ProjectServer ServerOf(string path)
     {
-        return servers.Where(server => path.StartsWith(server.Context.ProjectPath + Path.DirectorySeparatorChar))
+        return servers.Where(server => (path + Path.DirectorySeparatorChar).StartsWith(server.Context.ProjectPath + Path.DirectorySeparatorChar))
             .OrderByDescending(server => server.Context.ProjectPath.Length)
             .FirstOrDefault();
     }

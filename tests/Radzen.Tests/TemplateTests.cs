@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Radzen.Server;
@@ -48,9 +49,29 @@ public class TemplateTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task GenerateWritesThePageLinksItAndRebuilds()
+    {
+        var sample = ServerFixture.CopySample();
+        await server.OpenAsync(Path.Combine(sample, "SampleApp.csproj"));
+        await using var hub = await server.ConnectAsync("/projectHub");
+        var built = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<string>("didBuildProject", path => built.TrySetResult(path));
+        hub.On<object>("didFailToBuildProject", error => built.TrySetException(new InvalidOperationException($"didFailToBuildProject {error}")));
+        var entity = new { name = "Customer", entitySetName = "Customers", properties = new[] { new { name = "Id", type = "int" }, new { name = "Orders", type = "IEnumerable<Order>" } } };
+
+        var result = await server.PostJsonAsync("/generate", new { source = Path.Combine(Templates, "EntityPage"), dest = sample, overwrite = false, parameters = new { entity, title = "Customers" } });
+
+        var page = Path.Combine(sample, "Components", "Pages", "Customers.razor");
+        Assert.Equal(page, result["open"].GetValue<string>());
+        Assert.Equal("@page \"/customers\"\n<PageTitle>Customers</PageTitle>\n\n<h1>Customers</h1>\n\n<ul>\n    <li>Id: int</li>\n    <li>Orders: IEnumerable&lt;Order&gt;</li>\n</ul>\n", File.ReadAllText(page));
+        Assert.Contains("    <a href=\"counter\">Counter</a>\n    <a href=\"customers\">Customers</a>\n</nav>", File.ReadAllText(Path.Combine(sample, "Components", "Layout", "MainLayout.razor")));
+        Assert.Equal(Path.Combine(sample, "SampleApp.csproj"), await built.Task.WaitAsync(TimeSpan.FromMinutes(3)));
+    }
+
+    [Fact]
     public async Task GenerateKeepsAnExistingFileWithoutOverwrite()
     {
-        var dest = Path.GetDirectoryName(ServerFixture.CopySample());
+        var dest = Path.Combine(Path.GetTempPath(), "radzen-tests", Guid.NewGuid().ToString("N"));
         var request = new { source = Path.Combine(Templates, "FolderDeploy"), dest, overwrite = false, skipBuild = true, parameters = new { name = "Local" } };
 
         var first = await server.PostJsonAsync("/generate", request);
