@@ -441,7 +441,7 @@ namespace Radzen.Server
             return serviceSymbol.Constructors.Any(c => c.Parameters.Any(p => p.Type.Name == "IConfiguration"));
         }
 
-        private string GetUrl(INamedTypeSymbol symbol, IConfiguration configuration)
+        internal string GetUrl(INamedTypeSymbol symbol, IConfiguration configuration)
         {
             var legacy = IsLegacy(symbol);
             var name = symbol.Name.Replace("Service", "");
@@ -454,7 +454,7 @@ namespace Radzen.Server
             return configuration.GetValue<string>($"{name}BaseUri");
         }
 
-        private bool IsODataService(INamedTypeSymbol serviceSymbol)
+        internal bool IsODataService(INamedTypeSymbol serviceSymbol)
         {
             // Only classes whose constructors take an HTTP client factory or configuration are
             // considered, and they must also have at least one method returning Task of

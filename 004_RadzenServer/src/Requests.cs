@@ -110,6 +110,7 @@ namespace Radzen.Server
     {
         public string Namespace { get; set; }
         public string Name { get; set; }
+        [System.Text.Json.Serialization.JsonConverter(typeof(SampleDataConverter))]
         public object Data { get; set; }
     }
 

@@ -77,13 +77,6 @@ public partial class SolutionFacade
     public IEnumerable<Entity> GetEntities() => throw new NotImplementedException();
     public Task<IEnumerable<string>> GetRoles() => throw new NotImplementedException();
 
-    // Filled by the OData, OpenAPI and REST issue (11).
-    public ODataService InferOData(string name, string data) => throw new NotImplementedException();
-    public OpenApiService InferOpenApi(string name, string specificationUrl, string data) => throw new NotImplementedException();
-    public IEnumerable<RestService> GetRestServices(string fileName) => throw new NotImplementedException();
-    public IEnumerable<ODataService> GetODataServices(string fileName) => throw new NotImplementedException();
-    public IEnumerable<OpenApiService> GetOpenApiServices(string fileName) => throw new NotImplementedException();
-
     // Filled by the theme, assets and localization issue (12).
     public AssetsResult GetAssets(string fileName, string wwwRoot) => throw new NotImplementedException();
     public IEnumerable<Image> GetImages() => throw new NotImplementedException();
