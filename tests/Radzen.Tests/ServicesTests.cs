@@ -106,4 +106,57 @@ public class ServicesTests(ServerFixture server)
         Assert.Equal("""name/Name:{"ref":"string"}""", Schema("MyApp.Models.Author"));
         Assert.Equal("""id/Id:{"ref":"int"},text/Text:{"ref":"string"}""", Schema("MyApp.Models.Comment"));
     }
+
+    [Fact]
+    public async Task ServicesOfTheAppByKindWithUrlProxyAndAuthorization()
+    {
+        var sample = ServerFixture.CopySample();
+        File.WriteAllText(Path.Combine(sample, "Services", "NorthwindService.cs"), """
+            using System.Net.Http.Json;
+            using SampleApp.Models;
+            namespace SampleApp.Services;
+            public class ODataServiceResult<T> { public IEnumerable<T> Value { get; set; } }
+            public class NorthwindService
+            {
+                private readonly HttpClient httpClient;
+                public NorthwindService(IHttpClientFactory factory) { httpClient = factory.CreateClient("Northwind"); }
+                public async Task<ODataServiceResult<Order>> GetOrders() => await httpClient.GetFromJsonAsync<ODataServiceResult<Order>>(new Uri(httpClient.BaseAddress, "Orders"));
+            }
+            """);
+        File.WriteAllText(Path.Combine(sample, "Services", "ShopService.cs"), """
+            using System.Net.Http.Json;
+            using Microsoft.AspNetCore.Components;
+            using SampleApp.Models;
+            namespace SampleApp.Services;
+            public class ShopService
+            {
+                private readonly HttpClient httpClient;
+                private readonly Uri baseUri;
+                public ShopService(IHttpClientFactory factory, NavigationManager navigationManager)
+                {
+                    httpClient = factory.CreateClient("Shop");
+                    baseUri = new Uri(new Uri(navigationManager.BaseUri), "api/proxy/shop/");
+                }
+                public async Task<IEnumerable<Order>> GetOrders(string customer, int top) => await httpClient.GetFromJsonAsync<IEnumerable<Order>>(new Uri(baseUri, $"orders/{customer}?top={top}"));
+                public async Task CreateOrder(Order order) => await httpClient.PostAsJsonAsync(new Uri(baseUri, "orders"), order);
+            }
+            """);
+        File.WriteAllText(Path.Combine(sample, "appsettings.Development.json"), """
+            {"Northwind": {"Url": "http://127.0.0.1:5002/odata/", "Authorization": {"Type": "ApiKey", "Key": "X-Key", "In": "Header", "Value": "k"}},
+             "Shop": {"Url": "http://127.0.0.1:5003/"}}
+            """);
+        var project = Path.Combine(sample, "SampleApp.csproj");
+        await server.OpenAsync(project);
+
+        var odata = await server.PostJsonAsync("/odataServices", new { fileName = project });
+        var rest = await server.PostJsonAsync("/restServices", new { fileName = project });
+
+        Assert.Equal("""{"key":"X-Key","in":1,"value":"k","type":2}""", odata[0]["authorization"].ToJsonString(Relaxed));
+        Assert.Equal("Northwind http://127.0.0.1:5002/odata/ false 1", $"{odata[0]["name"]} {odata[0]["url"]} {odata[0]["proxy"]} {odata.AsArray().Count}");
+        Assert.Equal("Shop http://127.0.0.1:5003/ true 1", $"{rest[0]["name"]} {rest[0]["url"]} {rest[0]["proxy"]} {rest.AsArray().Count}");
+        Assert.Equal("""GetOrders GET orders/{customer}?top={top} customer:string:0,top:int:1 {"items":{"ref":"SampleApp.Models.Order"}}|CreateOrder POST orders order:Order:2 """,
+            string.Join("|", rest[0]["methods"].AsArray().Select(m => $"{m["name"]} {m["verb"]} {m["path"]} {string.Join(",", m["parameters"].AsArray().Select(p => $"{p["clrName"]}:{p["clrType"]}:{p["type"]}"))} {m["responses"].AsArray().FirstOrDefault()?["schema"].ToJsonString(Relaxed)}")));
+        Assert.Equal("Id:int,Customer:string,Total:decimal", string.Join(",", rest[0]["schemas"]["SampleApp.Models.Order"]["properties"].AsArray().Select(p => $"{p["name"]}:{p["schema"]["ref"]}")));
+        Assert.Empty((await server.PostJsonAsync("/openapiServices", new { fileName = project })).AsArray());
+    }
 }
