@@ -16,14 +16,15 @@ public static class CompilationExtensions
 
     /// <summary>
     /// The tree that registers the app's services: the Startup class with ConfigureServices, else
-    /// the Program class, else the top-level statements.
+    /// the Program class with Main, else the top-level statements (the SDK generates a Program
+    /// class without Main for them).
     /// </summary>
     public static SyntaxTree FindStartup(this Compilation compilation)
     {
         var roots = compilation.SyntaxTrees.Select(tree => tree.GetRoot()).ToList();
 
         var root = roots.FirstOrDefault(root => ProgramRewriter.FindStartup(root) is ClassDeclarationSyntax startup && ProgramRewriter.FindConfigureServices(startup) != null)
-            ?? roots.FirstOrDefault(root => ProgramRewriter.FindProgram(root) != null)
+            ?? roots.FirstOrDefault(root => ProgramRewriter.FindProgram(root) is ClassDeclarationSyntax program && ProgramRewriter.FindMain(program) != null)
             ?? roots.FirstOrDefault(root => ProgramRewriter.FindGlobalStatements(root).Any());
 
         return root?.SyntaxTree;

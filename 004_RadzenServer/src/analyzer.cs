@@ -125,9 +125,9 @@ namespace Radzen.Server
         {
             var result = new List<MethodData>();
 
-            // BuildRenderTree is excluded because it is the generated render method, not a user
-            // handler.
-            foreach (var method in classDeclaration.DescendantNodes().OfType<MethodDeclarationSyntax>().Where(method => method.Identifier.ValueText != "BuildRenderTree"))
+            // BuildRenderTree and the design-time __RazorDirectiveTokenHelpers__ are excluded
+            // because they are generated, not user handlers.
+            foreach (var method in classDeclaration.DescendantNodes().OfType<MethodDeclarationSyntax>().Where(method => !CompletionProviderService.DesignTimeHelpers.Contains(method.Identifier.ValueText)))
             {
                 var name = classDeclaration.SyntaxTree.FilePath;
 
@@ -299,12 +299,14 @@ namespace Radzen.Server
 
             if (classDeclaration != null)
             {
-				var model = compilation.GetSemanticModel(classDeclaration.SyntaxTree);
-
                 // A type that resolves to a symbol is shortened as seen at the class's opening
                 // brace. Otherwise, text containing "(" is treated as a method signature, matched
                 // in fully qualified form and returned minimized.
                 var symbol = MemberSerializer.ResolveTypeSymbol(ref compilation, defaultNamespace, type, null);
+
+                // The model comes from the compilation the symbol was resolved in, else names of
+                // its source types would not come out minimal.
+				var model = compilation.GetSemanticModel(classDeclaration.SyntaxTree);
 
                 if (symbol != null)
                 {
@@ -333,12 +335,10 @@ namespace Radzen.Server
 
 			if (classDeclaration != null)
 			{
-                var type = Infer(compilation, classDeclaration.SyntaxTree, expression);
+                var type = Infer(compilation, classDeclaration.SyntaxTree, expression, out var model);
 
                 if (type != null)
 				{
-					var model = compilation.GetSemanticModel(classDeclaration.SyntaxTree);
-
 					return type.ToMinimalDisplayString(model, classDeclaration.OpenBraceToken.SpanStart);
 				}
 			}
@@ -354,12 +354,10 @@ namespace Radzen.Server
 
 			if (classDeclaration != null)
 			{
-				var type = Infer(compilation, classDeclaration.SyntaxTree, expression) as INamedTypeSymbol;
+				var type = Infer(compilation, classDeclaration.SyntaxTree, expression, out var model) as INamedTypeSymbol;
 
 				if (type != null)
 				{
-					var model = compilation.GetSemanticModel(classDeclaration.SyntaxTree);
-
                     // Returns the first type argument of a generic type, such as T in
                     // IEnumerable<T>. A non-generic type is returned itself.
                     var argumentType = type.TypeArguments.FirstOrDefault();
@@ -378,17 +376,23 @@ namespace Radzen.Server
 			return null;
 		}
 		
-        public static ITypeSymbol Infer(CSharpCompilation compilation, SyntaxTree syntaxTree, string expression)
+        public static ITypeSymbol Infer(CSharpCompilation compilation, SyntaxTree syntaxTree, string expression) => Infer(compilation, syntaxTree, expression, out _);
+
+        /// <summary>
+        /// Also answers the model the type was bound in, which displays it minimal at a position of
+        /// the class (the added method follows the class's members).
+        /// </summary>
+        public static ITypeSymbol Infer(CSharpCompilation compilation, SyntaxTree syntaxTree, string expression, out SemanticModel model)
         {
 			// Parses the expression as the initializer of a local named __x__ so the compiler
 			// infers its type. For example "Items.Count" becomes "var __x__ = Items.Count;", whose
 			// local has type int when Items is a list.
 			var statement = SyntaxFactory.ParseStatement($"var __x__ = {expression};");
 
-			return InferStatement(compilation, syntaxTree, statement);
+			return InferStatement(compilation, syntaxTree, statement, out model);
 		}
 
-		private static ITypeSymbol InferStatement(CSharpCompilation compilation, SyntaxTree syntaxTree, StatementSyntax statement)
+		private static ITypeSymbol InferStatement(CSharpCompilation compilation, SyntaxTree syntaxTree, StatementSyntax statement, out SemanticModel model)
 		{
 			var root = syntaxTree.GetRoot();
 
@@ -406,7 +410,7 @@ namespace Radzen.Server
 
 			// The semantic model comes from a compilation in which the original tree is replaced
 			// by the edited one. The caller's compilation is immutable and stays unchanged.
-			var model = compilation.ReplaceSyntaxTree(syntaxTree, root.SyntaxTree).GetSemanticModel(root.SyntaxTree);
+			model = compilation.ReplaceSyntaxTree(syntaxTree, root.SyntaxTree).GetSemanticModel(root.SyntaxTree);
 
 			// Finds the declaration by the __x__ name, not by position, because the rewritten root
 			// has a different layout from the parsed statement.
@@ -428,7 +432,7 @@ namespace Radzen.Server
 			// binding path as expressions.
 			var statement = SyntaxFactory.ParseStatement($"{type} __x__;");
 
-			return InferStatement(compilation, syntaxTree, statement);
+			return InferStatement(compilation, syntaxTree, statement, out _);
 		}
 
         public static IEnumerable<string> GetExportedTypes(CSharpCompilation compilation, bool onlyPublic)
