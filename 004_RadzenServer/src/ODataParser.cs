@@ -491,6 +491,14 @@ namespace Radzen.Server
 
             var entities = GetServiceSymbols(compilation, configuration).SelectMany(symbol => ParseEntities(compilation!, symbol)).ToList();
 
+            return Link(entities);
+        }
+
+        /// <summary>
+        /// Links each entity's navigation properties and relations to the entities they name.
+        /// </summary>
+        internal static List<Entity> Link(List<Entity> entities)
+        {
             foreach (var entity in entities)
             {
                 // Collection navigations are skipped. Only single-valued properties whose type
@@ -548,20 +556,29 @@ namespace Radzen.Server
                     // The entity set name comes from the read method name by removing "Get", for
                     // example GetOrders gives "Orders". Every "Get" in the name is removed.
                     entity.EntitySetName = methodSymbol.Name.Replace("Get", "");
-                    entity.Service = new Service
-                    {
-                        ServiceType = ServiceType.OData,
-                        Type = service.ToString(),
-                        Read = new EntityMethod { Name = methodSymbol.Name },
-                        Create = MethodOrNull(service, "Create" + entity.Name),
-                        Delete = MethodOrNull(service, "Delete" + entity.Name),
-                        Update = MethodOrNull(service, "Update" + entity.Name),
-                        Get = MethodOrNull(service, $"Get{entity.Name}By{string.Join("And", entity.Keys().Select(k => k.Name))}"),
-                    };
+                    entity.Service = GetService(service, entity, ServiceType.OData, methodSymbol.Name);
                     
                     yield return entity;
                 }
             }
+        }
+
+        /// <summary>
+        /// The service methods of an entity: read, then create, delete, update and get by keys when
+        /// the service has them.
+        /// </summary>
+        internal static Service GetService(INamedTypeSymbol service, Entity entity, ServiceType serviceType, string read)
+        {
+            return new Service
+            {
+                ServiceType = serviceType,
+                Type = service.ToString(),
+                Read = new EntityMethod { Name = read },
+                Create = MethodOrNull(service, "Create" + entity.Name),
+                Delete = MethodOrNull(service, "Delete" + entity.Name),
+                Update = MethodOrNull(service, "Update" + entity.Name),
+                Get = MethodOrNull(service, $"Get{entity.Name}By{string.Join("And", entity.Keys().Select(k => k.Name))}"),
+            };
         }
 
         private static EntityMethod MethodOrNull(INamedTypeSymbol typeSymbol, string methodName)
@@ -581,7 +598,7 @@ namespace Radzen.Server
             return typeSymbol.GetMembers().OfType<IMethodSymbol>().FirstOrDefault(m => m.Name == methodName);
         }
 
-        private static Entity ParseEntity(SemanticModel model, INamedTypeSymbol typeSymbol)
+        internal static Entity ParseEntity(SemanticModel model, INamedTypeSymbol typeSymbol)
         {
             var entity = new Entity
             {

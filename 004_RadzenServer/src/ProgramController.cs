@@ -643,9 +643,13 @@ namespace Radzen.Server {
 
         [HttpPost("/listDatabases")]
         public IActionResult ListDatabases([FromBody] GetDatabasesRequest request) {
-            var result = databaseService.GetDatabases(request);
+            try {
+                var result = databaseService.GetDatabases(request);
 
-            return Json(result);
+                return Json(result);
+            } catch (ApplicationException ex) {
+                return BadRequest(ex);
+            }
         }
 
         [HttpPost("/entities")]

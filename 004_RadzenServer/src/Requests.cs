@@ -170,14 +170,19 @@ namespace Radzen.Server
         public string Source { get; set; }
     }
 
-    // Filled by the databases issue (10).
     public class GetDatabasesRequest
     {
+        public DatabaseType Type { get; set; }
+        public string ConnectionString { get; set; }
     }
 
-    // Filled by the databases issue (10).
-    public class InferDatabaseRequest
+    /// <summary>
+    /// A data source to read: its settings, and the stored procedures ("schema.name") whose
+    /// parameters and result columns are wanted.
+    /// </summary>
+    public class InferDatabaseRequest : Database
     {
+        public IEnumerable<string> StoredProcedures { get; set; }
     }
 
     // Filled by the localization issue (12).

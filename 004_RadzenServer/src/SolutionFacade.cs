@@ -71,12 +71,6 @@ public partial class SolutionFacade
     public IDictionary<string, string> GetConnectionStrings(string fileName) => throw new NotImplementedException();
     public Task<object> GetDeploymentProfiles(string fileName, IEnumerable<TemplateConfig> templates) => throw new NotImplementedException();
 
-    // Filled by the databases issue (10).
-    public Task<IEnumerable<Database>> GetDatabases(string fileName) => throw new NotImplementedException();
-    public InferDatabaseResult InferDatabase(DatabaseService databaseService, InferDatabaseRequest request) => throw new NotImplementedException();
-    public IEnumerable<Entity> GetEntities() => throw new NotImplementedException();
-    public Task<IEnumerable<string>> GetRoles() => throw new NotImplementedException();
-
     // Filled by the OData, OpenAPI and REST issue (11).
     public ODataService InferOData(string name, string data) => throw new NotImplementedException();
     public OpenApiService InferOpenApi(string name, string specificationUrl, string data) => throw new NotImplementedException();
