@@ -123,4 +123,99 @@ public class DatabaseTests(ServerFixture server)
             Assert.Contains("28P01", (string)JsonNode.Parse(await response.Content.ReadAsStringAsync())["error"]);
         }
     }
+
+    /// <summary>
+    /// A copy of the sample with two SQLite data contexts, one of them an identity context, and a
+    /// data service that reads customers.
+    /// </summary>
+    private static async Task<string> SampleWithDataContextsAsync(ServerFixture server)
+    {
+        var sample = ServerFixture.CopySample();
+        var project = Path.Combine(sample, "SampleApp.csproj");
+        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(sample, "appsettings.json")));
+
+        settings["ConnectionStrings"] = new JsonObject { ["ShopConnection"] = "Data Source=shop.db", ["SecurityConnection"] = "Data Source=security.db" };
+        File.WriteAllText(Path.Combine(sample, "appsettings.json"), settings.ToJsonString());
+        File.WriteAllText(project, File.ReadAllText(project).Replace("</Project>", """
+            <ItemGroup>
+              <PackageReference Include="Microsoft.EntityFrameworkCore.Sqlite" Version="10.0.15" />
+              <PackageReference Include="Microsoft.AspNetCore.Identity.EntityFrameworkCore" Version="10.0.15" />
+            </ItemGroup>
+            </Project>
+            """));
+        File.WriteAllText(Path.Combine(sample, "Program.cs"), File.ReadAllText(Path.Combine(sample, "Program.cs")).Replace("builder.Services.AddScoped<OrderService>();", "builder.Services.AddScoped<OrderService>();\nSampleApp.DataExtensions.AddData(builder.Services, builder.Configuration);"));
+        File.WriteAllText(Path.Combine(sample, "Data.cs"), """
+            using System.ComponentModel.DataAnnotations;
+            using System.ComponentModel.DataAnnotations.Schema;
+            using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
+            using Microsoft.EntityFrameworkCore;
+            using SampleApp.Models;
+
+            namespace SampleApp;
+
+            [Table("customer")]
+            public class Customer
+            {
+                [Key]
+                public int Id { get; set; }
+                public string Name { get; set; }
+            }
+
+            public class ShopContext(DbContextOptions<ShopContext> options) : DbContext(options)
+            {
+                public DbSet<Customer> Customers { get; set; }
+                public DbSet<Order> Orders { get; set; }
+
+                protected override void OnModelCreating(ModelBuilder builder)
+                {
+                    foreach (var foreignKey in builder.Model.GetEntityTypes().SelectMany(e => e.GetForeignKeys())) foreignKey.DeleteBehavior = DeleteBehavior.Cascade;
+                }
+            }
+
+            public class SecurityContext(DbContextOptions<SecurityContext> options) : IdentityDbContext(options);
+
+            public class ShopService(ShopContext context)
+            {
+                public IQueryable<Customer> GetCustomers() => context.Customers;
+                public ValueTask<Customer> GetCustomerById(int id) => context.Customers.FindAsync(id);
+                public void CreateCustomer(Customer customer) => context.Add(customer);
+            }
+
+            public static class DataExtensions
+            {
+                public static void AddData(this IServiceCollection services, IConfiguration configuration)
+                {
+                    services.AddDbContext<ShopContext>(o => o.UseSqlite(configuration.GetConnectionString("ShopConnection")));
+                    services.AddDbContext<SecurityContext>(o => o.UseSqlite(configuration.GetConnectionString("SecurityConnection")));
+                    services.AddScoped<ShopService>();
+                }
+            }
+            """);
+        Execute(DatabaseType.SQLite, $"Data Source={Path.Combine(sample, "security.db")}", "CREATE TABLE AspNetRoles (Id TEXT PRIMARY KEY, Name TEXT); INSERT INTO AspNetRoles VALUES ('1', 'Sales'), ('2', 'Admin')");
+        SqliteConnection.ClearAllPools();
+
+        await server.OpenAsync(project);
+
+        return sample;
+    }
+
+    [Fact]
+    public async Task DataContextsEntitiesRolesAndTheExistingDataSourceOfTheOpenedApp()
+    {
+        var sample = await SampleWithDataContextsAsync(server);
+
+        var databases = await server.PostJsonAsync("/databases", new { fileName = Path.Combine(sample, "SampleApp.csproj") });
+        Assert.Equal("Shop Data Source=shop.db 4 False|Security Data Source=security.db 4 True", string.Join("|", databases.AsArray().Select(d => $"{d["name"]} {d["connectionString"]} {d["type"]} {d["identity"]}")));
+
+        var entity = (await server.PostJsonAsync("/entities", new { })).AsArray().Single();
+        Assert.Equal(("Customer", "Customers", "SampleApp.Customer", "Id,Name"), ((string)entity["name"], (string)entity["entitySetName"], (string)entity["type"], Names(entity["properties"], "name")));
+        Assert.True((bool)entity["properties"][0]["key"]);
+        Assert.Equal("{\"type\":\"SampleApp.ShopService\",\"read\":{\"name\":\"GetCustomers\",\"member\":null,\"parameters\":null},\"get\":{\"name\":\"GetCustomerById\",\"member\":null,\"parameters\":null},\"create\":{\"name\":\"CreateCustomer\",\"member\":null,\"parameters\":null},\"update\":null,\"delete\":null,\"cancel\":null,\"serviceType\":0}", entity["service"].ToJsonString());
+
+        Assert.Equal("[\"Admin\",\"Sales\"]", (await server.PostJsonAsync("/roles", new { })).ToJsonString());
+
+        var result = await server.PostJsonAsync("/inferDatabase", new { name = "Shop", type = DatabaseType.SQLite, connectionString = $"Data Source={Path.Combine(sample, "shop.db")}" });
+        Assert.Equal("[\"customer\",\"Orders\"]", result["selection"].ToJsonString());
+        Assert.True((bool)result["cascadeDelete"]);
+    }
 }
