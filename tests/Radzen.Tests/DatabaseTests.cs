@@ -205,7 +205,7 @@ public class DatabaseTests(ServerFixture server)
         var sample = await SampleWithDataContextsAsync(server);
 
         var databases = await server.PostJsonAsync("/databases", new { fileName = Path.Combine(sample, "SampleApp.csproj") });
-        Assert.Equal("Shop Data Source=shop.db 4 False|Security Data Source=security.db 4 True", string.Join("|", databases.AsArray().Select(d => $"{d["name"]} {d["connectionString"]} {d["type"]} {d["identity"]}")));
+        Assert.Equal("Shop Data Source=shop.db 4 false|Security Data Source=security.db 4 true", string.Join("|", databases.AsArray().Select(d => $"{d["name"]} {d["connectionString"]} {d["type"]} {d["identity"]}")));
 
         var entity = (await server.PostJsonAsync("/entities", new { })).AsArray().Single();
         Assert.Equal(("Customer", "Customers", "SampleApp.Customer", "Id,Name"), ((string)entity["name"], (string)entity["entitySetName"], (string)entity["type"], Names(entity["properties"], "name")));
