@@ -17,12 +17,15 @@ public partial class SolutionFacade
         ["UseSqlite"] = DatabaseType.SQLite,
     };
 
+    /// <summary>
+    /// The data contexts of the opened solution's projects, each once.
+    /// </summary>
     public Task<IEnumerable<Database>> GetDatabases(string fileName)
     {
         var databases = DataProjects().SelectMany(project => DataContexts(project).Select(context => new Database
         {
             Name = DataSourceName(context.Type),
-            ConnectionString = AppSettings(project).GetConnectionString(context.Connection),
+            ConnectionString = ConfigurationOf(project).GetConnectionString(context.Connection),
             Type = context.DatabaseType,
             Identity = IsIdentity(context.Type)
         }));
@@ -83,7 +86,7 @@ public partial class SolutionFacade
                 return entity;
             }).Where(entity => entity != null).ToList();
 
-            return ODataParser.Link(entities).Concat(new ODataParser().GetEntities(project.Compilation, AppSettings(project)));
+            return ODataParser.Link(entities).Concat(new ODataParser().GetEntities(project.Compilation, ConfigurationOf(project)));
         }).ToList();
     }
 
@@ -99,7 +102,7 @@ public partial class SolutionFacade
         {
             foreach (var context in DataContexts(project).Where(context => IsIdentity(context.Type)))
             {
-                var connectionString = AppSettings(project).GetConnectionString(context.Connection);
+                var connectionString = ConfigurationOf(project).GetConnectionString(context.Connection);
 
                 if (context.DatabaseType == DatabaseType.SQLite)
                 {
@@ -138,14 +141,6 @@ public partial class SolutionFacade
         }
 
         return false;
-    }
-
-    private static IConfiguration AppSettings(ProjectContext project)
-    {
-        return new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(project.ProjectPath, "appsettings.json"), true)
-            .AddJsonFile(Path.Combine(project.ProjectPath, "appsettings.Development.json"), true)
-            .Build();
     }
 
     /// <summary>
