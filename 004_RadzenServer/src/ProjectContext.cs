@@ -582,10 +582,12 @@ namespace Radzen.Server
                     if (syntaxTree.FilePath.EndsWith(".razor"))
                     {
                         // For a .razor file such as Pages/Index.razor, the matching generated
-                        // document Pages_Index_razor.g.cs is removed, so the component is not
-                        // declared twice.
-                        var name = Path.GetRelativePath(ProjectPath, syntaxTree.FilePath).Replace(Path.DirectorySeparatorChar, '_').Replace('.', '_') + ".g.cs";
-                        var existingDocument = completionProject.Documents.FirstOrDefault(d => d.FilePath.EndsWith(name));
+                        // document Pages_Index_razor.g.cs (SDK 10: Pages/Index_razor.g.cs) is
+                        // removed, so the component is not declared twice.
+                        var relativePath = Path.GetRelativePath(ProjectPath, syntaxTree.FilePath);
+                        var name = relativePath.Replace(Path.DirectorySeparatorChar, '_').Replace('.', '_') + ".g.cs";
+                        var generatorName = Path.DirectorySeparatorChar + Path.ChangeExtension(relativePath, null) + "_razor.g.cs";
+                        var existingDocument = completionProject.Documents.FirstOrDefault(d => d.FilePath.EndsWith(name) || d.FilePath.EndsWith(generatorName));
                         if (existingDocument != null && completionProject.ContainsDocument(existingDocument.Id))
                         {
                             completionProject = completionProject.RemoveDocument(existingDocument.Id);

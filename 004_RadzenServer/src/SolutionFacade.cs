@@ -55,15 +55,6 @@ public partial class SolutionFacade
     public Task<IEnumerable<SymbolData>> GetExpressionProperties(string fileName, string expression) => throw new NotImplementedException();
     public IEnumerable<string> GetCandidates(string fileName, string name, string type) => throw new NotImplementedException();
 
-    // Filled by the code editor issue (6).
-    public Task<IEnumerable<CompletionItem>> Complete(CompletionRequest request) => throw new NotImplementedException();
-    public Task<CompletionItem> Resolve(ResolveRequest request) => throw new NotImplementedException();
-    public Task<QuickInfoResponse> QuickInfo(SignatureRequest request) => throw new NotImplementedException();
-    public Task<object> Signature(SignatureRequest request) => throw new NotImplementedException();
-    public Task<IEnumerable<string>> GetActions(string fileName, string source, TextRange range) => throw new NotImplementedException();
-    public Task<object> Action(string fileName, string source, TextRange range, string action) => throw new NotImplementedException();
-    public Task<object> GetDiagnostics(Request request) => throw new NotImplementedException();
-
     // Filled by the statements issue (7).
     public Task<IEnumerable<Statement>> GetStatements(string fileName, string method) => throw new NotImplementedException();
 
