@@ -282,8 +282,8 @@ namespace Radzen.Server
                 .Select(a => new RazorCompletionItem(a.Name, a.Name, RazorCompletionItemKind.TagHelperAttribute, Summary(a.Documentation)));
 
             var directiveAttributes = tagHelperDocumentContext.TagHelpers
-                .Where(d => d.Metadata.TryGetValue("Common.DirectiveAttribute", out var value) && value == bool.TrueString)
                 .SelectMany(d => d.BoundAttributes)
+                .Where(a => a.IsDirectiveAttribute())
                 .Select(a => new RazorCompletionItem(a.Name, a.Name.TrimStart('@'), RazorCompletionItemKind.DirectiveAttribute, Summary(a.Documentation)));
 
             return parameters.Concat(directiveAttributes).DistinctBy(item => item.DisplayText).ToList();

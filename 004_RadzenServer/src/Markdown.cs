@@ -65,7 +65,7 @@ namespace Radzen.Server
     }
 
     /// <summary>
-    /// Orders exported providers by the Before and After names of their ExtensionOrder attribute.
+    /// Orders exported providers by the Before and After names of their ExtensionOrder attributes.
     /// Providers keep their given order where no attribute orders them, and a cycle leaves the
     /// providers in it in their given order.
     /// </summary>
@@ -78,7 +78,7 @@ namespace Radzen.Server
                 var type = provider.GetType();
                 var attribute = type.GetCustomAttributes<TAttribute>().FirstOrDefault();
 
-                return (provider, name: attribute == null ? null : nameOf(attribute), order: type.GetCustomAttribute<ExtensionOrderAttribute>());
+                return (provider, name: attribute == null ? null : nameOf(attribute), orders: type.GetCustomAttributes<ExtensionOrderAttribute>().ToList());
             }).ToList();
 
             // For every provider, the indexes of the providers that must come before it.
@@ -93,12 +93,12 @@ namespace Radzen.Server
                         continue;
                     }
 
-                    if (nodes[i].order?.Before == nodes[j].name)
+                    if (nodes[i].orders.Any(order => order.Before == nodes[j].name))
                     {
                         before[j].Add(i);
                     }
 
-                    if (nodes[i].order?.After == nodes[j].name)
+                    if (nodes[i].orders.Any(order => order.After == nodes[j].name))
                     {
                         before[i].Add(j);
                     }

@@ -21,8 +21,9 @@ public partial class SolutionFacade
     private readonly QuickInfoProviderService quickInfoProvider = new QuickInfoProviderService();
 
     /// <summary>
-    /// Swaps the file's text into its project's completion project: a .razor file's generated C#
-    /// under the .razor path, with the Razor document it came from (null for a .cs file).
+    /// Swaps the file's text into its project's completion project: a .razor file's design-time C#
+    /// (from the raw engine, without the design canvas' rewrites) under the .razor path, with the
+    /// Razor document it came from (null for a .cs file).
     /// </summary>
     private (Project project, Document document, RazorCodeDocument codeDocument) OpenDocument(string fileName, string source)
     {
@@ -31,7 +32,7 @@ public partial class SolutionFacade
 
         if (fileName.EndsWith(".razor"))
         {
-            codeDocument = context.ProcessFile(fileName, source, context.PageProjectEngine, true);
+            codeDocument = context.ProcessFile(fileName, source, context.RawProjectEngine, true);
             source = codeDocument.GetCSharpDocument().GeneratedCode;
         }
 
@@ -97,13 +98,17 @@ public partial class SolutionFacade
             return new SignatureHelpResponse();
         }
 
+        // The bound overload, else the one whose parameters take most of the arguments so far.
         var activeParameter = argumentList.Arguments.GetSeparators().Count(separator => separator.SpanStart < position);
-        var bound = model.GetSymbolInfo(argumentList.Parent);
-        var activeSignature = signatures.FindIndex(method => SymbolEqualityComparer.Default.Equals(method, bound.Symbol ?? bound.CandidateSymbols.FirstOrDefault()));
+        var bound = model.GetSymbolInfo(argumentList.Parent).Symbol;
+        var activeSignature = signatures.FindIndex(method => SymbolEqualityComparer.Default.Equals(method, bound));
 
         if (activeSignature < 0)
         {
-            activeSignature = Math.Max(0, signatures.FindIndex(method => method.Parameters.Length > activeParameter));
+            var scores = signatures.Select(method => method.Parameters.Length <= activeParameter ? -1 :
+                argumentList.Arguments.Take(method.Parameters.Length).Select((argument, i) => model.ClassifyConversion(argument.Expression, method.Parameters[i].Type).IsImplicit ? 1 : 0).Sum()).ToList();
+
+            activeSignature = scores.IndexOf(scores.Max());
         }
 
         return new SignatureHelpResponse
@@ -115,7 +120,7 @@ public partial class SolutionFacade
                 Parameters = method.Parameters.Select(parameter => new SignatureHelpParameter
                 {
                     Label = parameter.ToMinimalDisplayString(model, position),
-                    Documentation = Regex.Match(method.GetDocumentationCommentXml() ?? "", $"<param name=\"{parameter.Name}\">(.*?)</param>", RegexOptions.Singleline).Groups[1].Value.Trim()
+                    Documentation = QuickInfoProviderService.CleanSummaryContent(Regex.Match(method.GetDocumentationCommentXml(), $"<param name=\"{parameter.Name}\">(.*?)</param>", RegexOptions.Singleline).Groups[1].Value)
                 }).ToList()
             }).ToList(),
             ActiveSignature = activeSignature,
