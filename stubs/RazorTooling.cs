@@ -91,10 +91,6 @@ namespace Radzen.Server
         internal bool IsStartTag => Is("MarkupStartTagSyntax") || Is("MarkupTagHelperStartTagSyntax");
 
         internal bool IsElement => Is("MarkupElementSyntax") || Is("MarkupTagHelperElementSyntax");
-
-        public override bool Equals(object obj) => obj is RazorSyntaxNode other && Equals(other.node, node);
-
-        public override int GetHashCode() => node.GetHashCode();
     }
 
     public static class RazorSyntaxTreeExtensions
