@@ -151,7 +151,16 @@ public sealed class ServerFixture : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    public Task<HttpResponseMessage> PostAsync(string path, object body) => Http.PostAsJsonAsync(path, body);
+    public Task<HttpResponseMessage> PostAsync(string path, object body)
+    {
+        // Any open, even a refused one, closes the opened project.
+        if (path == "/openProject")
+        {
+            openedProject = null;
+        }
+
+        return Http.PostAsJsonAsync(path, body);
+    }
 
     public async Task<JsonNode> PostJsonAsync(string path, object body)
     {
