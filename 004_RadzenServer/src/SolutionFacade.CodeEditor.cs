@@ -25,10 +25,16 @@ public partial class SolutionFacade
     /// (from the raw engine, without the design canvas' rewrites) under the .razor path, with the
     /// Razor document it came from (null for a .cs file).
     /// </summary>
-    private (Project project, Document document, RazorCodeDocument codeDocument) OpenDocument(string fileName, string source)
+    private async Task<(Project project, Document document, RazorCodeDocument codeDocument)> OpenDocument(string fileName, string source)
     {
         var context = ServerOf(fileName).Context;
         RazorCodeDocument codeDocument = null;
+
+        // A rebuild (after a save) replaces the compilation and the Razor engines.
+        while (!context.IsReady)
+        {
+            await Task.Delay(100);
+        }
 
         if (fileName.EndsWith(".razor"))
         {
@@ -46,23 +52,23 @@ public partial class SolutionFacade
     {
         if (!request.Uri.EndsWith(".razor"))
         {
-            return await completionProvider.CompleteCSharp(OpenDocument(request.Uri, request.Source).project, request);
+            return await completionProvider.CompleteCSharp((await OpenDocument(request.Uri, request.Source)).project, request);
         }
 
         CompletionProviderService.ProcessRazorRequest(request);
 
-        var (project, _, codeDocument) = OpenDocument(request.Uri, request.Source);
+        var (project, _, codeDocument) = await OpenDocument(request.Uri, request.Source);
 
         return await completionProvider.CompleteRazor(codeDocument, project, request);
     }
 
     public Task<CompletionItem> Resolve(ResolveRequest request) => completionProvider.Resolve(request);
 
-    public Task<QuickInfoResponse> QuickInfo(SignatureRequest request)
+    public async Task<QuickInfoResponse> QuickInfo(SignatureRequest request)
     {
-        var (project, _, codeDocument) = OpenDocument(request.FileName, request.Source);
+        var (project, _, codeDocument) = await OpenDocument(request.FileName, request.Source);
 
-        return quickInfoProvider.GetQuickInfo(codeDocument, project, request);
+        return await quickInfoProvider.GetQuickInfo(codeDocument, project, request);
     }
 
     /// <summary>
@@ -71,7 +77,7 @@ public partial class SolutionFacade
     /// </summary>
     public async Task<SignatureHelpResponse> Signature(SignatureRequest request)
     {
-        var (_, document, codeDocument) = OpenDocument(request.FileName, request.Source);
+        var (_, document, codeDocument) = await OpenDocument(request.FileName, request.Source);
         var position = SourceText.From(request.Source).Lines.GetPosition(new LinePosition(request.Line - 1, request.Column - 1));
 
         if (codeDocument != null && !CompletionProviderService.TryMapToProjectedDocumentPosition(codeDocument, position, out position))
@@ -135,7 +141,7 @@ public partial class SolutionFacade
     private async Task<(Document document, SyntaxTree tree, IEnumerable<CodeAction> actions)> GetCodeActions(string fileName, string source, TextRange range)
     {
         var context = ServerOf(fileName).Context;
-        var (_, document, _) = OpenDocument(fileName, source);
+        var (_, document, _) = await OpenDocument(fileName, source);
         var tree = await document.GetSyntaxTreeAsync();
         var span = range.ToTextSpan(tree);
         var compilation = await document.Project.GetCompilationAsync();
@@ -184,7 +190,7 @@ public partial class SolutionFacade
     public async Task<IEnumerable<DiagnosticResult>> GetDiagnostics(Request request)
     {
         var fileName = request.FileName;
-        var (_, document, _) = OpenDocument(fileName, ServerOf(fileName).Context.ReadFile(fileName));
+        var (_, document, _) = await OpenDocument(fileName, ServerOf(fileName).Context.ReadFile(fileName));
         var model = await document.GetSemanticModelAsync();
 
         return model.GetDiagnostics()
