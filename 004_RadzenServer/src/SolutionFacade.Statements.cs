@@ -5,6 +5,22 @@ namespace Radzen.Server;
 
 public partial class SolutionFacade
 {
-    // Filled by the statements issue (7).
-    public Task<IEnumerable<Statement>> GetStatements(string fileName, string method) => throw new NotImplementedException();
+    /// <summary>
+    /// The statements of the method with the signature /methods gives, from the file's editor
+    /// buffer; offsets of a .razor file's @code block are mapped to the .razor text.
+    /// </summary>
+    public async Task<Method> GetStatements(string fileName, string method)
+    {
+        var (compilation, codeDocument, tree) = ServerOf(fileName).GetCompilation(fileName);
+        var declaration = await Analyzer.FindMethodDeclarationInFileAsync(compilation, fileName, method);
+        Func<int, int> offset = position => ProjectServer.MapToRazor(codeDocument, position);
+
+        return new Method
+        {
+            Name = method,
+            Statements = new StatementReader(compilation.GetSemanticModel(tree), offset).Read(declaration.Body),
+            Offset = offset(declaration.SpanStart),
+            Length = declaration.Span.Length
+        };
+    }
 }

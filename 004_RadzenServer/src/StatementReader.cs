@@ -60,6 +60,8 @@ namespace Radzen.Server
                 WhileStatementSyntax s => new While { Condition = From(s.Condition), Block = ToBlock(s.Statement) },
                 DoStatementSyntax s => new Do { Condition = From(s.Condition), Block = ToBlock(s.Statement) },
                 UsingStatementSyntax s => new Using { Expression = From((SyntaxNode)s.Declaration ?? s.Expression), Block = ToBlock(s.Statement) },
+                // using and const declarations have no class in the model.
+                LocalDeclarationStatementSyntax { UsingKeyword.RawKind: not 0 } or LocalDeclarationStatementSyntax { Modifiers.Count: > 0 } => new Execute { Value = syntax.ToString() },
                 LocalDeclarationStatementSyntax { Declaration.Variables: [{ Initializer.Value: var value } variable] } s when Call(value) != null =>
                     ReadCall(value, new InvokeResult { Type = s.Declaration.Type.ToString(), Name = variable.Identifier.ValueText }, null),
                 LocalDeclarationStatementSyntax s => new Declaratiton
@@ -68,7 +70,7 @@ namespace Radzen.Server
                     Variables = s.Declaration.Variables.Select(variable => new Variable { Offset = offset(variable.SpanStart), Length = variable.Span.Length, Name = Token.From(variable.Identifier, offset), Value = From(variable.Initializer?.Value) }).ToList()
                 },
                 ExpressionStatementSyntax { Expression: AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } a } when Call(a.Right) != null =>
-                    ReadCall(a.Right, null, new InvokeResult { Name = a.Left.ToString(), Type = model?.GetTypeInfo(a.Left).Type?.ToDisplayString() }),
+                    ReadCall(a.Right, null, new InvokeResult { Name = a.Left.ToString(), Type = model?.GetTypeInfo(a.Left).Type?.ToMinimalDisplayString(model, a.SpanStart) }),
                 ExpressionStatementSyntax { Expression: AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } a } => new Assignment { Name = From(a.Left), Value = From(a.Right) },
                 ExpressionStatementSyntax s when Call(s.Expression) != null => ReadCall(s.Expression, null, null),
                 _ => new Execute { Value = syntax.ToString() }
@@ -99,10 +101,10 @@ namespace Radzen.Server
 
             switch (target, method)
             {
-                case ("DialogService", "OpenAsync" or "Open" or "OpenSideAsync" or "OpenSide"):
+                case ("DialogService", "OpenAsync" or "Open" or "OpenSideAsync" or "OpenSide") when name is GenericNameSyntax generic:
                     return new OpenDialog
                     {
-                        Page = (name as GenericNameSyntax)?.TypeArgumentList.Arguments.Select(type => new TypeArgument { Offset = offset(type.SpanStart), Length = type.Span.Length, Value = type.ToString() }).FirstOrDefault(),
+                        Page = generic.TypeArgumentList.Arguments.Select(type => new TypeArgument { Offset = offset(type.SpanStart), Length = type.Span.Length, Value = type.ToString() }).FirstOrDefault(),
                         Title = arguments.Count > 0 ? ToArgument(arguments[0], null) : null,
                         Parameters = arguments.Count > 1 ? ToParameters(arguments[1].Expression) : null,
                         Options = arguments.Count > 2 ? ToOptions(arguments[2].Expression) : null,
@@ -113,8 +115,8 @@ namespace Radzen.Server
                     };
                 case ("DialogService", "Close"):
                     return new CloseDialog { Result = arguments.Count > 0 ? From(arguments[0].Expression) : null };
-                case ("NotificationService", "Notify"):
-                    return new Notify { Options = arguments.Count > 0 ? ToOptions(arguments[0].Expression) : null };
+                case ("NotificationService", "Notify") when arguments is [{ Expression: BaseObjectCreationExpressionSyntax }]:
+                    return new Notify { Options = ToOptions(arguments[0].Expression) };
                 case ("NavigationManager", "NavigateTo"):
                     return new Navigate { Arguments = arguments.Select(argument => ToArgument(argument, null)).ToList() };
                 case ("ContextMenuService", "Open") when arguments.Count > 1:
