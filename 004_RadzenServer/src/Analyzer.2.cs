@@ -54,7 +54,23 @@ namespace Radzen.Server
             return Task.FromResult<IDictionary<string, object>>(new Dictionary<string, object> { ["schemas"] = facade.GetEntities() });
         }
 
-        // Filled by the older command endpoint issue (13).
-        public Task<IDictionary<string, object>> AutoComplete(string fileName, string @namespace, string @class, string[] usings, string code, string filter) => throw new NotImplementedException();
+        /// <summary>
+        /// Completes at the end of the code, written as the body of a method of the class in the
+        /// file's current text; the items start with the filter.
+        /// </summary>
+        public async Task<IDictionary<string, object>> AutoComplete(string fileName, string @namespace, string @class, string[] usings, string code, string filter)
+        {
+            var source = facade.ServerOf(fileName).Context.ReadFile(fileName);
+            var root = (CompilationUnitSyntax)CSharpSyntaxTree.ParseText(source).GetRoot();
+            var declaration = root.DescendantNodes().OfType<ClassDeclarationSyntax>().First(syntax => syntax.TryGetFullName(out var name) && name == $"{@namespace}.{@class}");
+            var method = $"void __AutoComplete__() {{ {code}";
+            var position = declaration.CloseBraceToken.SpanStart + method.Length;
+            var text = source.Insert(declaration.CloseBraceToken.SpanStart, method + " }\n");
+            var imports = string.Concat(usings.Select(name => $"using {name};\n"));
+
+            var items = await facade.Complete(new CompletionRequest { Uri = fileName, Source = imports + text, Offset = imports.Length + position });
+
+            return new Dictionary<string, object> { ["items"] = items.Where(item => string.IsNullOrEmpty(filter) || item.Label.StartsWith(filter, StringComparison.OrdinalIgnoreCase)).ToList() };
+        }
     }
 }

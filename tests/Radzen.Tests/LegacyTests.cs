@@ -33,6 +33,19 @@ public class LegacyTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AutoCompleteListsTheMembersAfterTheCode()
+    {
+        var file = Path.Combine(await server.SampleAsync(), "Components", "Pages", "OrdersPage.razor.cs");
+
+        var answer = await server.PostJsonAsync("/legacy", new { command = "autocomplete", arguments = new { fileName = file, @namespace = "SampleApp.Components.Pages", @class = "OrdersPage", usings = new[] { "System.Text" }, code = "var builder = new StringBuilder(); Orders.", filter = "Cou" } });
+
+        var labels = answer["items"].AsArray().Select(item => (string)item["Label"]).ToList();
+
+        Assert.Contains("Count", labels);
+        Assert.All(labels, label => Assert.StartsWith("Cou", label));
+    }
+
+    [Fact]
     public async Task RenderAnswersTheComponentsHtml()
     {
         await server.SampleAsync();
