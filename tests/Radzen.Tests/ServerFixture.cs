@@ -211,6 +211,17 @@ public sealed class ServerFixture : IAsyncLifetime
         return Sample;
     }
 
+    /// <summary>
+    /// Opens the project unless it is the opened one already.
+    /// </summary>
+    public async Task OpenOnceAsync(string project)
+    {
+        if (openedProject != project)
+        {
+            await OpenAsync(project);
+        }
+    }
+
     public async Task<HubConnection> ConnectAsync(string path)
     {
         var hub = new HubConnectionBuilder().WithUrl(Url + path).Build();
