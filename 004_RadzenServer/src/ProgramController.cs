@@ -563,6 +563,9 @@ namespace Radzen.Server {
                 }
 
                 return Json(result);
+            } catch (ArgumentException ex) {
+                // A missing or invalid template parameter.
+                return BadRequest(new { Error = ex.Message });
             } finally {
                 if (server != null) {
                     server.Solution.Resume();
@@ -643,9 +646,13 @@ namespace Radzen.Server {
 
         [HttpPost("/listDatabases")]
         public IActionResult ListDatabases([FromBody] GetDatabasesRequest request) {
-            var result = databaseService.GetDatabases(request);
+            try {
+                var result = databaseService.GetDatabases(request);
 
-            return Json(result);
+                return Json(result);
+            } catch (ApplicationException ex) {
+                return BadRequest(ex);
+            }
         }
 
         [HttpPost("/entities")]
