@@ -12,25 +12,32 @@ public class BuildTests(ServerFixture server)
     private static readonly int Port = ServerFixture.FreePort();
 
     /// <summary>
-    /// A copy of the sample with a port of its own, connection strings and two publish profiles. The
-    /// app tells its URL even though the server it inherits its environment from logs only warnings.
+    /// A copy of the sample with a port of its own, connection strings and an Azure publish profile.
+    /// The app tells its URL even though the server it inherits its environment from logs only
+    /// warnings.
     /// </summary>
-    private static readonly Lazy<string> Sample = new(() =>
-    {
-        var sample = ServerFixture.CopySample();
-        var profiles = Directory.CreateDirectory(Path.Combine(sample, "Properties", "PublishProfiles")).FullName;
+    private static readonly string Sample = Prepare(ServerFixture.CopySample());
 
+    private static Task generated;
+
+    private static string Project => Path.Combine(Sample, "SampleApp.csproj");
+
+    private static string Profile(string name) => Path.Combine(Sample, "Properties", "PublishProfiles", name + ".pubxml");
+
+    private static string Prepare(string sample)
+    {
         Edit(Path.Combine(sample, "appsettings.json"), json => { json["Urls"] = $"http://127.0.0.1:{Port}"; json["Logging"]["LogLevel"]["Microsoft.Hosting.Lifetime"] = "Information"; json["ConnectionStrings"] = new JsonObject { ["Shop"] = "Data Source=shop.db", ["Crm"] = "Server=prod" }; });
         Edit(Path.Combine(sample, "appsettings.Development.json"), json => json["ConnectionStrings"] = new JsonObject { ["Crm"] = "Server=dev" });
-        File.WriteAllText(Path.Combine(profiles, "FolderProfile.pubxml"), "<Project><PropertyGroup><WebPublishMethod>FileSystem</WebPublishMethod><PublishDir>bin/publish/</PublishDir><SiteUrlToLaunchAfterPublish>http://localhost:5000</SiteUrlToLaunchAfterPublish></PropertyGroup></Project>");
-        File.WriteAllText(Path.Combine(profiles, "AzureProfile.pubxml"), "<Project><PropertyGroup><WebPublishMethod>ZipDeploy</WebPublishMethod><PublishUrl>https://sample.scm.azurewebsites.net/</PublishUrl><UserName>$sample</UserName></PropertyGroup></Project>");
+        var profiles = Directory.CreateDirectory(Path.Combine(sample, "Properties", "PublishProfiles")).FullName;
+        File.WriteAllText(Path.Combine(profiles, "AzureProfile.pubxml"), "<Project><PropertyGroup><WebPublishMethod>ZipDeploy</WebPublishMethod><PublishUrl>https://sample.scm.azurewebsites.net/</PublishUrl><UserName>$sample</UserName><SiteUrlToLaunchAfterPublish>https://sample.azurewebsites.net</SiteUrlToLaunchAfterPublish></PropertyGroup></Project>");
 
         return sample;
-    });
+    }
 
-    private static string Project => Path.Combine(Sample.Value, "SampleApp.csproj");
-
-    private static string Profile(string name) => Path.Combine(Sample.Value, "Properties", "PublishProfiles", name + ".pubxml");
+    /// <summary>
+    /// Generates FolderProfile.pubxml from the folder deploy template once.
+    /// </summary>
+    private Task GenerateAsync() => generated ??= server.PostJsonAsync("/generate", new { source = Path.Combine(Path.GetDirectoryName(ServerFixture.ServerDll()), "Templates", "FolderDeploy"), dest = Sample, skipBuild = true, parameters = new { name = "FolderProfile" } });
 
     [Fact]
     public async Task StartBuildRunsTheAppUntilStopBuildEndsItsTree()
@@ -49,12 +56,12 @@ public class BuildTests(ServerFixture server)
             Assert.Equal($"http://127.0.0.1:{Port}", started[1]);
             Assert.Equal("SampleApp", Process.GetProcessById(int.Parse(started[0])).ProcessName);
             Assert.Contains("<title>Home</title>", await new HttpClient().GetStringAsync(started[1]));
-            Assert.NotEmpty(ProcessesIn(Sample.Value));
+            Assert.NotEmpty(ProcessesIn(Sample));
 
             await server.PostTextAsync("/stopBuild", new { });
             await heard.WaitAsync("didStopBuild");
 
-            Assert.True(await EventuallyAsync(() => !ProcessesIn(Sample.Value).Any()));
+            Assert.True(await EventuallyAsync(() => !ProcessesIn(Sample).Any()));
         }
         finally
         {
@@ -65,15 +72,15 @@ public class BuildTests(ServerFixture server)
     [Fact]
     public async Task DeployPublishesToTheFolderOfTheProfile()
     {
+        await GenerateAsync();
         await server.OpenOnceAsync(Project);
         await using var heard = await Heard.ListenAsync(server);
 
         var result = await server.PostJsonAsync("/deploy", new { fileName = Profile("FolderProfile"), type = "Folder" });
 
         Assert.Equal(0, (int)result["exitCode"]);
-        Assert.Equal("http://localhost:5000", (string)result["url"]);
-        Assert.Contains($"SampleApp -> {Path.Combine(Sample.Value, "bin", "publish")}/", (string)result["output"]);
-        Assert.True(File.Exists(Path.Combine(Sample.Value, "bin", "publish", "SampleApp.dll")));
+        Assert.Contains($"SampleApp -> {Path.Combine(Sample, "bin", "publish")}/", (string)result["output"]);
+        Assert.True(File.Exists(Path.Combine(Sample, "bin", "publish", "SampleApp.dll")));
         await heard.WaitAsync("didStartDeploy");
         await heard.WaitAsync("didFinishDeploy");
     }
@@ -88,7 +95,7 @@ public class BuildTests(ServerFixture server)
         Assert.NotEqual(0, (int)result["exitCode"]);
         Assert.Contains("PubTmp", (string)result["output"]);
         Assert.Contains("ZipDeploy.targets", (string)result["output"]);
-        Assert.Null((string)result["url"]);
+        Assert.Equal("https://sample.azurewebsites.net", (string)result["url"]);
     }
 
     [Fact]
@@ -102,12 +109,15 @@ public class BuildTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task DeploymentProfilesListThePublishProfilesOfTheProject()
+    public async Task DeploymentProfilesTellTheTypeOfTheTemplateThatWroteThem()
     {
+        await GenerateAsync();
+
         var profiles = (await server.PostJsonAsync("deploymentProfiles", new { fileName = Project })).AsArray().OrderBy(profile => (string)profile["name"]).ToList();
 
         Assert.Equal(new[] { "AzureProfile", "FolderProfile" }, profiles.Select(profile => (string)profile["name"]));
         Assert.Equal(Profile("FolderProfile"), (string)profiles[1]["fileName"]);
+        Assert.Equal("Folder", (string)profiles[1]["type"]);
         Assert.Null((string)profiles[0]["type"]);
     }
 
