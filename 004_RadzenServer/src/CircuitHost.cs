@@ -1,3 +1,5 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.RenderTree;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.JSInterop;
@@ -104,10 +106,28 @@ namespace Radzen.Server
     /// </summary>
     public class RadzenJSRuntime : Microsoft.JSInterop.JSRuntime
     {
-        // Filled by the design canvas issue (4).
-        protected override void BeginInvokeJS(long taskId, string identifier, string argsJson, JSCallResultType resultType, long targetInstanceId) => throw new NotImplementedException();
+        private CircuitClientProxy clientProxy;
 
-        protected override void EndInvokeDotNet(Microsoft.JSInterop.Infrastructure.DotNetInvocationInfo invocationInfo, in Microsoft.JSInterop.Infrastructure.DotNetInvocationResult invocationResult) => throw new NotImplementedException();
+        /// <summary>
+        /// This must be called before any component makes a JS call, as RemoteRenderer's.
+        /// </summary>
+        public void Initialize(CircuitClientProxy clientProxy)
+        {
+            this.clientProxy = clientProxy;
+        }
+
+        // The canvas answers with EndInvoke, which completes the call through DotNetDispatcher.
+        protected override void BeginInvokeJS(long taskId, string identifier, string argsJson, JSCallResultType resultType, long targetInstanceId)
+        {
+            _ = clientProxy.SendAsync("JS.BeginInvokeJS", taskId, identifier, argsJson, (int)resultType, targetInstanceId);
+        }
+
+        protected override void EndInvokeDotNet(Microsoft.JSInterop.Infrastructure.DotNetInvocationInfo invocationInfo, in Microsoft.JSInterop.Infrastructure.DotNetInvocationResult invocationResult)
+        {
+            var result = invocationResult.Success ? invocationResult.ResultJson : invocationResult.Exception.ToString();
+
+            _ = clientProxy.SendAsync("JS.EndInvokeDotNet", invocationInfo.CallId, invocationResult.Success, result);
+        }
     }
 
     /// <summary>
@@ -122,10 +142,34 @@ namespace Radzen.Server
         public EventFieldInfo EventFieldInfo { get; set; }
     }
 
+    /// <summary>
+    /// A browser event with its arguments read as the EventArgs type its handler takes.
+    /// </summary>
     public class WebEventData
     {
-        // Filled by the design canvas issue (4).
-        public static WebEventData Parse(RadzenWebEventDescriptor eventDescriptor, string eventArgsJson) => throw new NotImplementedException();
+        public static WebEventData Parse(Microsoft.AspNetCore.Components.RenderTree.Renderer renderer, RadzenWebEventDescriptor eventDescriptor, string eventArgsJson)
+        {
+            var eventArgs = (EventArgs)JsonSerializer.Deserialize(eventArgsJson, renderer.GetEventArgsType(eventDescriptor.EventHandlerId), JsonSerializerOptions.Web);
+
+            // Values come as JSON; a bound input takes them as string or bool, as Blazor's own
+            // parser gives them.
+            if (eventArgs is ChangeEventArgs change)
+            {
+                change.Value = Value(change.Value);
+            }
+
+            if (eventDescriptor.EventFieldInfo != null)
+            {
+                eventDescriptor.EventFieldInfo.FieldValue = Value(eventDescriptor.EventFieldInfo.FieldValue);
+            }
+
+            return new WebEventData { EventHandlerId = eventDescriptor.EventHandlerId, EventFieldInfo = eventDescriptor.EventFieldInfo, EventArgs = eventArgs };
+        }
+
+        private static object Value(object value)
+        {
+            return value is JsonElement json ? json.ValueKind switch { JsonValueKind.True => true, JsonValueKind.False => false, JsonValueKind.String => json.GetString(), _ => null } : value;
+        }
 
         public ulong EventHandlerId { get; set; }
 

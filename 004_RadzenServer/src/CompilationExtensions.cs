@@ -31,13 +31,13 @@ public static class CompilationExtensions
 
     /// <summary>
     /// The type of the DefaultLayout given to the router, e.g. Layout.MainLayout of
-    /// typeof(Layout.MainLayout), or null.
+    /// typeof(Layout.MainLayout), also inside the TypeCheck call Razor code wraps it in, or null.
     /// </summary>
     public static SyntaxNode FindMainLayout(this SyntaxNode root)
     {
         return root.DescendantNodes().OfType<ArgumentListSyntax>()
             .Where(list => list.Arguments.Any(argument => argument.Expression is LiteralExpressionSyntax literal && literal.Token.ValueText == "DefaultLayout"))
-            .SelectMany(list => list.Arguments.Select(argument => argument.Expression).OfType<TypeOfExpressionSyntax>())
+            .SelectMany(list => list.Arguments.SelectMany(argument => argument.Expression.DescendantNodesAndSelf()).OfType<TypeOfExpressionSyntax>())
             .Select(type => type.Type)
             .FirstOrDefault();
     }

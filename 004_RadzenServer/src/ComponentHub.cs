@@ -48,7 +48,7 @@ namespace Radzen.Server
         {
             if (service.TryGetHost(Context.ConnectionId, out var host))
             {
-                var eventArgs = WebEventData.Parse(eventDescriptor, eventArgsJson);
+                var eventArgs = WebEventData.Parse(host.Renderer, eventDescriptor, eventArgsJson);
                 // The returned task is not awaited, so errors in the handler are not reported to
                 // the caller.
                 host.Renderer.DispatchEventAsync(eventArgs.EventHandlerId, eventArgs.EventFieldInfo, eventArgs.EventArgs);

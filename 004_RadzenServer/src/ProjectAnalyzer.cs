@@ -27,11 +27,19 @@ namespace Radzen.Server
             }
         }
 
-        private class NullClientProxy : Microsoft.AspNetCore.SignalR.IClientProxy
+        /// <summary>
+        /// The client of a headless render (ProjectServer.Crawl): sends go nowhere.
+        /// </summary>
+        internal class NullClientProxy : Microsoft.AspNetCore.SignalR.ISingleClientProxy
         {
             public Task SendCoreAsync(string method, object?[] args, CancellationToken cancellationToken = default)
             {
                 return Task.CompletedTask;
+            }
+
+            public Task<T> InvokeCoreAsync<T>(string method, object?[] args, CancellationToken cancellationToken = default)
+            {
+                return Task.FromResult(default(T));
             }
         }
 

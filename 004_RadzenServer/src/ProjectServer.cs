@@ -1,3 +1,11 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Razor.Language;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+
 namespace Radzen.Server;
 
 /// <summary>
@@ -25,6 +33,115 @@ public class ProjectServer
     // Filled by the editor queries issue (5).
     public Task<IEnumerable<Member>> GetMembers(string fileName, string filter = null, MemberKind kind = MemberKind.All) => throw new NotImplementedException();
 
-    // Filled by the design canvas issue (4).
-    public Task Crawl(string fileName, string source) => throw new NotImplementedException();
+    /// <summary>
+    /// Renders the file headless in its layout; a page that throws while rendering throws here.
+    /// </summary>
+    public async Task Crawl(string fileName, string source)
+    {
+        var (host, router) = await Connect(new CircuitClientProxy(new ProjectAnalyzer.NullClientProxy(), null));
+
+        using (host)
+        {
+            await Route(router, await Compile(fileName, source), true);
+        }
+    }
+
+    /// <summary>
+    /// A canvas in the user app's own services (its Startup or Program hooks and appsettings) with
+    /// the root Router added, which sends attachComponent to the client.
+    /// </summary>
+    public async Task<(CircuitHost host, RouterService router)> Connect(CircuitClientProxy client)
+    {
+        var services = new ServiceCollection();
+        var appSettings = new[] { "appsettings.json", "appsettings.Development.json" }.Select(file => Path.Combine(Context.ProjectPath, file));
+
+        services.AddRadzenServices(Context.Assembly.GetType($"{Context.DefaultRootNamespace}.Startup"), Context.Assembly.GetType(Context.ProgramType), appSettings, Solution.logger);
+
+        // The container is the host's scope: disposing the host disposes the app's services.
+        var provider = services.BuildServiceProvider();
+        var renderer = provider.GetRequiredService<RemoteRenderer>();
+        var runtime = (RadzenJSRuntime)provider.GetRequiredService<IJSRuntime>();
+
+        renderer.Initialize(client);
+        runtime.Initialize(client);
+
+        await renderer.AddComponentAsync<Router>(ParameterView.Empty);
+
+        return (new CircuitHost(client, renderer, runtime, provider), provider.GetRequiredService<RouterService>());
+    }
+
+    /// <summary>
+    /// Shows the component: a page in its own layout or the app's default one, a layout on its
+    /// own; without layout both go in EmptyLayout.
+    /// </summary>
+    public async Task Route(RouterService router, Type type, bool layout)
+    {
+        if (typeof(LayoutComponentBase).IsAssignableFrom(type))
+        {
+            router.Route(null, type, layout);
+        }
+        else
+        {
+            router.Route(type, await DefaultLayout(), layout);
+        }
+    }
+
+    /// <summary>
+    /// Compiles the source of a .razor file with the design-time markers into an assembly of its
+    /// own that references the project's, and answers the file's component type.
+    /// </summary>
+    public async Task<Type> Compile(string fileName, string source)
+    {
+        // Generic type arguments of the markers are inferred from the plain code of the same source.
+        var infer = new Lazy<(CSharpCompilation, RazorCodeDocument, SyntaxTree)>(() =>
+        {
+            var plain = Generate(fileName, source, Context.RawProjectEngine);
+
+            return (Context.DesignCompilation.AddSyntaxTrees(plain), null, plain);
+        });
+
+        Context.InjectMetadataFeature.Infer = InjectMetadataFeature.CreateInfer(() => infer.Value);
+
+        var tree = Generate(fileName, source, Context.PageProjectEngine);
+
+        (await tree.GetRootAsync()).DescendantNodes().OfType<ClassDeclarationSyntax>().First().TryGetFullName(out var name);
+
+        // The other parts of a partial component, e.g. its code-behind, come from the project.
+        var parts = Context.DesignCompilation.GetTypeByMetadataName(name)?.DeclaringSyntaxReferences
+            .Select(reference => reference.SyntaxTree)
+            .Where(part => !part.FilePath.EndsWith("razor.g.cs")) ?? [];
+
+        if (Context.OverrideLifeCycle)
+        {
+            tree = DesignTime.RemoveLifeCycleMethods(tree);
+            parts = parts.Select(DesignTime.RemoveLifeCycleMethods);
+        }
+
+        var compilation = CSharpCompilation.Create($"{Context.Project.AssemblyName}.{Guid.NewGuid():N}", parts.Append(tree).Concat(Context.GlobalUsings), Context.References,
+            Context.DesignCompilation.Options.WithOutputKind(OutputKind.DynamicallyLinkedLibrary));
+
+        // The removed life-cycle methods give way to ones that fill the members through Generator.
+        if (Context.OverrideLifeCycle)
+        {
+            compilation = compilation.ReplaceSyntaxTree(tree, await DesignTime.InitializeMembers(tree, compilation));
+        }
+
+        return Context.Compile(compilation).GetType(name);
+    }
+
+    /// <summary>
+    /// The DefaultLayout of the app's RouteView (Routes.razor or App.razor), or null.
+    /// </summary>
+    private async Task<Type> DefaultLayout()
+    {
+        var file = Directory.EnumerateFiles(Context.ProjectPath, "*.razor", SearchOption.AllDirectories).FirstOrDefault(file => File.ReadAllText(file).Contains("DefaultLayout"));
+        var name = file == null ? null : await Generate(file, File.ReadAllText(file), Context.RawProjectEngine).FindDefaultLayout(Context.DesignCompilation);
+
+        return name == null ? null : Context.Assembly.GetType(name);
+    }
+
+    private SyntaxTree Generate(string fileName, string source, RazorProjectEngine engine)
+    {
+        return Context.ParseText(Context.ProcessFile(fileName, source, engine, false).GetCSharpDocument().GeneratedCode);
+    }
 }
