@@ -151,7 +151,16 @@ public sealed class ServerFixture : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    public Task<HttpResponseMessage> PostAsync(string path, object body) => Http.PostAsJsonAsync(path, body);
+    public Task<HttpResponseMessage> PostAsync(string path, object body)
+    {
+        // Another project opened, or none after a failed open: SampleAsync opens the sample again.
+        if (path == "/openProject")
+        {
+            openedProject = null;
+        }
+
+        return Http.PostAsJsonAsync(path, body);
+    }
 
     public async Task<JsonNode> PostJsonAsync(string path, object body)
     {
