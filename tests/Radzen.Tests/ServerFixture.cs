@@ -153,7 +153,7 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public Task<HttpResponseMessage> PostAsync(string path, object body)
     {
-        // Another project opened, or none after a failed open: SampleAsync opens the sample again.
+        // Any open, even a refused one, closes the opened project.
         if (path == "/openProject")
         {
             openedProject = null;
