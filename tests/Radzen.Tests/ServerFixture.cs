@@ -210,12 +210,7 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         Sample ??= CopySample();
 
-        var project = Path.Combine(Sample, "SampleApp.csproj");
-
-        if (openedProject != project)
-        {
-            await OpenAsync(project);
-        }
+        await OpenOnceAsync(Path.Combine(Sample, "SampleApp.csproj"));
 
         return Sample;
     }
