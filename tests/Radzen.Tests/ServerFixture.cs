@@ -210,14 +210,20 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         Sample ??= CopySample();
 
-        var project = Path.Combine(Sample, "SampleApp.csproj");
+        await OpenOnceAsync(Path.Combine(Sample, "SampleApp.csproj"));
 
+        return Sample;
+    }
+
+    /// <summary>
+    /// Opens the project unless it is the opened one already.
+    /// </summary>
+    public async Task OpenOnceAsync(string project)
+    {
         if (openedProject != project)
         {
             await OpenAsync(project);
         }
-
-        return Sample;
     }
 
     public async Task<HubConnection> ConnectAsync(string path)
