@@ -137,6 +137,8 @@ public class ProjectServer
         var appSettings = new[] { "appsettings.json", "appsettings.Development.json" }.Select(file => Path.Combine(Context.ProjectPath, file));
 
         services.AddRadzenServices(Context.Assembly.GetType($"{Context.DefaultRootNamespace}.Startup"), Context.Assembly.GetType(Context.ProgramType), appSettings, Solution.logger);
+        // IStringLocalizer reads the .resx beside the component in the culture set by /setCulture.
+        services.AddSingleton<Microsoft.Extensions.Localization.IStringLocalizerFactory>(new StringLocalizerFactory(Context));
 
         // The container is the host's scope: disposing the host disposes the app's services.
         var provider = services.BuildServiceProvider();

@@ -1,4 +1,7 @@
 using System.Net;
+using System.Text;
+using System.Threading.Channels;
+using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
 namespace Radzen.Tests;
@@ -6,21 +9,22 @@ namespace Radzen.Tests;
 [Collection("Server")]
 public class AssetsTests(ServerFixture server)
 {
-    // A copy of the sample with an image, a German resource file of Home and a Radzen theme,
-    // opened once for the tests of this class (they run one after another).
+    // A copy of the sample that registers localization, with an image and a German resource file
+    // of Home.
     static string sample;
 
     async Task<string> SampleAsync()
     {
         if (sample == null)
         {
-            var copy = ServerFixture.CopySample();
-            Directory.CreateDirectory(Path.Combine(copy, "wwwroot", "img"));
-            File.WriteAllBytes(Path.Combine(copy, "wwwroot", "img", "logo.png"), [137, 80, 78, 71]);
-            File.WriteAllText(Path.Combine(copy, "Components", "Pages", "Home.de.resx"), "<root><data name=\"Title\"><value>Hallo</value></data><data name=\"Text\"><value>Welt</value></data></root>");
-            await server.OpenAsync(Path.Combine(copy, "SampleApp.csproj"));
-            sample = copy;
+            sample = ServerFixture.CopySample();
+            Directory.CreateDirectory(Path.Combine(sample, "wwwroot", "img"));
+            File.WriteAllBytes(Path.Combine(sample, "wwwroot", "img", "logo.png"), [137, 80, 78, 71]);
+            File.WriteAllText(Path.Combine(sample, "Components", "Pages", "Home.de.resx"), "<root><data name=\"Title\"><value>Hallo</value></data><data name=\"Text\"><value>Welt</value></data></root>");
+            File.WriteAllText(Path.Combine(sample, "Program.cs"), File.ReadAllText(Path.Combine(sample, "Program.cs")).Replace("var app", "builder.Services.AddLocalization();\nvar app"));
         }
+
+        await server.OpenOnceAsync(Path.Combine(sample, "SampleApp.csproj"));
 
         return sample;
     }
@@ -86,6 +90,29 @@ public class AssetsTests(ServerFixture server)
 
         Assert.Equal("""["de"]""", (await server.PostJsonAsync("/cultures", new { fileName = home })).ToJsonString());
         Assert.Equal("""{"de":{"Title":"Hallo","Text":"Welt"},"fr":{}}""", (await server.PostJsonAsync("/localization", new { fileName = home, cultures = new[] { "de", "fr" } })).ToJsonString());
+    }
+
+    [Fact]
+    public async Task APageRendersInTheSetCulture()
+    {
+        var home = Path.Combine(await SampleAsync(), "Components", "Pages", "Home.razor");
+        await using var hub = await server.ConnectAsync("/componentHub");
+        var batches = Channel.CreateUnbounded<string>();
+        hub.On<int, string>("renderBatch", (_, batch) => batches.Writer.TryWrite(Encoding.UTF8.GetString(Convert.FromBase64String(batch))));
+        await hub.InvokeAsync("Render", home);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+
+        try
+        {
+            await server.PostTextAsync("/setCulture", new { fileName = home, culture = "de" });
+            await server.PostTextAsync("/render", new { fileName = home, source = "@inject Microsoft.Extensions.Localization.IStringLocalizer<Home> L\n<h1>@L[\"Title\"]</h1>", layout = false });
+
+            while (!(await batches.Reader.ReadAsync(timeout.Token)).Contains("Hallo")) { }
+        }
+        finally
+        {
+            await server.PostTextAsync("/setCulture", new { fileName = home, culture = "" });
+        }
     }
 
     [Fact]
