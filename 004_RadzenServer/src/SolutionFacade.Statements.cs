@@ -14,11 +14,12 @@ public partial class SolutionFacade
         var (compilation, codeDocument, tree) = ServerOf(fileName).GetCompilation(fileName);
         var declaration = await Analyzer.FindMethodDeclarationInFileAsync(compilation, fileName, method);
         Func<int, int> offset = position => ProjectServer.MapToRazor(codeDocument, position);
+        var reader = new StatementReader(compilation.GetSemanticModel(tree), offset);
 
         return new Method
         {
             Name = method,
-            Statements = new StatementReader(compilation.GetSemanticModel(tree), offset).Read(declaration.Body),
+            Statements = declaration.Body != null ? reader.Read(declaration.Body) : reader.Read(declaration.ExpressionBody),
             Offset = offset(declaration.SpanStart),
             Length = declaration.Span.Length
         };

@@ -14,6 +14,11 @@ namespace Radzen.Server
     {
         public IList<Statement> Read(BlockSyntax block) => block.Statements.Select(Read).ToList();
 
+        /// <summary>
+        /// A method's expression body (=> ...) as the one statement it is.
+        /// </summary>
+        public IList<Statement> Read(ArrowExpressionClauseSyntax body) => new List<Statement> { Read(body.Expression) };
+
         private Block ToBlock(StatementSyntax syntax)
         {
             return syntax == null ? null : new Block
@@ -26,9 +31,10 @@ namespace Radzen.Server
 
         private Token From(SyntaxNode node) => Token.From(node, offset);
 
-        private Statement Read(StatementSyntax syntax)
+        private Statement Read(SyntaxNode syntax)
         {
-            var statement = syntax switch
+            // An expression statement, like an expression body, reads by its expression.
+            var statement = ((syntax as ExpressionStatementSyntax)?.Expression ?? syntax) switch
             {
                 IfStatementSyntax s => new If { Condition = From(s.Condition), Then = ToBlock(s.Statement), Else = ToBlock(s.Else?.Statement) },
                 TryStatementSyntax s => new TryCatch
@@ -69,10 +75,10 @@ namespace Radzen.Server
                     Type = From(s.Declaration.Type),
                     Variables = s.Declaration.Variables.Select(variable => new Variable { Offset = offset(variable.SpanStart), Length = variable.Span.Length, Name = Token.From(variable.Identifier, offset), Value = From(variable.Initializer?.Value) }).ToList()
                 },
-                ExpressionStatementSyntax { Expression: AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } a } when Call(a.Right) != null =>
+                AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } a when Call(a.Right) != null =>
                     ReadCall(a.Right, null, new InvokeResult { Name = a.Left.ToString(), Type = model?.GetTypeInfo(a.Left).Type?.ToMinimalDisplayString(model, a.SpanStart) }),
-                ExpressionStatementSyntax { Expression: AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } a } => new Assignment { Name = From(a.Left), Value = From(a.Right) },
-                ExpressionStatementSyntax s when Call(s.Expression) != null => ReadCall(s.Expression, null, null),
+                AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } a => new Assignment { Name = From(a.Left), Value = From(a.Right) },
+                ExpressionSyntax e when Call(e) != null => ReadCall(e, null, null),
                 _ => new Execute { Value = syntax.ToString() }
             };
 

@@ -112,11 +112,14 @@ public class StatementsTests(ServerFixture server)
                     {{string.Join("\n        ", body)}}
                 }
 
+                protected void Reset() => Message = "";
+
                 protected async Task Load()
             """);
 
         await server.PostTextAsync("/updateFile", new { fileName = file, source = text });
         var method = await server.PostJsonAsync("/statements", new { fileName = file, method = "Edit(MouseEventArgs args, ElementReference element)" });
+        var reset = await server.PostJsonAsync("/statements", new { fileName = file, method = "Reset()" });
         await server.PostTextAsync("/closeFile", new { fileName = file });
         var statements = method["statements"];
         var dialog = statements[0];
@@ -131,5 +134,6 @@ public class StatementsTests(ServerFixture server)
         Assert.Equal(new[] { "assignment", "execute" }, Kinds(statements[10]["cases"][0]["statements"]));
         Assert.Equal(new[] { "execute" }, Kinds(statements[11]["block"]["statements"]));
         AssertCuts(text, method);
+        Assert.Equal(("assignment", "Message = \"\""), ((string)reset["statements"].AsArray().Single()["kind"], Cut(text, reset["statements"][0])));
     }
 }
