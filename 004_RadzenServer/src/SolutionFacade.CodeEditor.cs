@@ -185,18 +185,23 @@ public partial class SolutionFacade
 
     /// <summary>
     /// The errors and warnings of the file's current text at its own lines; those of a .razor file's
-    /// generated code that no #line maps back to the file are left out.
+    /// generated code that no #line maps back to the file are left out, the others are mapped to
+    /// the .razor text (the #line pragmas map lines only).
     /// </summary>
     public async Task<IEnumerable<DiagnosticResult>> GetDiagnostics(Request request)
     {
         var fileName = request.FileName;
-        var (_, document, _) = await OpenDocument(fileName, ServerOf(fileName).Context.ReadFile(fileName));
+        var source = ServerOf(fileName).Context.ReadFile(fileName);
+        var (_, document, codeDocument) = await OpenDocument(fileName, source);
         var model = await document.GetSemanticModelAsync();
+        var lines = SourceText.From(source).Lines;
 
         return model.GetDiagnostics()
             .Where(diagnostic => diagnostic.Severity >= DiagnosticSeverity.Warning)
             .Select(diagnostic => (diagnostic, span: diagnostic.Location.GetMappedLineSpan()))
             .Where(d => d.span.Path == fileName && (d.span.HasMappedPath || !fileName.EndsWith(".razor")))
+            .Select(d => (d.diagnostic, span: codeDocument == null ? d.span : new FileLinePositionSpan(fileName,
+                lines.GetLinePositionSpan(new TextSpan(ProjectServer.MapToRazor(codeDocument, d.diagnostic.Location.SourceSpan.Start), d.diagnostic.Location.SourceSpan.Length)))))
             .Select(d => new DiagnosticResult
             {
                 Severity = d.diagnostic.Severity == DiagnosticSeverity.Error ? 8 : 4,

@@ -134,7 +134,8 @@ public class CodeEditorTests(ServerFixture server)
         var source = File.ReadAllText(razor);
 
         // Line 14 of the @code block is "Orders.Clear();": signature help inside the call, and a
-        // misspelt member reported on the .razor line, not the generated one.
+        // misspelt member reported on the .razor line, not the generated one; a misspelt markup
+        // expression on line 5 at its .razor columns.
         var help = await server.PostJsonAsync("/signature", new { fileName = razor, source = source.Replace("Orders.Clear();", "Orders.Add("), line = 14, column = 24 });
         Assert.Equal("void List<Order>.Add(Order item)", (string)help["signatures"][0]["label"]);
 
@@ -144,6 +145,10 @@ public class CodeEditorTests(ServerFixture server)
 
             var diagnostic = Assert.Single((await server.PostJsonAsync("/diagnostics", new { fileName = razor })).AsArray());
             Assert.Equal(("CS1061", 14, 20), ((string)diagnostic["code"], (int)diagnostic["startLineNumber"], (int)diagnostic["startColumn"]));
+
+            await server.PostAsync("/updateFile", new { fileName = razor, source = source.Replace("<p>@Message</p>", "<p>@Mesage</p>") });
+            var markup = Assert.Single((await server.PostJsonAsync("/diagnostics", new { fileName = razor })).AsArray());
+            Assert.Equal(("CS0103", 5, 5, 5, 11), ((string)markup["code"], (int)markup["startLineNumber"], (int)markup["startColumn"], (int)markup["endLineNumber"], (int)markup["endColumn"]));
         }
         finally
         {
