@@ -372,8 +372,8 @@ namespace Radzen.Server {
         }
 
         [HttpPost("/candidates")]
-        public IActionResult Candidates([FromBody] GetCandidatesRequest request) {
-            var items = compiler.GetCandidates(request.FileName, request.Name, request.Type);
+        public async Task<IActionResult> Candidates([FromBody] GetCandidatesRequest request) {
+            var items = await compiler.GetCandidates(request.FileName, request.Name, request.Type);
 
             return Json(items);
         }

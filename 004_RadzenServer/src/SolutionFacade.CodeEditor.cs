@@ -27,14 +27,8 @@ public partial class SolutionFacade
     /// </summary>
     private async Task<(Project project, Document document, RazorCodeDocument codeDocument)> OpenDocument(string fileName, string source)
     {
-        var context = ServerOf(fileName).Context;
+        var context = (await WhenReady(ServerOf(fileName))).Context;
         RazorCodeDocument codeDocument = null;
-
-        // A rebuild (after a save) replaces the compilation and the Razor engines.
-        while (!context.IsReady)
-        {
-            await Task.Delay(100);
-        }
 
         if (fileName.EndsWith(".razor"))
         {

@@ -9,16 +9,16 @@ namespace Radzen.Server;
 /// </summary>
 public partial class SolutionFacade
 {
-    public Task<string> MinimizeType(string fileName, string type)
+    public async Task<string> MinimizeType(string fileName, string type)
     {
-        var server = ServerOf(fileName);
+        var server = await WhenReady(ServerOf(fileName));
 
-        return Analyzer.Simplify(server.GetCompilation(fileName).compilation, server.Context.DefaultRootNamespace, fileName, type);
+        return await Analyzer.Simplify(server.GetCompilation(fileName).compilation, server.Context.DefaultRootNamespace, fileName, type);
     }
 
-    public Task<string> InferType(string fileName, string value) => Analyzer.InferAsync(ServerOf(fileName).GetCompilation(fileName).compilation, fileName, value);
+    public async Task<string> InferType(string fileName, string value) => await Analyzer.InferAsync((await WhenReady(ServerOf(fileName))).GetCompilation(fileName).compilation, fileName, value);
 
-    public Task<string> InferGeneric(string fileName, string value, string name) => Analyzer.InferGenericAsync(ServerOf(fileName).GetCompilation(fileName).compilation, fileName, value, name);
+    public async Task<string> InferGeneric(string fileName, string value, string name) => await Analyzer.InferGenericAsync((await WhenReady(ServerOf(fileName))).GetCompilation(fileName).compilation, fileName, value, name);
 
     /// <summary>
     /// The symbols of the file's class from the unsaved source; with an offset (in the source) also
@@ -26,7 +26,7 @@ public partial class SolutionFacade
     /// </summary>
     public async Task<IEnumerable<SymbolData>> GetSymbols(string fileName, string token, string filter, int offset, string source)
     {
-        var server = ServerOf(fileName);
+        var server = await WhenReady(ServerOf(fileName));
         var (compilation, codeDocument, tree) = server.GetCompilation(fileName, source);
 
         if (codeDocument != null && offset > 0)
@@ -40,13 +40,13 @@ public partial class SolutionFacade
     /// <summary>
     /// The public members of the type, from the first project that knows it.
     /// </summary>
-    public Task<IEnumerable<SymbolData>> GetSymbols(string type)
+    public async Task<IEnumerable<SymbolData>> GetSymbols(string type)
     {
         var result = new HashSet<SymbolData>(new SymbolDataEqualityComparer());
 
         foreach (var server in servers)
         {
-            var compilation = server.Context.Compilation;
+            var compilation = (await WhenReady(server)).Context.Compilation;
             var symbol = MemberSerializer.ResolveTypeSymbol(ref compilation, server.Context.DefaultRootNamespace, type);
 
             if (symbol != null && symbol.TypeKind != TypeKind.Error)
@@ -59,46 +59,46 @@ public partial class SolutionFacade
             }
         }
 
-        return Task.FromResult<IEnumerable<SymbolData>>(result.OrderBy(symbol => symbol.Name).ToList());
+        return result.OrderBy(symbol => symbol.Name).ToList();
     }
 
-    public Task<IDictionary<string, IEnumerable<MethodSymbol>>> GetCollectionSymbols(string fileName) => SymbolSerializer.GetCollectionSymbolsAsync(ServerOf(fileName).Context.Compilation);
+    public async Task<IDictionary<string, IEnumerable<MethodSymbol>>> GetCollectionSymbols(string fileName) => await SymbolSerializer.GetCollectionSymbolsAsync((await WhenReady(ServerOf(fileName))).Context.Compilation);
 
     /// <summary>
     /// The methods of the page, .razor and .razor.cs alike, each with the file that declares it.
     /// </summary>
     public async Task<IEnumerable<MethodData>> GetMethods(string fileName)
     {
-        var (compilation, _, tree) = ServerOf(fileName).GetCompilation(fileName);
+        var (compilation, _, tree) = (await WhenReady(ServerOf(fileName))).GetCompilation(fileName);
 
         return await Analyzer.FindMethodsAsync(compilation, ProjectServer.ClassOf(tree), fileName);
     }
 
-    public async Task<IEnumerable<MethodData>> GetOverrides(string fileName) => await Analyzer.FindVirtualMethodsInFileAsync(ServerOf(fileName).GetCompilation(fileName).compilation, fileName);
+    public async Task<IEnumerable<MethodData>> GetOverrides(string fileName) => await Analyzer.FindVirtualMethodsInFileAsync((await WhenReady(ServerOf(fileName))).GetCompilation(fileName).compilation, fileName);
 
-    public Task<IEnumerable<Member>> GetMembers(string fileName, string filter) => ServerOf(fileName).GetMembers(fileName, filter);
+    public async Task<IEnumerable<Member>> GetMembers(string fileName, string filter) => await (await WhenReady(ServerOf(fileName))).GetMembers(fileName, filter);
 
-    public Task<IEnumerable<SymbolData>> GetProperties(string fileName, string type)
+    public async Task<IEnumerable<SymbolData>> GetProperties(string fileName, string type)
     {
-        var server = ServerOf(fileName);
+        var server = await WhenReady(ServerOf(fileName));
 
-        return Analyzer.GetProperties(server.GetCompilation(fileName).compilation, server.Context.DefaultRootNamespace, fileName, type);
+        return await Analyzer.GetProperties(server.GetCompilation(fileName).compilation, server.Context.DefaultRootNamespace, fileName, type);
     }
 
     /// <summary>
     /// The properties of the expression's type (of its element type for a collection), bound in
     /// the page's render method.
     /// </summary>
-    public Task<IEnumerable<SymbolData>> GetExpressionProperties(string fileName, string expression)
+    public async Task<IEnumerable<SymbolData>> GetExpressionProperties(string fileName, string expression)
     {
-        var (compilation, _, tree) = ServerOf(fileName).GetCompilation(ProjectServer.RazorOf(fileName));
+        var (compilation, _, tree) = (await WhenReady(ServerOf(fileName))).GetCompilation(ProjectServer.RazorOf(fileName));
 
-        return Analyzer.GetProperties(compilation, tree, expression);
+        return await Analyzer.GetProperties(compilation, tree, expression);
     }
 
-    public IEnumerable<string> GetCandidates(string fileName, string name, string type)
+    public async Task<IEnumerable<string>> GetCandidates(string fileName, string name, string type)
     {
-        var (compilation, _, tree) = ServerOf(fileName).GetCompilation(fileName);
+        var (compilation, _, tree) = (await WhenReady(ServerOf(fileName))).GetCompilation(fileName);
 
         return SymbolSerializer.GetCandidates(compilation, tree, name, type);
     }

@@ -11,7 +11,7 @@ public partial class SolutionFacade
     /// </summary>
     public async Task<Method> GetStatements(string fileName, string method)
     {
-        var (compilation, codeDocument, tree) = ServerOf(fileName).GetCompilation(fileName);
+        var (compilation, codeDocument, tree) = (await WhenReady(ServerOf(fileName))).GetCompilation(fileName);
         var declaration = await Analyzer.FindMethodDeclarationInFileAsync(compilation, fileName, method);
         Func<int, int> offset = position => ProjectServer.MapToRazor(codeDocument, position);
         var reader = new StatementReader(compilation.GetSemanticModel(tree), offset);

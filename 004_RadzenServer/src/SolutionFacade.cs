@@ -71,6 +71,20 @@ public partial class SolutionFacade : IDesignTimeContext
             .FirstOrDefault();
     }
 
+    /// <summary>
+    /// The project once its compilation and Razor engines are built: until the first build after
+    /// /openProject ends they are not, and a rebuild (after a save) replaces them.
+    /// </summary>
+    private static async Task<ProjectServer> WhenReady(ProjectServer server)
+    {
+        while (!server.Context.IsReady)
+        {
+            await Task.Delay(100);
+        }
+
+        return server;
+    }
+
     public Project WebAssemblyProject() => Context.GetWebAssemblyProject();
 
     public IEnumerable<PropertyDescriptor> GetProperties(string type)

@@ -16,6 +16,8 @@ public class EditorQueriesTests(ServerFixture server)
     {
         var code = await PageAsync() + ".cs";
 
+        // Opened again: a query right after /openProject waits for the project's build.
+        await server.OpenAsync(Path.Combine(server.Sample, "SampleApp.csproj"), async () => Assert.Equal("Order", await server.PostTextAsync("minimize", new { fileName = code, type = "SampleApp.Models.Order" })));
         Assert.Equal("List<Order>", await server.PostTextAsync("minimize", new { fileName = code, type = "System.Collections.Generic.List<SampleApp.Models.Order>" }));
         Assert.Equal("Foo.Bar", await server.PostTextAsync("minimize", new { fileName = code, type = "Foo.Bar" }));
         Assert.Equal("Task<List<Order>>", await server.PostTextAsync("infer", new { fileName = code, value = "OrderService.GetOrdersAsync()" }));

@@ -183,9 +183,10 @@ public sealed class ServerFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Opens the project and waits for the hub's message that its build ended.
+    /// Opens the project and waits for the hub's message that its build ended, running
+    /// whileBuilding (if given) as soon as /openProject answers.
     /// </summary>
-    public async Task<JsonNode> OpenAsync(string project)
+    public async Task<JsonNode> OpenAsync(string project, Func<Task> whileBuilding = null)
     {
         await using var hub = await ConnectAsync("/projectHub");
         var built = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -195,6 +196,7 @@ public sealed class ServerFixture : IAsyncLifetime
 
         var result = await PostJsonAsync("/openProject", new { fileName = project });
 
+        await (whileBuilding?.Invoke() ?? Task.CompletedTask);
         await built.Task.WaitAsync(TimeSpan.FromMinutes(3));
 
         openedProject = project;
