@@ -220,6 +220,8 @@ public class SolutionContext : IDisposable
 
     public async Task OpenAsync(string fileName, bool lifeCycle, Radzen.Design.IDesignTimeContext context, Action<ProjectContext> activate)
     {
+        StopWatchingForChanges();
+
         if (!RunningInVisualStudio)
         {
             using var workspace = MSBuildWorkspace.Create();
@@ -368,6 +370,8 @@ public class SolutionContext : IDisposable
 
     public void WatchForChanges()
     {
+        StopWatchingForChanges();
+
         foreach (var projectContext in GetProjectContexts())
         {
             var watcher = new FileSystemWatcher
@@ -382,6 +386,7 @@ public class SolutionContext : IDisposable
             var subscription = ObserveFileSystemChanges(watcher, projectContext);
 
             disposables.Add(subscription);
+            disposables.Add(watcher);
         }
     }
 
@@ -452,7 +457,7 @@ public class SolutionContext : IDisposable
         logger.Info("Processing: " + string.Join(", ", filePaths));
 
         // A path that no longer exists on disk counts as deleted.
-        var deletedFilePaths = filePaths.Where(path => !File.Exists(path));
+        var deletedFilePaths = filePaths.Where(path => !File.Exists(path) && !Directory.Exists(path));
 
         if (deletedFilePaths.Any())
         {

@@ -133,6 +133,12 @@ public partial class SolutionFacade : IDesignTimeContext
         var compilation = ServerOf(fileName)?.Context.Compilation;
         var tree = compilation?.SyntaxTrees.FirstOrDefault(tree => tree.FilePath == fileName);
 
+        if (compilation != null && fileName.EndsWith(".razor"))
+        {
+            // A .razor file has no tree under its own path; its design-time tree stands in.
+            (compilation, _, tree) = ServerOf(fileName).GetCompilation(fileName);
+        }
+
         if (tree != null)
         {
             foreach (var declaration in (await tree.GetRootAsync()).DescendantNodes().OfType<ClassDeclarationSyntax>())
@@ -141,7 +147,8 @@ public partial class SolutionFacade : IDesignTimeContext
 
                 var classes = await Analyzer.GetClassDeclarationSyntax(compilation, fullName);
 
-                files.AddRange(classes.Select(c => c.SyntaxTree.FilePath).Where(path => File.Exists(path) && !path.EndsWith(".g.cs")));
+                // A generated part names its .razor file in its first directive, #pragma checksum.
+                files.AddRange(classes.Select(c => ((CompilationUnitSyntax)c.SyntaxTree.GetRoot()).GetFirstDirective() is PragmaChecksumDirectiveTriviaSyntax checksum ? checksum.File.ValueText : c.SyntaxTree.FilePath).Where(path => File.Exists(path) && !path.EndsWith(".g.cs")));
             }
         }
 

@@ -21,6 +21,23 @@ public class ProjectTests(ServerFixture server)
         Assert.Equal("SampleApp", (string)listing["namespace"]);
         Assert.Contains(Path.Combine(sample, "Program.cs"), listing["files"].AsArray().Select(file => (string)file));
         Assert.Contains(Path.Combine(sample, "Components"), listing["directories"].AsArray().Select(file => (string)file));
+
+        // Reopened, the project is watched once; once another project is open, not at all.
+        await using var hub = await server.ConnectAsync("/projectHub");
+        var heard = new List<string>();
+        var reloaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<string[]>("didChangeFiles", paths => { lock (heard) heard.AddRange(paths); });
+        hub.On<string[]>("didChangeProject", _ => reloaded.TrySetResult());
+        await server.OpenAsync(project);
+        await Task.Delay(500);
+        File.WriteAllText(Path.Combine(sample, "wwwroot", "once.css"), "");
+        await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        await server.SampleAsync();
+        await Task.Delay(500);
+        File.WriteAllText(Path.Combine(sample, "wwwroot", "closed.css"), "");
+        await Task.Delay(2000);
+
+        Assert.Equal(new[] { Path.Combine(sample, "wwwroot", "once.css") }, heard);
     }
 
     [Fact]
@@ -70,15 +87,15 @@ public class ProjectTests(ServerFixture server)
     {
         var folder = Path.Combine(await server.SampleAsync(), "wwwroot", "old");
         var file = Path.Combine(folder, "old.txt");
+        var deleted = await ListenAsync("didDeleteFilePaths");
         Directory.CreateDirectory(folder);
         File.WriteAllText(file, "old");
         await Task.Delay(500);
-        var deleted = await ListenAsync("didDeleteFilePaths");
 
         await server.PostTextAsync("/delete", new { fileName = file });
 
         Assert.False(File.Exists(file));
-        Assert.Contains(file, await deleted.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal(new[] { file }, await deleted.Task.WaitAsync(TimeSpan.FromSeconds(30)));
 
         await server.PostTextAsync("/delete", new { fileName = folder });
 
@@ -89,12 +106,15 @@ public class ProjectTests(ServerFixture server)
     public async Task RelatedFilesPairThePageWithItsCodeBehind()
     {
         var page = Path.Combine(await server.SampleAsync(), "Components", "Pages", "OrdersPage.razor");
+        var extras = Path.Combine(server.Sample, "Models", "OrdersPageExtras.cs");
 
         var related = (await server.PostJsonAsync("/relatedFiles", new { fileName = page })).AsArray().Select(file => (string)file);
         var back = (await server.PostJsonAsync("/relatedFiles", new { fileName = page + ".cs" })).AsArray().Select(file => (string)file);
+        var partial = (await server.PostJsonAsync("/relatedFiles", new { fileName = extras })).AsArray().Select(file => (string)file);
 
-        Assert.Equal(new[] { page + ".cs" }, related);
-        Assert.Equal(new[] { page }, back);
+        Assert.Equal(new[] { page + ".cs", extras }, related);
+        Assert.Equal(new[] { page, extras }, back);
+        Assert.Equal(new[] { page + ".cs", page }, partial);
     }
 
     [Fact]

@@ -1,0 +1,5 @@
+namespace SampleApp.Components.Pages;
+
+public partial class OrdersPage
+{
+}
