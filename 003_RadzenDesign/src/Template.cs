@@ -34,9 +34,10 @@ namespace Radzen.Design
 
         /// <summary>
         /// A type name for any text: separators are removed and every word starts upper case, so
-        /// "order details" gives "OrderDetails".
+        /// "order details" gives "OrderDetails"; a leading digit keeps its '_', so "1st order" gives
+        /// "_1stOrder".
         /// </summary>
-        public static string Type(string name) => PascalCase(ToCandidateIdentifier(name), true, false);
+        public static string Type(string name) => ToCandidateIdentifier(PascalCase(ToCandidateIdentifier(name), true, false));
 
         /// <summary>
         /// Upper-cases the first letter. With removeSeparators, spaces, '_', '-' and '.' split the

@@ -145,7 +145,8 @@ public partial class SolutionFacade
 
     /// <summary>
     /// The data contexts the project registers with AddDbContext&lt;T&gt;(o =&gt;
-    /// o.UseX(...GetConnectionString("N"))): T, the database type of UseX, and N.
+    /// o.UseX(...GetConnectionString("N"))), or with o.UseX(local) where the local's initializer
+    /// calls GetConnectionString("N"): T, the database type of UseX, and N.
     /// </summary>
     private static IEnumerable<(INamedTypeSymbol Type, DatabaseType DatabaseType, string Connection)> DataContexts(ProjectContext project)
     {
@@ -159,6 +160,8 @@ public partial class SolutionFacade
                 {
                     var calls = invocation.ArgumentList.DescendantNodes().OfType<InvocationExpressionSyntax>().Select(call => (call, name: (call.Expression as MemberAccessExpressionSyntax)?.Name.Identifier.Text)).ToList();
                     var use = calls.Select(call => call.name).FirstOrDefault(name => name != null && UseDatabase.ContainsKey(name));
+                    var locals = calls.Where(call => call.name == use).SelectMany(call => call.call.ArgumentList.Arguments).Select(argument => model.GetSymbolInfo(argument.Expression).Symbol).OfType<ILocalSymbol>().SelectMany(local => local.DeclaringSyntaxReferences).ToList();
+                    calls.AddRange(locals.SelectMany(reference => reference.GetSyntax().DescendantNodes().OfType<InvocationExpressionSyntax>()).Select(call => (call, name: (call.Expression as MemberAccessExpressionSyntax)?.Name.Identifier.Text)));
                     var connection = calls.Where(call => call.name == "GetConnectionString").Select(call => model.GetConstantValue(call.call.ArgumentList.Arguments[0].Expression).Value as string).FirstOrDefault();
 
                     if (use != null)

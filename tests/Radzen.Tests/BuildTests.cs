@@ -12,7 +12,7 @@ public class BuildTests(ServerFixture server)
     private static readonly int Port = ServerFixture.FreePort();
 
     /// <summary>
-    /// A copy of the sample with a port of its own, connection strings and an Azure publish profile.
+    /// A copy of the sample with a port of its own and connection strings.
     /// The app tells its URL even though the server it inherits its environment from logs only
     /// warnings.
     /// </summary>
@@ -28,16 +28,18 @@ public class BuildTests(ServerFixture server)
     {
         Edit(Path.Combine(sample, "appsettings.json"), json => { json["Urls"] = $"http://127.0.0.1:{Port}"; json["Logging"]["LogLevel"]["Microsoft.Hosting.Lifetime"] = "Information"; json["ConnectionStrings"] = new JsonObject { ["Shop"] = "Data Source=shop.db", ["Crm"] = "Server=prod" }; });
         Edit(Path.Combine(sample, "appsettings.Development.json"), json => json["ConnectionStrings"] = new JsonObject { ["Crm"] = "Server=dev" });
-        var profiles = Directory.CreateDirectory(Path.Combine(sample, "Properties", "PublishProfiles")).FullName;
-        File.WriteAllText(Path.Combine(profiles, "AzureProfile.pubxml"), "<Project><PropertyGroup><WebPublishMethod>ZipDeploy</WebPublishMethod><PublishUrl>https://sample.scm.azurewebsites.net/</PublishUrl><UserName>$sample</UserName><SiteUrlToLaunchAfterPublish>https://sample.azurewebsites.net</SiteUrlToLaunchAfterPublish></PropertyGroup></Project>");
 
         return sample;
     }
 
     /// <summary>
-    /// Generates FolderProfile.pubxml from the folder deploy template once.
+    /// Generates FolderProfile.pubxml and AzureProfile.pubxml from the folder and Azure deploy templates once.
     /// </summary>
-    private Task GenerateAsync() => generated ??= server.PostJsonAsync("/generate", new { source = Path.Combine(Path.GetDirectoryName(ServerFixture.ServerDll()), "Templates", "FolderDeploy"), dest = Sample, skipBuild = true, parameters = new { name = "FolderProfile" } });
+    private Task GenerateAsync() => generated ??= Task.Run(async () =>
+    {
+        await server.PostJsonAsync("/generate", new { source = Path.Combine(Path.GetDirectoryName(ServerFixture.ServerDll()), "Templates", "FolderDeploy"), dest = Sample, skipBuild = true, parameters = new { name = "FolderProfile" } });
+        await server.PostJsonAsync("/generate", new { source = Path.Combine(Path.GetDirectoryName(ServerFixture.ServerDll()), "Templates", "AzureDeploy"), dest = Sample, skipBuild = true, parameters = new { publishUrl = "https://sample.scm.azurewebsites.net/", userName = "$sample", siteUrlToLaunchAfterPublish = "https://sample.azurewebsites.net" } });
+    });
 
     [Fact]
     public async Task StartBuildRunsTheAppUntilStopBuildEndsItsTree()
@@ -88,6 +90,7 @@ public class BuildTests(ServerFixture server)
     [Fact]
     public async Task AzureDeployBuildsWithDeployOnBuildAndReportsItsFailure()
     {
+        await GenerateAsync();
         await server.OpenOnceAsync(Project);
 
         var result = await server.PostJsonAsync("/deploy", new { fileName = Profile("AzureProfile"), type = "Azure" });
@@ -118,7 +121,7 @@ public class BuildTests(ServerFixture server)
         Assert.Equal(new[] { "AzureProfile", "FolderProfile" }, profiles.Select(profile => (string)profile["name"]));
         Assert.Equal(Profile("FolderProfile"), (string)profiles[1]["fileName"]);
         Assert.Equal("Folder", (string)profiles[1]["type"]);
-        Assert.Null((string)profiles[0]["type"]);
+        Assert.Equal("Azure", (string)profiles[0]["type"]);
     }
 
     [Fact]

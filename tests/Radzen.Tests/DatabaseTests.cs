@@ -36,7 +36,7 @@ public class DatabaseTests(ServerFixture server)
 
         try
         {
-            Execute(type, connectionString, $"CREATE TABLE customers (id {identity} PRIMARY KEY, name VARCHAR(50) NOT NULL); " +
+            Execute(type, connectionString, $"CREATE TABLE customers (id {identity} PRIMARY KEY, name VARCHAR(50) NOT NULL, active BOOLEAN NOT NULL); " +
                 $"CREATE TABLE orders (id {identity} PRIMARY KEY, customer_id INT NOT NULL, total DECIMAL(10,2), FOREIGN KEY (customer_id) REFERENCES customers (id))");
 
             var databases = await server.PostJsonAsync("/listDatabases", new { type, connectionString = serverConnection });
@@ -54,6 +54,7 @@ public class DatabaseTests(ServerFixture server)
             Assert.Equal("Id,CustomerId,Total", Names(orders["columns"], "clrName"));
             Assert.True((bool)id["key"] && (bool)id["identity"] && (bool)id["required"]);
             Assert.Equal(("decimal?", 10, 2, true), ((string)total["clrType"], (int)total["precision"], (int)total["scale"], (bool)total["nullable"]));
+            Assert.Equal("bool", (string)Table(result, "customers")["columns"][2]["clrType"]);
             Assert.Equal("{\"clrName\":\"Customer\",\"navigationClrName\":\"Orders\",\"clrType\":\"Customer\",\"foreignKeys\":[\"CustomerId\"],\"principalKeys\":[\"Id\"],\"tableClrName\":\"Order\",\"principalTableClrName\":\"Customer\"}", relation.ToJsonString());
         }
         finally
@@ -125,8 +126,8 @@ public class DatabaseTests(ServerFixture server)
     }
 
     /// <summary>
-    /// A copy of the sample with two SQLite data contexts, one of them an identity context, and a
-    /// data service that reads customers.
+    /// A copy of the sample with two SQLite data contexts, one of them an identity context whose
+    /// connection string is held in a local, and a data service that reads customers.
     /// </summary>
     private static async Task<string> SampleWithDataContextsAsync(ServerFixture server)
     {
@@ -186,7 +187,8 @@ public class DatabaseTests(ServerFixture server)
                 public static void AddData(this IServiceCollection services, IConfiguration configuration)
                 {
                     services.AddDbContext<ShopContext>(o => o.UseSqlite(configuration.GetConnectionString("ShopConnection")));
-                    services.AddDbContext<SecurityContext>(o => o.UseSqlite(configuration.GetConnectionString("SecurityConnection")));
+                    var securityConnection = configuration.GetConnectionString("SecurityConnection") ?? throw new InvalidOperationException("Connection string 'SecurityConnection' not found.");
+                    services.AddDbContext<SecurityContext>(o => o.UseSqlite(securityConnection));
                     services.AddScoped<ShopService>();
                 }
             }

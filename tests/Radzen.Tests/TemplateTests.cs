@@ -18,8 +18,8 @@ public class TemplateTests(ServerFixture server)
         var all = (await server.PostJsonAsync("/getTemplates", new { tags = Array.Empty<string>() })).AsObject();
         var deploy = (await server.PostJsonAsync("/getTemplates", new { tags = new[] { "DEPLOY" } })).AsObject();
 
-        Assert.Equal(new[] { "EntityPage", "FolderDeploy" }, all.Select(t => Path.GetFileName(t.Key)).Order());
-        Assert.Equal("Folder", Assert.Single(deploy).Value["name"].GetValue<string>());
+        Assert.Equal(new[] { "AzureDeploy", "EntityPage", "FolderDeploy" }, all.Select(t => Path.GetFileName(t.Key)).Order());
+        Assert.Equal(new[] { "Azure", "Folder" }, deploy.Select(t => t.Value["name"].GetValue<string>()).Order());
     }
 
     [Fact]
@@ -46,6 +46,7 @@ public class TemplateTests(ServerFixture server)
 
         Assert.Equal("OrderDetail", names["pageName"].GetValue<string>());
         Assert.Equal("OrderDetails", names["routePath"].GetValue<string>());
+        Assert.Equal("_1stOrder", (await server.PostJsonAsync("inferPageName", new { entity = new { name = "1st order" } }))["pageName"].GetValue<string>());
     }
 
     [Fact]
