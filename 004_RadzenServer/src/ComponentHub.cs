@@ -20,6 +20,16 @@ namespace Radzen.Server
             return service.Connect(fileName, new CircuitClientProxy(Clients.Caller, Context.ConnectionId));
         }
 
+        public override Task OnDisconnectedAsync(Exception exception)
+        {
+            if (service.TryGetHost(Context.ConnectionId, out var host))
+            {
+                service.Disconnect(host);
+            }
+
+            return base.OnDisconnectedAsync(exception);
+        }
+
         public void EndInvoke(long asyncHandle, bool succeeded, string arguments)
         {
             if (service.TryGetHost(Context.ConnectionId, out var host))

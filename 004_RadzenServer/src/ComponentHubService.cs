@@ -26,6 +26,7 @@ namespace Radzen.Server
         public void Disconnect(CircuitHost host)
         {
             hosts.Remove(host.Client.ConnectionId);
+            compiler.Disconnect(host.Client.ConnectionId);
             host.Dispose();
         }
 

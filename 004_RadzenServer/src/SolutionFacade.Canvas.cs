@@ -23,14 +23,23 @@ public partial class SolutionFacade
         {
             (host, var router) = await server.Connect(proxy);
 
-            canvases[proxy.ConnectionId] = (fileName, router);
-
             var source = server.Context.TryReadFile(fileName, out var text) ? text : await File.ReadAllTextAsync(fileName);
 
             await server.Route(router, await server.Compile(fileName, source), true);
+
+            // A canvas whose Connect failed is not kept.
+            canvases[proxy.ConnectionId] = (fileName, router);
         });
 
         return host;
+    }
+
+    /// <summary>
+    /// Drops the canvas of a closed connection.
+    /// </summary>
+    public void Disconnect(string connectionId)
+    {
+        canvases.Remove(connectionId);
     }
 
     /// <summary>

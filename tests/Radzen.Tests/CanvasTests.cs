@@ -25,14 +25,21 @@ public class CanvasTests(ServerFixture server)
     [Fact]
     public async Task RenderOfUnsavedSourceReachesTheCanvas()
     {
+        // A closed canvas and one whose Render failed get no render: the page is made once.
+        await (await ShowAsync("Home.razor")).Item1.DisposeAsync();
+        await using var failed = await server.ConnectAsync("/componentHub");
+        await server.PostTextAsync("/updateFile", new { fileName = Page("Home.razor"), source = "@{ int x = \"s\"; }" });
+        await Assert.ThrowsAnyAsync<Exception>(() => failed.InvokeAsync("Render", Page("Home.razor")));
+        await server.PostTextAsync("/closeFile", new { fileName = Page("Home.razor") });
         var (hub, batches) = await ShowAsync("Home.razor");
         await using var _ = hub;
-        var source = "<h1>Hi from test</h1>\n<OrderList />\n<ValidationMessage For=\"@(() => name)\" />\n@code { string name; }";
+        var source = "<h1>@($\"Hi from test {n}\")</h1>\n<OrderList />\n<ValidationMessage For=\"@(() => name)\" />\n@code { string name; static int made; int n = ++made; }";
 
         await server.PostTextAsync("/render", new { fileName = Page("Home.razor"), source, layout = false });
 
         var batch = await NextAsync(batches, "Hi from test");
 
+        Assert.Contains("Hi from test 1", batch.Strings);
         Assert.Contains("rz-empty-layout", batch.Text);
         Assert.Contains("Error rendering OrderList", batch.Text);
         Assert.Contains("validation-message", batch.Text);
