@@ -178,9 +178,16 @@ public class ProjectServer
         // Generic type arguments of the markers are inferred in the project's code with this source.
         var infer = new Lazy<(CSharpCompilation, RazorCodeDocument, SyntaxTree)>(() => GetCompilation(fileName, source));
 
-        Context.InjectMetadataFeature.Infer = InjectMetadataFeature.CreateInfer(() => infer.Value);
+        SyntaxTree tree;
 
-        var tree = Generate(fileName, source, Context.PageProjectEngine);
+        // analyze --parallel compiles several files at once; Infer and the metadata cache are shared.
+        lock (Context.InjectMetadataFeature)
+        {
+            Context.InjectMetadataFeature.Infer = InjectMetadataFeature.CreateInfer(() => infer.Value);
+
+            tree = Generate(fileName, source, Context.PageProjectEngine);
+        }
+
         var name = ClassOf(tree);
 
         // The other parts of a partial component, e.g. its code-behind, come from the project.

@@ -115,10 +115,12 @@ public class CanvasTests(ServerFixture server)
     {
         var report = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
 
-        var (exitCode, output) = await ServerFixture.RunAsync("analyze", Path.Combine(ServerFixture.CopySample(), "SampleApp.csproj"), "--output", report);
+        // In parallel the pages share the page engine's Infer and the metadata cache.
+        var (exitCode, output) = await ServerFixture.RunAsync("analyze", Path.Combine(ServerFixture.CopySample(), "SampleApp.csproj"), "--output", report, "--parallel");
 
         Assert.Equal(0, exitCode);
         Assert.Contains("Success.", output);
+        Assert.Equal(4, Regex.Matches(File.ReadAllText(report), @"\.razor \.\.\.  OK\.").Count);
         Assert.Contains("Rendering Components/Layout/MainLayout.razor ...  OK.", File.ReadAllText(report));
         Assert.Contains("Rendering Components/Pages/OrdersPage.razor ...  OK.", File.ReadAllText(report));
     }
