@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.CodeAnalysis;
 using Radzen.Design;
 
@@ -7,9 +8,9 @@ public partial class SolutionFacade
 {
     /// <summary>
     /// The router of each canvas by connection id, with the file it shows. A reconnect replaces
-    /// the entry.
+    /// the entry; a closed connection removes it, also while a render goes through them.
     /// </summary>
-    private readonly Dictionary<string, (string FileName, RouterService Router)> canvases = new();
+    private readonly ConcurrentDictionary<string, (string FileName, RouterService Router)> canvases = new();
 
     /// <summary>
     /// Once the file's project can render, makes a canvas for the connection and shows the file
@@ -39,7 +40,7 @@ public partial class SolutionFacade
     /// </summary>
     public void Disconnect(string connectionId)
     {
-        canvases.Remove(connectionId);
+        canvases.TryRemove(connectionId, out _);
     }
 
     /// <summary>
