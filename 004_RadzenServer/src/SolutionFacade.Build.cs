@@ -24,7 +24,7 @@ public partial class SolutionFacade
 
     /// <summary>
     /// The project's publish profiles. A deploy template writes its parameters as properties of the
-    /// profile, so the profile's type is that of the template whose parameters it sets most.
+    /// profile, so the profile's type is that of the template whose WebPublishMethod it sets.
     /// </summary>
     public Task<object> GetDeploymentProfiles(string fileName, IEnumerable<TemplateConfig> templates)
     {
@@ -33,8 +33,8 @@ public partial class SolutionFacade
 
         return Task.FromResult<object>(files.Select(file =>
         {
-            var properties = XDocument.Load(file).Descendants().Select(element => element.Name.LocalName).ToHashSet();
-            var template = templates.Where(t => t.Parameters.Keys.Any(properties.Contains)).OrderByDescending(t => t.Parameters.Keys.Count(properties.Contains)).FirstOrDefault();
+            var method = XDocument.Load(file).Descendants().FirstOrDefault(element => element.Name.LocalName == "WebPublishMethod")?.Value;
+            var template = templates.FirstOrDefault(t => t.Parameters.TryGetValue("WebPublishMethod", out var parameter) && $"{parameter.Default}" == method);
 
             return new { Name = Path.GetFileNameWithoutExtension(file), FileName = file, Type = template?.Tags.FirstOrDefault(tag => !tag.Equals("deploy", StringComparison.OrdinalIgnoreCase)) };
         }).ToList());

@@ -115,13 +115,15 @@ public class BuildTests(ServerFixture server)
     public async Task DeploymentProfilesTellTheTypeOfTheTemplateThatWroteThem()
     {
         await GenerateAsync();
+        File.WriteAllText(Profile("Staging"), "<Project><PropertyGroup><WebPublishMethod>FileSystem</WebPublishMethod><PublishUrl>bin/staging/</PublishUrl><SiteUrlToLaunchAfterPublish>http://127.0.0.1/staging</SiteUrlToLaunchAfterPublish></PropertyGroup></Project>");
 
         var profiles = (await server.PostJsonAsync("deploymentProfiles", new { fileName = Project })).AsArray().OrderBy(profile => (string)profile["name"]).ToList();
 
-        Assert.Equal(new[] { "AzureProfile", "FolderProfile" }, profiles.Select(profile => (string)profile["name"]));
+        Assert.Equal(new[] { "AzureProfile", "FolderProfile", "Staging" }, profiles.Select(profile => (string)profile["name"]));
         Assert.Equal(Profile("FolderProfile"), (string)profiles[1]["fileName"]);
         Assert.Equal("Folder", (string)profiles[1]["type"]);
         Assert.Equal("Azure", (string)profiles[0]["type"]);
+        Assert.Equal("Folder", (string)profiles[2]["type"]);
     }
 
     [Fact]
