@@ -158,10 +158,10 @@ public partial class SolutionFacade
             {
                 if (invocation.Expression is MemberAccessExpressionSyntax { Name: GenericNameSyntax { Identifier.Text: "AddDbContext" } name } && model.GetTypeInfo(name.TypeArgumentList.Arguments[0]).Type is INamedTypeSymbol type)
                 {
-                    var calls = invocation.ArgumentList.DescendantNodes().OfType<InvocationExpressionSyntax>().Select(call => (call, name: (call.Expression as MemberAccessExpressionSyntax)?.Name.Identifier.Text)).ToList();
+                    var calls = Calls(invocation.ArgumentList).ToList();
                     var use = calls.Select(call => call.name).FirstOrDefault(name => name != null && UseDatabase.ContainsKey(name));
                     var locals = calls.Where(call => call.name == use).SelectMany(call => call.call.ArgumentList.Arguments).Select(argument => model.GetSymbolInfo(argument.Expression).Symbol).OfType<ILocalSymbol>().SelectMany(local => local.DeclaringSyntaxReferences).ToList();
-                    calls.AddRange(locals.SelectMany(reference => reference.GetSyntax().DescendantNodes().OfType<InvocationExpressionSyntax>()).Select(call => (call, name: (call.Expression as MemberAccessExpressionSyntax)?.Name.Identifier.Text)));
+                    calls.AddRange(locals.SelectMany(reference => Calls(reference.GetSyntax())));
                     var connection = calls.Where(call => call.name == "GetConnectionString").Select(call => model.GetConstantValue(call.call.ArgumentList.Arguments[0].Expression).Value as string).FirstOrDefault();
 
                     if (use != null)
@@ -171,6 +171,14 @@ public partial class SolutionFacade
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// The invocations within a node, each with the name of the member it calls.
+    /// </summary>
+    private static IEnumerable<(InvocationExpressionSyntax call, string name)> Calls(SyntaxNode node)
+    {
+        return node.DescendantNodes().OfType<InvocationExpressionSyntax>().Select(call => (call, (call.Expression as MemberAccessExpressionSyntax)?.Name.Identifier.Text));
     }
 
     /// <summary>

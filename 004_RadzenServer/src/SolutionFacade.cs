@@ -144,13 +144,14 @@ public partial class SolutionFacade : IDesignTimeContext
     {
         var razor = fileName.EndsWith(".razor.cs") ? fileName[..^3] : fileName;
         var files = new[] { razor, razor + ".cs", razor + ".css", razor + ".js" }.Where(File.Exists).ToList();
-        var compilation = ServerOf(fileName)?.Context.Compilation;
+        var server = ServerOf(fileName);
+        var compilation = server?.Context.Compilation;
         var tree = compilation?.SyntaxTrees.FirstOrDefault(tree => tree.FilePath == fileName);
 
         if (compilation != null && fileName.EndsWith(".razor"))
         {
             // A .razor file has no tree under its own path; its design-time tree stands in.
-            (compilation, _, tree) = ServerOf(fileName).GetCompilation(fileName);
+            (compilation, _, tree) = server.GetCompilation(fileName);
         }
 
         if (tree != null)
