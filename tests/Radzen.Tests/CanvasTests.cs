@@ -34,6 +34,8 @@ public class CanvasTests(ServerFixture server)
         var (hub, batches) = await ShowAsync("Home.razor");
         await using var _ = hub;
         var source = "<h1>@($\"Hi from test {n}\")</h1>\n<OrderList />\n<ValidationMessage For=\"@(() => name)\" />\n@code { string name; static int made; int n = ++made; }";
+        // A template container fills the members of its item, here an array's elements.
+        source += "\n<Radzen.Server.Components.RadzenTemplateContainer TItem=\"Item[]\"><Template>@string.Join(\",\", context.Select(i => $\"{i.Name}:{i.Id}\"))</Template></Radzen.Server.Components.RadzenTemplateContainer>\n@code { public class Item { public string Name { get; set; } public long Id { get; set; } } }";
 
         await server.PostTextAsync("/render", new { fileName = Page("Home.razor"), source, layout = false });
 
@@ -43,6 +45,7 @@ public class CanvasTests(ServerFixture server)
         Assert.Contains("rz-empty-layout", batch.Text);
         Assert.Contains("Error rendering OrderList", batch.Text);
         Assert.Contains("validation-message", batch.Text);
+        Assert.Matches("Name1:[1-9]", batch.Text);
         Assert.DoesNotContain("counter", batch.Text);
     }
 

@@ -206,10 +206,15 @@ public class Generator
                 var _types = new List<Type>();
 
                 // Collection types themselves are not cached; only their element types are
-                // collected through the generic arguments.
+                // collected through the generic arguments or the array's element type.
                 if (!ReflectionHelper.IsEnumerable(t))
                 {
                     _types.Add(t);
+                }
+
+                if (t.IsArray)
+                {
+                    _types.Insert(0, t.GetElementType()!);
                 }
 
                 if (t.IsGenericType)
@@ -405,8 +410,8 @@ public class Generator
 
             for (var i = 0; i < 5; i++)
             {
-                // Keys and values pair by position; duplicate generated keys make Add throw.
-                result.Add(keys[i], values[i]);
+                // Keys and values pair by position; a duplicate generated key keeps the last value.
+                result[keys[i]] = values[i];
             }
 
             if (ReflectionHelper.IsReadOnlyDictionary(type))

@@ -105,9 +105,9 @@ public static class ReflectionHelper
         {
             if (IsNumber(type))
             {
-                // Boxed numbers compare by type, so only an int 0 equals Equals(0); a long or
-                // double zero gives false here.
-                return value.Equals(0);
+                // Boxed numbers compare by type, so the value is read as a double: a long, double
+                // or enum zero is default as an int zero is.
+                return Convert.ToDouble(value) == 0;
             }
             return value.Equals(Activator.CreateInstance(type));
         }
