@@ -54,7 +54,7 @@ namespace Radzen.Server.Components
         {
             builder.OpenElement(0, "div");
             var css = new List<string>();
-            var attributes = Attributes ?? new Dictionary<string, object>();
+            var attributes = Attributes != null ? new Dictionary<string, object>(Attributes) : new Dictionary<string, object>();
 
             // A caller's class is kept and rz-template-container appended after it.
             if (attributes.TryGetValue("class", out var value))
@@ -64,7 +64,7 @@ namespace Radzen.Server.Components
 
             css.Add("rz-template-container");
 
-            // Writes into the caller's dictionary when one was passed.
+            // Writes into a copy, so the caller's dictionary keeps its own class.
             attributes["class"] = string.Join(" ", css);
 
             builder.AddMultipleAttributes(1, attributes);
