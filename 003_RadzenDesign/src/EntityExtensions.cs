@@ -175,7 +175,7 @@ $@"new Query
 
     public static bool IsChildEntity(this Entity entity, IEnumerable<Entity> entities)
     {
-        return entities.Where(e => e.Details.Contains(entity.EntitySetName)).Any();
+        return entities.Where(e => e.Details?.Contains(entity.EntitySetName) == true).Any();
     }
 
     public static IEnumerable<EntityProperty> IncludedCollectionProperties(this Entity entity)

@@ -13,8 +13,8 @@ internal static class StringExtensions
 
     public static string TagName(this string type)
     {
-        // Strips generic arguments, so a type such as Foo<T> gives the tag Foo.
-        return Regex.Replace(Template.Class(type), @"<[^>]*>", "");
+        // Strips generic arguments, so a type such as Foo<T> or Foo<Bar<T>> gives the tag Foo.
+        return Regex.Replace(Template.Class(type), @"<.*>", "");
     }
 
     public static bool IsGeneric(this string type)
