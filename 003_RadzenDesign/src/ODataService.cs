@@ -338,7 +338,9 @@ namespace Radzen.Design
             var result = ClrType(type, @namespace);
 
             // Types outside Edm are qualified with the given namespace, so "Ns.Customer" with
-            // namespace "App" gives "App.Customer".
+            // namespace "App" gives "App.Customer"; a collection qualifies its item type.
+            if (type.StartsWith("Collection(", StringComparison.InvariantCulture)) return $"IEnumerable<{MakeClrType(type[11..^1], @namespace)}>";
+
             return type.StartsWith("Edm.", StringComparison.InvariantCulture) ? result : $"{@namespace}.{result}";
         }
 

@@ -32,7 +32,7 @@ public class ServicesTests(ServerFixture server)
         Assert.Equal("ProductID:int*,CategoryID:int?,Category:Category", Props(entities[1]));
         Assert.Equal("Products", (string)entities[1]["path"]);
         Assert.Equal("""[{"clrName":"Category","navigationClrName":"Products","clrType":null,"foreignKeys":["CategoryID"],"principalKeys":["CategoryID"],"tableClrName":"Product","principalTableClrName":"Category"}]""", entities[1]["relations"].ToJsonString(Relaxed));
-        Assert.Equal("""[{"name":"TopProducts","path":"TopProducts(count={count})","parameters":[{"name":"count","type":"int","clrName":"count"}],"returnType":"SampleApp.Models.Northwind.IEnumerable<Product>"}]""", result["functions"].ToJsonString(Relaxed));
+        Assert.Equal("""[{"name":"TopProducts","path":"TopProducts(count={count})","parameters":[{"name":"count","type":"int","clrName":"count"}],"returnType":"IEnumerable<SampleApp.Models.Northwind.Product>"}]""", result["functions"].ToJsonString(Relaxed));
         Assert.Null(result["errors"]);
     }
 
