@@ -82,11 +82,17 @@ namespace Radzen.Server
                             {
                                 // Dedupe builds its list before Clear, so handlers get a snapshot.
                                 // The handler runs under the lock, so new events wait until it
-                                // returns.
-                                Changed?.Invoke(this, Dedupe(events));
-                                events.Clear();
-                                // The next event starts a fresh timer.
-                                delayTask = null;
+                                // returns; a handler that throws still clears the batch.
+                                try
+                                {
+                                    Changed?.Invoke(this, Dedupe(events));
+                                }
+                                finally
+                                {
+                                    events.Clear();
+                                    // The next event starts a fresh timer.
+                                    delayTask = null;
+                                }
                             }
                             else
                             {

@@ -160,10 +160,10 @@ public class SolutionContext : IDisposable
             if (!group.Any(IsMauiProject))
             {
                 // Multi-targeted projects load once per framework, sharing a FilePath, so each
-                // group holds one entry per target. netstandard targets are dropped and the rest
-                // sort descending as strings, e.g. net9.0, net8.0. MAUI groups keep every target
-                // in declared order.
-                frameworks = frameworks.Where(f => !f.StartsWith("netstandard")).OrderByDescending(f => f).ToList();
+                // group holds one entry per target. netstandard targets, and a target that cannot
+                // be read (null), are dropped and the rest sort descending as strings, e.g.
+                // net9.0, net8.0. MAUI groups keep every target in declared order.
+                frameworks = frameworks.Where(f => f != null && !f.StartsWith("netstandard")).OrderByDescending(f => f).ToList();
             }
 
             frameworkMap[group.Key] = frameworks;
@@ -449,7 +449,7 @@ public class SolutionContext : IDisposable
         // The one extra position accounts for the separator after the project directory.
         var index = projectPath.Length + 1; // Add the slash
 
-        return path.IndexOf("obj") == index || path.IndexOf("bin") == index || path.IndexOf(".vs") == index;
+        return path.IndexOf("obj", projectPath.Length) == index || path.IndexOf("bin", projectPath.Length) == index || path.IndexOf(".vs", projectPath.Length) == index;
     }
 
     private async Task ProcessChangesAsync(ProjectContext context, IEnumerable<string> filePaths)
@@ -858,7 +858,7 @@ public class SolutionContext : IDisposable
         var context = projectContexts.FirstOrDefault(p => p.Project.FilePath == fileName);
 
         // Selects from the workspace's full solution, which still holds every target, and then
-        // keeps only the requested one.
+        // keeps only the requested one, and the chosen one of every other project.
         var solution = Workspace.CurrentSolution;
         var projects = solution.Projects.Where(p => p.FilePath == fileName).ToList();
         var matchingProject = projects.FirstOrDefault(p => SolutionContext.GetTargetFramework(p) == framework);
@@ -868,15 +868,31 @@ public class SolutionContext : IDisposable
             // Remembered so later reloads keep this framework.
             frameworkPerProject[fileName] = framework;
 
+            var curated = Solution;
+
             Solution = solution;
 
-            foreach (var project in projects)
+            foreach (var project in solution.Projects)
             {
-                if (project != matchingProject)
+                // Each project keeps only its chosen target, as OpenAsync left it. The targets it
+                // kept take back the parse options and analyzers it gave them; the newly chosen
+                // one is given them the same way.
+                if (SolutionContext.GetTargetFramework(project) != frameworkPerProject[project.FilePath])
                 {
                     Solution = Solution.RemoveProject(project.Id);
                 }
+                else if (curated.GetProject(project.Id) is Project kept)
+                {
+                    Solution = Solution.WithProjectParseOptions(kept.Id, kept.ParseOptions).WithProjectAnalyzerReferences(kept.Id, kept.AnalyzerReferences);
+                }
+                else if (project.ParseOptions is Microsoft.CodeAnalysis.CSharp.CSharpParseOptions options)
+                {
+                    Solution = Solution.WithProjectParseOptions(project.Id, options.WithDocumentationMode(DocumentationMode.None).WithPreprocessorSymbols(options.PreprocessorSymbolNames.Append("RADZEN")))
+                        .WithProjectAnalyzerReferences(project.Id, project.AnalyzerReferences.Where(a => !RunningInVisualStudio || a.Display.Contains("Razor")));
+                }
             }
+
+            matchingProject = Solution.GetProject(matchingProject.Id);
 
             // The old context is unloaded and replaced, and activate is called only for the new
             // context.

@@ -105,8 +105,8 @@ class StaticFileProvider : IFileProvider
     {
         var fileInfo = compositeProvider?.GetFileInfo(subpath);
 
-        // Any path ending in styles.css is wrapped, including names such as mystyles.css.
-        if (fileInfo != null && subpath.EndsWith("styles.css"))
+        // Any existing path ending in styles.css is wrapped, including names such as mystyles.css.
+        if (fileInfo != null && fileInfo.Exists && subpath.EndsWith("styles.css"))
         {
             return new VersionedCssFileInfo(fileInfo);
         }

@@ -44,9 +44,11 @@ public class StringLocalizerFactory : IStringLocalizerFactory
             throw new ArgumentNullException(nameof(resourceSource));
         }
 
-        // The cache is keyed only by type, so the culture read on first creation stays fixed for
-        // that type even if CurrentUICulture changes later.
-        if (!localizerCache.TryGetValue(resourceSource.AssemblyQualifiedName, out var localizer))
+        // The cache is keyed by type and UI culture, so a later CurrentUICulture reads its own
+        // file.
+        var key = resourceSource.AssemblyQualifiedName + "|" + CultureInfo.CurrentUICulture.Name;
+
+        if (!localizerCache.TryGetValue(key, out var localizer))
         {
             var typeInfo = resourceSource.GetTypeInfo();
 
@@ -54,7 +56,7 @@ public class StringLocalizerFactory : IStringLocalizerFactory
 
             localizer = CreateStringLocalizer(baseName);
             // Two threads may both miss and build a localizer; the last write wins.
-            localizerCache[resourceSource.AssemblyQualifiedName] = localizer;
+            localizerCache[key] = localizer;
         }
 
         return localizer;

@@ -96,6 +96,7 @@ public class AssetsTests(ServerFixture server)
     public async Task APageRendersInTheSetCulture()
     {
         var home = Path.Combine(await SampleAsync(), "Components", "Pages", "Home.razor");
+        var counter = Path.Combine(Path.GetDirectoryName(home), "Counter");
         await using var hub = await server.ConnectAsync("/componentHub");
         var batches = Channel.CreateUnbounded<string>();
         hub.On<int, string>("renderBatch", (_, batch) => batches.Writer.TryWrite(Encoding.UTF8.GetString(Convert.FromBase64String(batch))));
@@ -108,10 +109,24 @@ public class AssetsTests(ServerFixture server)
             await server.PostTextAsync("/render", new { fileName = home, source = "@inject Microsoft.Extensions.Localization.IStringLocalizer<Home> L\n<h1>@L[\"Title\"]</h1>", layout = false });
 
             while (!(await batches.Reader.ReadAsync(timeout.Token)).Contains("Hallo")) { }
+
+            // A type of the project, localized again after the culture changes, reads that culture's file.
+            File.WriteAllText(counter + ".de.resx", "<root><data name=\"Title\"><value>Zaehler</value></data></root>");
+            File.WriteAllText(counter + ".fr.resx", "<root><data name=\"Title\"><value>Compteur</value></data></root>");
+
+            foreach (var (culture, title) in new[] { ("de", "Zaehler"), ("fr", "Compteur") })
+            {
+                await server.PostTextAsync("/setCulture", new { fileName = home, culture });
+                await server.PostTextAsync("/render", new { fileName = home, source = "@inject Microsoft.Extensions.Localization.IStringLocalizer<SampleApp.Components.Pages.Counter> C\n<h1>@C[\"Title\"]</h1>", layout = false });
+
+                while (!(await batches.Reader.ReadAsync(timeout.Token)).Contains(title)) { }
+            }
         }
         finally
         {
             await server.PostTextAsync("/setCulture", new { fileName = home, culture = "" });
+            File.Delete(counter + ".de.resx");
+            File.Delete(counter + ".fr.resx");
         }
     }
 

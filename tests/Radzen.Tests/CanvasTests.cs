@@ -108,6 +108,10 @@ public class CanvasTests(ServerFixture server)
         var css = File.ReadAllText(Path.Combine(await server.SampleAsync(), "wwwroot", "app.css"));
 
         Assert.Equal(css, await server.Http.GetStringAsync("/app.css"));
+
+        // A missing stylesheet is answered as any other missing file.
+        var missing = await server.Http.GetAsync("/missing.styles.css");
+        Assert.Equal(await (await server.Http.GetAsync("/missing.css")).Content.ReadAsStringAsync(), await missing.Content.ReadAsStringAsync());
     }
 
     [Fact]

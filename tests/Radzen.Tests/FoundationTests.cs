@@ -46,6 +46,26 @@ public class FoundationTests
         Assert.Equal("Order", Template.ExtractClrType("ICollection<App.Models.Order>"));
         Assert.Equal("DboGetOrders", Template.TrimAll("Dbo Get-Orders"));
     }
+
+    [Fact]
+    public async Task ProjectWatcherSendsTheNextBatchAfterAHandlerThrows()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using var watcher = new Radzen.Server.ProjectWatcher(folder);
+        var thrown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var heard = new TaskCompletionSource();
+        watcher.Changed += (_, changes) =>
+        {
+            if (thrown.TrySetResult()) throw new IOException("handler failed");
+            if (changes.Any(change => change.FullPath.EndsWith("b.cs"))) heard.TrySetResult();
+        };
+
+        File.WriteAllText(Path.Combine(folder, "a.cs"), "");
+        await thrown.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        File.WriteAllText(Path.Combine(folder, "b.cs"), "");
+
+        await heard.Task.WaitAsync(TimeSpan.FromSeconds(30));
+    }
 }
 
 [Collection("Server")]

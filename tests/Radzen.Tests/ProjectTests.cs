@@ -11,7 +11,10 @@ public class ProjectTests(ServerFixture server)
     [Fact]
     public async Task OpenProjectListsItAndBuildsIt()
     {
-        var sample = ServerFixture.CopySample();
+        // The folder's name holds "bin" before the project's own bin folder.
+        var copy = ServerFixture.CopySample();
+        var sample = copy + "-robin";
+        Directory.Move(copy, sample);
         var project = Path.Combine(sample, "SampleApp.csproj");
 
         var listing = (await server.OpenAsync(project)).AsArray().Single();
@@ -28,7 +31,8 @@ public class ProjectTests(ServerFixture server)
         var reloaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         hub.On<string[]>("didChangeFiles", paths => { lock (heard) heard.AddRange(paths); });
         hub.On<string[]>("didChangeProject", _ => reloaded.TrySetResult());
-        await server.OpenAsync(project);
+        var reopened = (await server.OpenAsync(project)).AsArray().Single();
+        Assert.DoesNotContain(Path.Combine(sample, "bin"), reopened["directories"].AsArray().Select(file => (string)file));
         await Task.Delay(500);
         File.WriteAllText(Path.Combine(sample, "wwwroot", "once.css"), "");
         await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(60));
@@ -38,6 +42,31 @@ public class ProjectTests(ServerFixture server)
         await Task.Delay(2000);
 
         Assert.Equal(new[] { Path.Combine(sample, "wwwroot", "once.css") }, heard);
+    }
+
+    [Fact]
+    public async Task AFrameworkSetOutsideTheProjectFileOpens()
+    {
+        var sample = ServerFixture.CopySample();
+        var project = Path.Combine(sample, "SampleApp.csproj");
+        File.WriteAllText(project, File.ReadAllText(project).Replace("<TargetFramework>net10.0</TargetFramework>", ""));
+        File.WriteAllText(Path.Combine(sample, "Directory.Build.props"), "<Project><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+
+        Assert.Equal(project, (string)(await server.OpenAsync(project)).AsArray().Single()["filePath"]);
+    }
+
+    [Fact]
+    public async Task ChangeFrameworkKeepsTheDesignTimeSymbol()
+    {
+        var sample = ServerFixture.CopySample();
+        var project = Path.Combine(sample, "SampleApp.csproj");
+        File.WriteAllText(project, File.ReadAllText(project).Replace("<TargetFramework>net10.0</TargetFramework>", "<TargetFrameworks>net10.0;net10.0-windows</TargetFrameworks><EnableWindowsTargeting>true</EnableWindowsTargeting>"));
+        File.WriteAllText(Path.Combine(sample, "Models", "Mode.cs"), "namespace SampleApp.Models;\n\npublic static class Mode\n{\n#if RADZEN\n    public const string Name = \"design\";\n#endif\n}\n");
+
+        Assert.Equal("net10.0-windows", (string)(await server.OpenAsync(project)).AsArray().Single()["framework"]);
+        await server.PostTextAsync("/changeFramework", new { fileName = project, framework = "net10.0" });
+
+        await server.PostTextAsync("/render", new { fileName = Path.Combine(sample, "Components", "Pages", "Home.razor"), source = "<p>@SampleApp.Models.Mode.Name</p>", layout = false });
     }
 
     [Fact]
