@@ -91,8 +91,8 @@ namespace Radzen.Server
 
         private Assembly LoadFromReferencedAssemblies(AssemblyName assemblyName)
         {
-            // Matched by the ending of the reference's display path.
-            var reference = references.FirstOrDefault(r => r.Display.EndsWith(assemblyName.Name + ".dll"));
+            // Matched by the file name of the reference's display path.
+            var reference = references.FirstOrDefault(r => Path.GetFileName(r.Display) == assemblyName.Name + ".dll");
             if (reference != null)
             {
                 return LoadFromAssemblyPath(reference.Display);

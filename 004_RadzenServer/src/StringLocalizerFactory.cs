@@ -29,9 +29,10 @@ public class StringLocalizerFactory : IStringLocalizerFactory
             throw new ArgumentNullException(nameof(typeInfo));
         }
 
-        // Removes the default namespace plus its dot wherever it appears in the full name; for
+        // Removes the default namespace plus its dot from the start of the full name; for
         // example, App.Pages.Index with default namespace App becomes Pages.Index.
-        var baseName = typeInfo.FullName.Replace(context.Project.DefaultNamespace + ".", "");
+        var prefix = context.Project.DefaultNamespace + ".";
+        var baseName = typeInfo.FullName.StartsWith(prefix) ? typeInfo.FullName.Substring(prefix.Length) : typeInfo.FullName;
 
         // Remaining dots become folders, so Pages.Index maps to ProjectPath/Pages/Index.
         return Path.Combine(context.ProjectPath, baseName.Replace('.', Path.DirectorySeparatorChar));
@@ -81,8 +82,8 @@ public class StringLocalizerFactory : IStringLocalizerFactory
     {
         var culture = CultureInfo.CurrentUICulture.Name;
 
-        // Only the exact culture file is named, for example Index.fr-FR.resx; there is no fallback
-        // to the neutral or default file.
-        return new StringLocalizer(baseName + "." + culture + ".resx");
+        // Only the exact culture file is named, for example Index.fr-FR.resx, and Index.resx for
+        // the invariant culture; there is no fallback to the neutral or default file.
+        return new StringLocalizer(culture == "" ? baseName + ".resx" : baseName + "." + culture + ".resx");
     }
 }
