@@ -201,6 +201,8 @@ public class SolutionContext : IDisposable
                 var analyzers = project.AnalyzerReferences.Where(a => a.Display.Contains("Razor"));
 
                 project = project.WithAnalyzerReferences(analyzers);
+
+                solution = project.Solution;
             }
 
             if (project.ParseOptions is Microsoft.CodeAnalysis.CSharp.CSharpParseOptions options)
@@ -477,6 +479,12 @@ public class SolutionContext : IDisposable
         try
         {
             await RebuildProjectAsync(context, filePaths);
+        }
+        catch (Exception ex)
+        {
+            logger.Output(ex.Message);
+
+            await callback.Clients.All.SendAsync("didFailToBuildProject");
         }
         finally
         {
