@@ -29,9 +29,10 @@ public class StringLocalizerFactory : IStringLocalizerFactory
             throw new ArgumentNullException(nameof(typeInfo));
         }
 
-        // Removes the default namespace plus its dot wherever it appears in the full name; for
+        // Removes the default namespace plus its dot from the start of the full name; for
         // example, App.Pages.Index with default namespace App becomes Pages.Index.
-        var baseName = typeInfo.FullName.Replace(context.Project.DefaultNamespace + ".", "");
+        var prefix = context.Project.DefaultNamespace + ".";
+        var baseName = typeInfo.FullName.StartsWith(prefix) ? typeInfo.FullName.Substring(prefix.Length) : typeInfo.FullName;
 
         // Remaining dots become folders, so Pages.Index maps to ProjectPath/Pages/Index.
         return Path.Combine(context.ProjectPath, baseName.Replace('.', Path.DirectorySeparatorChar));
@@ -44,9 +45,11 @@ public class StringLocalizerFactory : IStringLocalizerFactory
             throw new ArgumentNullException(nameof(resourceSource));
         }
 
-        // The cache is keyed only by type, so the culture read on first creation stays fixed for
-        // that type even if CurrentUICulture changes later.
-        if (!localizerCache.TryGetValue(resourceSource.AssemblyQualifiedName, out var localizer))
+        // The cache is keyed by type and UI culture, so a later CurrentUICulture reads its own
+        // file.
+        var key = resourceSource.AssemblyQualifiedName + "|" + CultureInfo.CurrentUICulture.Name;
+
+        if (!localizerCache.TryGetValue(key, out var localizer))
         {
             var typeInfo = resourceSource.GetTypeInfo();
 
@@ -54,7 +57,7 @@ public class StringLocalizerFactory : IStringLocalizerFactory
 
             localizer = CreateStringLocalizer(baseName);
             // Two threads may both miss and build a localizer; the last write wins.
-            localizerCache[resourceSource.AssemblyQualifiedName] = localizer;
+            localizerCache[key] = localizer;
         }
 
         return localizer;
@@ -79,8 +82,8 @@ public class StringLocalizerFactory : IStringLocalizerFactory
     {
         var culture = CultureInfo.CurrentUICulture.Name;
 
-        // Only the exact culture file is named, for example Index.fr-FR.resx; there is no fallback
-        // to the neutral or default file.
-        return new StringLocalizer(baseName + "." + culture + ".resx");
+        // Only the exact culture file is named, for example Index.fr-FR.resx, and Index.resx for
+        // the invariant culture; there is no fallback to the neutral or default file.
+        return new StringLocalizer(culture == "" ? baseName + ".resx" : baseName + "." + culture + ".resx");
     }
 }
