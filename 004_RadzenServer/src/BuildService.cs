@@ -15,6 +15,7 @@ public class BuildService : IDisposable
     private readonly ILogger logger;
     private readonly SolutionContext context;
     private bool started;
+    private Microsoft.CodeAnalysis.Project startProject;
     private readonly List<RunningProcess> processes = new();
   
     public BuildService(IHubContext<ProjectHub> callback, ILogger logger, SolutionContext context)
@@ -37,8 +38,9 @@ public class BuildService : IDisposable
             }
             
             // Reset before launching, so the first "Now listening on" line of this run reports the
-            // start.
+            // start of this project.
             started = false;
+            startProject = project;
 
             if (project != null)
             {
@@ -187,12 +189,21 @@ public class BuildService : IDisposable
 
             started = true;
 
-            var project = context.GetRunnableProject();
+            var project = startProject;
 
             // Finds the running app's own process: by process name on Windows, elsewhere by
-            // comparing main module paths. MainModule access may throw for processes that cannot
-            // be inspected.
-            var process = Process.GetProcesses().FirstOrDefault(p => RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? p.ProcessName == project.AssemblyName : p.MainModule != null && project.OutputFilePath.StartsWith(p.MainModule.FileName, StringComparison.OrdinalIgnoreCase));
+            // comparing main module paths. A process that cannot be inspected does not match.
+            var process = Process.GetProcesses().FirstOrDefault(p =>
+            {
+                try
+                {
+                    return RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? p.ProcessName == project.AssemblyName : p.MainModule != null && project.OutputFilePath.StartsWith(p.MainModule.FileName, StringComparison.OrdinalIgnoreCase);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            });
 
             // Not awaited, so the output callback is not blocked. The id is null when no process
             // matched.

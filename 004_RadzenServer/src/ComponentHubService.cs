@@ -1,13 +1,15 @@
+using System.Collections.Concurrent;
+
 namespace Radzen.Server
 {
     /// <summary>
-    /// Tracks one rendering host per SignalR connection id. A plain Dictionary is used, so
-    /// concurrent calls are not synchronized.
+    /// Tracks one rendering host per SignalR connection id, in a ConcurrentDictionary, as
+    /// connections render, send events and disconnect at the same time.
     /// </summary>
     public class ComponentHubService
     {
         readonly SolutionFacade compiler;
-        readonly Dictionary<string, CircuitHost> hosts = new();
+        readonly ConcurrentDictionary<string, CircuitHost> hosts = new();
 
         public ComponentHubService(SolutionFacade compiler)
         {
@@ -25,7 +27,7 @@ namespace Radzen.Server
 
         public void Disconnect(CircuitHost host)
         {
-            hosts.Remove(host.Client.ConnectionId);
+            hosts.TryRemove(host.Client.ConnectionId, out _);
             compiler.Disconnect(host.Client.ConnectionId);
             host.Dispose();
         }

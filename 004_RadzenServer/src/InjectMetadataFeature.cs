@@ -239,14 +239,14 @@ namespace Radzen.Server
                 if (isRadzen)
                 {
                     // Removes attributes whose type name contains "Action" from Radzen components.
-                    foreach (var attribute in c.Attributes.Where(a => a.TypeName?.Contains("Action") ?? false))
+                    foreach (var attribute in c.Attributes.Where(a => a.TypeName?.Contains("Action") ?? false).ToList())
                     {
                         c.Children.Remove(attribute);
                     }
                 }
 
                 // Removes directive attributes with a ':' modifier, for example bind:event.
-                foreach (var directive in (c as IntermediateNode).Children.OfType<TagHelperDirectiveAttributeIntermediateNode>().Where(a => a.AttributeName.Contains(':')))
+                foreach (var directive in (c as IntermediateNode).Children.OfType<TagHelperDirectiveAttributeIntermediateNode>().Where(a => a.AttributeName.Contains(':')).ToList())
                 {
                     c.Children.Remove(directive);
                 }

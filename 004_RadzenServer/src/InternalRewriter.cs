@@ -53,9 +53,11 @@ namespace Radzen.Server
 
         public override SyntaxNode? VisitClassDeclaration(ClassDeclarationSyntax node)
         {
-            // The node is returned without visiting it further, so the declarations it contains
-            // are returned unchanged. The SDK's EmbeddedAttribute must stay internal, or the
-            // compiler rejects it.
+            // The declarations it contains are visited first, so their internal members turn
+            // public as well. The SDK's EmbeddedAttribute must stay internal, or the compiler
+            // rejects it.
+            node = (ClassDeclarationSyntax)base.VisitClassDeclaration(node);
+
             if (IsInternal(node) && node.Identifier.ValueText != "EmbeddedAttribute")
             {
                 return node.WithModifiers(ReplaceInternalWithPublic(node.Modifiers));

@@ -15,7 +15,7 @@ namespace Radzen.Server
         {
             var sw = new Stopwatch();
             sw.Start();
-            depth++;
+            Interlocked.Increment(ref depth);
             return sw;
         }
 
@@ -23,7 +23,7 @@ namespace Radzen.Server
         {
             // Decremented before logging: a call nested once inside another prints with one
             // leading space, and its outer call prints with none.
-            depth--;
+            Interlocked.Decrement(ref depth);
             sw.Stop();
             if (logger != null)
             {

@@ -97,7 +97,8 @@ namespace Radzen.Server
         {
             var classDeclarations = await GetClassDeclarationSyntax(compilation, @class);
 
-            return GetVirtualMethods(compilation, classDeclarations.FirstOrDefault());
+            // Base class parts come first; the methods are those of the requested class.
+            return GetVirtualMethods(compilation, classDeclarations.FirstOrDefault(syntax => syntax.TryGetFullName(out var name) && name == @class));
         }
 
         public static async Task<IList<MethodData>> FindVirtualMethodsInFileAsync(Compilation compilation, string filePath)

@@ -72,6 +72,28 @@ public class BuildTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AnExplicitStartProjectIsTheOneStartedAndReported()
+    {
+        var project = Path.Combine(Prepare(ServerFixture.CopySample()), "SampleApp.csproj");
+
+        // On the Razor SDK the app is no default start project; the IDE names it.
+        File.WriteAllText(project, File.ReadAllText(project).Replace("Sdk.Web", "Sdk.Razor").Replace("</PropertyGroup>", "<OutputType>Exe</OutputType></PropertyGroup><ItemGroup><FrameworkReference Include=\"Microsoft.AspNetCore.App\" /><Using Include=\"Microsoft.AspNetCore.Builder\" /><Using Include=\"Microsoft.Extensions.DependencyInjection\" /></ItemGroup>"));
+        await server.OpenAsync(project);
+        await using var heard = await Heard.ListenAsync(server);
+
+        try
+        {
+            await server.PostTextAsync("/startBuild", new { launchBrowser = false, startProjects = new[] { project } });
+
+            Assert.Equal("SampleApp", Process.GetProcessById(int.Parse((await heard.WaitAsync("didStartBuild", 240))[0])).ProcessName);
+        }
+        finally
+        {
+            await server.PostAsync("/stopBuild", new { });
+        }
+    }
+
+    [Fact]
     public async Task DeployPublishesToTheFolderOfTheProfile()
     {
         await GenerateAsync();

@@ -130,6 +130,9 @@ public class CanvasTests(ServerFixture server)
     {
         var sample = ServerFixture.CopySample();
         File.WriteAllText(Path.Combine(sample, "Components", "Pages", "Boom.razor"), "@page \"/boom\"\n@{ throw new InvalidOperationException(\"boom\"); }");
+        // Internal members of a class and a bind with get and set render as well.
+        File.WriteAllText(Path.Combine(sample, "Services", "Greeter.cs"), "namespace SampleApp.Services;\npublic class Greeter { internal static string Hello() => \"hello\"; internal class Nested { public static string Hi() => \"hi\"; } }");
+        File.WriteAllText(Path.Combine(sample, "Components", "Pages", "Bind.razor"), "@page \"/bind\"\n<p>@Greeter.Hello() @Greeter.Nested.Hi()</p>\n<InputText @bind-Value:get=\"text\" @bind-Value:set=\"Set\" />\n@code { string text = \"t\"; void Set(string value) => text = value; }");
 
         var (exitCode, output) = await ServerFixture.RunAsync("analyze", Path.Combine(sample, "SampleApp.csproj"), "--all");
 
@@ -137,7 +140,25 @@ public class CanvasTests(ServerFixture server)
         Assert.Contains("Rendering Components/Pages/Boom.razor ...  FAIL.", output);
         Assert.Contains("boom", output);
         Assert.Contains("Rendering Components/Pages/Home.razor ...  OK.", output);
+        Assert.Contains("Rendering Components/Pages/Bind.razor ...  OK.", output);
         Assert.Contains("Rendering Components/OrderList.razor", output);
+    }
+
+    [Fact]
+    public async Task RadzenComponentsRenderWithoutTheirActions()
+    {
+        var sample = ServerFixture.CopySample();
+        var page = Path.Combine(sample, "Components", "Pages", "Box.razor");
+        File.WriteAllText(Path.Combine(sample, "Components", "RadzenBox.razor"), "@namespace RadzenApp\n<p>@($\"box {First is null} {Second is null}\")</p>\n@code { [Parameter] public Action First { get; set; } [Parameter] public Action Second { get; set; } }");
+        File.WriteAllText(page, "@page \"/box\"\n<RadzenApp.RadzenBox First=\"@(() => { })\" Second=\"@(() => { })\" />");
+        await server.OpenAsync(Path.Combine(sample, "SampleApp.csproj"));
+        await using var hub = await server.ConnectAsync("/componentHub");
+        var batches = Channel.CreateUnbounded<string>();
+        hub.On<int, string>("renderBatch", (_, batch) => batches.Writer.TryWrite(batch));
+
+        await hub.InvokeAsync("Render", page);
+
+        Assert.Contains("box True True", (await NextAsync(batches, "box ")).Strings);
     }
 
     private string Page(string name) => Path.Combine(server.Sample, "Components", "Pages", name);
