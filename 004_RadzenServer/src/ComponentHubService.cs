@@ -20,9 +20,11 @@ namespace Radzen.Server
         {
             var result = await compiler.Connect(fileName, proxy);
 
-            // Reconnecting with the same connection id replaces the previous host without
-            // disposing it.
+            // Reconnecting with the same connection id replaces the previous host, which is
+            // disposed then.
+            hosts.TryGetValue(proxy.ConnectionId, out var previous);
             hosts[proxy.ConnectionId] = result;
+            previous?.Dispose();
         }
 
         public void Disconnect(CircuitHost host)

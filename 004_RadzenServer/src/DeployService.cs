@@ -96,14 +96,15 @@ public class DeployService : IDisposable
 
   private void OnErrorDataReceived(object sender, DataReceivedEventArgs e)
   {
-    // Errors and standard output go into the same buffer, in the order they arrive.
-    output.AppendLine(e.Data);
+    // Errors and standard output go into the same buffer, in the order they arrive; the two
+    // events are raised on separate threads.
+    lock (output) output.AppendLine(e.Data);
     logger.Output(e.Data);
   }
 
   private void OnOutputDataReceived(object sender, DataReceivedEventArgs e)
   {
-    output.AppendLine(e.Data);
+    lock (output) output.AppendLine(e.Data);
     logger.Output(e.Data);
   }
 

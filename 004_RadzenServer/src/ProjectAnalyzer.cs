@@ -124,6 +124,10 @@ namespace Radzen.Server
                 return true; // Skip these files
             }
 
+            // Set once the prefix is written before rendering, so a failure before it still names
+            // the file.
+            var prefixed = false;
+
             try
             {
                 var source = await File.ReadAllTextAsync(razorFile, token);
@@ -143,6 +147,7 @@ namespace Radzen.Server
                     if (!parallel)
                     {
                         writeIndentedLine();
+                        prefixed = true;
                     }
 
                     await solutionFacade.DispatchWhenReadyToRender(razorFile, server => server.Crawl(razorFile, source));
@@ -173,8 +178,8 @@ namespace Radzen.Server
                         WriteIndented($"Rendering {Path.GetRelativePath(projectContext.ProjectPath, razorFile)} ... ", 2);
                     };
 
-                    // Sequentially, the prefix was already written before rendering began.
-                    if (parallel)
+                    // Sequentially, the prefix may already be written before rendering began.
+                    if (!prefixed)
                     {
                         writeIndentedLine();
                     }
@@ -212,6 +217,7 @@ namespace Radzen.Server
             // printed.
             if (load)
             {
+                writer.Flush();
                 return;
             }
 

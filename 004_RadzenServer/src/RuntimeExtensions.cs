@@ -107,7 +107,7 @@ namespace Radzen.Server
 
         private readonly ConcurrentDictionary<object, ConcurrentDictionary<string, System.Reflection.PropertyInfo>> propertyCache = new();
 
-        private readonly ConcurrentDictionary<int, object> valueCache = new();
+        private readonly ConcurrentDictionary<(object, System.Reflection.PropertyInfo), object> valueCache = new();
 
         private readonly ConcurrentDictionary<Type, string[]> enumCache = new();
 
@@ -255,7 +255,7 @@ namespace Radzen.Server
             }
 
             // A getter that throws yields null, and that null is cached like any other value.
-            return valueCache.GetValue(HashCode.Combine(instance, property), () =>
+            return valueCache.GetValue((instance, property), () =>
             {
                 try
                 {

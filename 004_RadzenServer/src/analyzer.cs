@@ -47,7 +47,8 @@ namespace Radzen.Server
                         {
                             var classes = await GetClassDeclarationSyntax(compilation, symbol.BaseType.ToString());
 
-                            classDeclarations.AddRange(classes);
+                            // Each part of a partial class may name the same base; its parts are added once.
+                            classDeclarations.AddRange(classes.Except(classDeclarations));
                         }                        
                     }
 
@@ -181,7 +182,7 @@ namespace Radzen.Server
                     Name = MethodName(model, method, classDeclaration.SpanStart),
                     ReturnType = method.ReturnType.ToMinimalDisplayString(model, classDeclaration.SpanStart),
                     FileName = name,
-                    Access = method.DeclaredAccessibility.ToString().ToLower()
+                    Access = SyntaxFacts.GetText(method.DeclaredAccessibility)
                 });
             }
 
