@@ -39,6 +39,8 @@ public class DeployService : IDisposable
     try
     {
       output.Clear();
+      process?.Dispose();
+      process = null;
 
       var project = context.GetRunnableProject();
 
