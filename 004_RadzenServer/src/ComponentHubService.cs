@@ -1,13 +1,15 @@
+using System.Collections.Concurrent;
+
 namespace Radzen.Server
 {
     /// <summary>
-    /// Tracks one rendering host per SignalR connection id. A plain Dictionary is used, so
-    /// concurrent calls are not synchronized.
+    /// Tracks one rendering host per SignalR connection id, in a ConcurrentDictionary, as
+    /// connections render, send events and disconnect at the same time.
     /// </summary>
     public class ComponentHubService
     {
         readonly SolutionFacade compiler;
-        readonly Dictionary<string, CircuitHost> hosts = new();
+        readonly ConcurrentDictionary<string, CircuitHost> hosts = new();
 
         public ComponentHubService(SolutionFacade compiler)
         {
@@ -18,14 +20,16 @@ namespace Radzen.Server
         {
             var result = await compiler.Connect(fileName, proxy);
 
-            // Reconnecting with the same connection id replaces the previous host without
-            // disposing it.
+            // Reconnecting with the same connection id replaces the previous host, which is
+            // disposed then.
+            hosts.TryGetValue(proxy.ConnectionId, out var previous);
             hosts[proxy.ConnectionId] = result;
+            previous?.Dispose();
         }
 
         public void Disconnect(CircuitHost host)
         {
-            hosts.Remove(host.Client.ConnectionId);
+            hosts.TryRemove(host.Client.ConnectionId, out _);
             compiler.Disconnect(host.Client.ConnectionId);
             host.Dispose();
         }

@@ -47,7 +47,8 @@ namespace Radzen.Server
                         {
                             var classes = await GetClassDeclarationSyntax(compilation, symbol.BaseType.ToString());
 
-                            classDeclarations.AddRange(classes);
+                            // Each part of a partial class may name the same base; its parts are added once.
+                            classDeclarations.AddRange(classes.Except(classDeclarations));
                         }                        
                     }
 
@@ -97,7 +98,8 @@ namespace Radzen.Server
         {
             var classDeclarations = await GetClassDeclarationSyntax(compilation, @class);
 
-            return GetVirtualMethods(compilation, classDeclarations.FirstOrDefault());
+            // Base class parts come first; the methods are those of the requested class.
+            return GetVirtualMethods(compilation, classDeclarations.FirstOrDefault(syntax => syntax.TryGetFullName(out var name) && name == @class));
         }
 
         public static async Task<IList<MethodData>> FindVirtualMethodsInFileAsync(Compilation compilation, string filePath)
@@ -180,7 +182,7 @@ namespace Radzen.Server
                     Name = MethodName(model, method, classDeclaration.SpanStart),
                     ReturnType = method.ReturnType.ToMinimalDisplayString(model, classDeclaration.SpanStart),
                     FileName = name,
-                    Access = method.DeclaredAccessibility.ToString().ToLower()
+                    Access = SyntaxFacts.GetText(method.DeclaredAccessibility)
                 });
             }
 
