@@ -133,7 +133,7 @@ public class CompletionItem
             // This prevents tabbing to autocomplete a suggested item. This especially wreaks havoc when trying
             // Blazor snippets, where you're tabbing into new snippet areas, but suddenly the autocomplete has inserted
             // its own thing leading to broken behavior. We allow tabbing to suggested items in other situations.
-            triggerCharactersBuilder.Remove(' ');
+            triggerCharactersBuilder.RemoveAll(c => c == ' ');
         }
 
         // Take the snapshot before the clear below, or the result would be empty.

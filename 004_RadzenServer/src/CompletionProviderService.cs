@@ -186,7 +186,7 @@ namespace Radzen.Server
 
             // A "." trigger where a "." already sits before the cursor is removed so that it does
             // not end up doubled.
-            if (request.Character == "." && request.Source[absoluteIndex - 1] == '.')
+            if (request.Character == "." && absoluteIndex > 0 && request.Source[absoluteIndex - 1] == '.')
             {
                 request.Source = request.Source.Remove(absoluteIndex - 1, 1);
             }

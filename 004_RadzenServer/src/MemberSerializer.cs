@@ -23,11 +23,12 @@ namespace Radzen.Server
             if (targetType != null)
             {
                 // Resolution may append a probe tree to either compilation through ref, so the
-                // conversion check below uses the updated source compilation.
-                target = ResolveTypeSymbol(ref source, defaultNamespace, targetType)
-                         ?? ResolveTypeSymbol(ref project, defaultNamespace, targetType);
+                // conversion check below uses the updated source compilation. An unknown name
+                // resolves to an error type, which counts as unresolved.
+                target = ResolveTypeSymbol(ref source, defaultNamespace, targetType) is { TypeKind: not TypeKind.Error } resolved
+                         ? resolved : ResolveTypeSymbol(ref project, defaultNamespace, targetType);
 
-                if (target != null)
+                if (target != null && target.TypeKind != TypeKind.Error)
                 {
                     // The check asks whether a target value converts implicitly to the member
                     // type, not the reverse.

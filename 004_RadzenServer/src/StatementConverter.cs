@@ -98,7 +98,7 @@ namespace Radzen.Server
                 }
 
                 // Deserialize to the determined type
-                return (Statement)JsonSerializer.Deserialize(document.RootElement.GetRawText(), statementType);
+                return (Statement)JsonSerializer.Deserialize(document.RootElement.GetRawText(), statementType, options);
             }
         }
 

@@ -302,8 +302,8 @@ namespace Radzen.Server
 
             var enumerable = compilation.GetSpecialType(SpecialType.System_Collections_IEnumerable);
 
-            // Null when the Radzen assembly is not referenced. ClassifyConversion then returns no
-            // conversion for this check, and only the IEnumerable test decides.
+            // Null when the Radzen assembly is not referenced. The OData check is then skipped, and
+            // only the IEnumerable test decides.
             var odata = compilation.GetTypeByMetadataName("Radzen.ODataServiceResult`1");
 
             var model = compilation.GetSemanticModel(startup);
@@ -344,7 +344,7 @@ namespace Radzen.Server
 
                     // The OData check compares the open generic definition, so any
                     // ODataServiceResult<T> matches.
-                    return compilation.ClassifyConversion(target, enumerable).IsImplicit || compilation.ClassifyConversion(target.OriginalDefinition, odata).IsImplicit;
+                    return compilation.ClassifyConversion(target, enumerable).IsImplicit || (odata != null && compilation.ClassifyConversion(target.OriginalDefinition, odata).IsImplicit);
                 }, members, true);
 
                 var methods = members.OfType<Design.MethodSymbol>().ToList();
@@ -374,10 +374,11 @@ namespace Radzen.Server
             if (targetType != null)
             {
                 // The type is resolved in source first, then in project. Either call may replace
-                // the compilation passed by ref.
-                var target = MemberSerializer.ResolveTypeSymbol(ref source, defaultNamespace, targetType) ?? MemberSerializer.ResolveTypeSymbol(ref project, defaultNamespace, targetType);
+                // the compilation passed by ref. An unknown name resolves to an error type, which
+                // counts as unresolved.
+                var target = MemberSerializer.ResolveTypeSymbol(ref source, defaultNamespace, targetType) is { TypeKind: not TypeKind.Error } resolved ? resolved : MemberSerializer.ResolveTypeSymbol(ref project, defaultNamespace, targetType);
 
-                if (target != null)
+                if (target != null && target.TypeKind != TypeKind.Error)
                 {
                     hasImplicitConversion = new Func<ITypeSymbol, bool>(destination => source.ClassifyConversion(destination, target).IsImplicit);
                 }

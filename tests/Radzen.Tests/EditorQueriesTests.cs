@@ -32,17 +32,27 @@ public class EditorQueriesTests(ServerFixture server)
         var razor = File.ReadAllText(page) + "\n@foreach (var order in Orders)\n{\n    <p>@order.Customer</p>\n}\n";
 
         var symbols = await server.PostJsonAsync("symbols", new { fileName = page + ".cs", filter = "string", source = code });
+        var unknown = await server.PostJsonAsync("symbols", new { fileName = page + ".cs", filter = "NoSuchType", source = code });
         var scoped = await server.PostJsonAsync("symbols", new { fileName = page, token = "order", offset = razor.IndexOf("order.Customer") + 2, source = razor });
 
         Assert.Equal(new[] { "Draft", "Message", "Title" }, Names(symbols));
         Assert.Equal("string", (string)symbols[0]["type"]);
         Assert.Equal(new[] { "Customer", "Id", "Total" }, Names(scoped));
+        // A filter type that resolves nowhere filters nothing.
+        Assert.Contains("Draft", Names(unknown));
     }
 
     [Fact]
     public async Task CollectionSymbolsFindTheRegisteredService()
     {
-        var symbols = await server.PostJsonAsync("collectionSymbols", new { fileName = await PageAsync() });
+        // A copy whose service also returns Task<int?>: a one-argument generic type that is no
+        // collection, in an app without the Radzen assembly.
+        var sample = ServerFixture.CopySample();
+        var service = Path.Combine(sample, "Services", "OrderService.cs");
+        File.WriteAllText(service, File.ReadAllText(service).Replace("    public Task<List<Order>>", "    public Task<int?> CountAsync() => Task.FromResult<int?>(2);\n\n    public Task<List<Order>>"));
+        await server.OpenAsync(Path.Combine(sample, "SampleApp.csproj"));
+
+        var symbols = await server.PostJsonAsync("collectionSymbols", new { fileName = Path.Combine(sample, "Components", "Pages", "OrdersPage.razor") });
 
         var method = symbols["SampleApp.Services.OrderService"].AsArray().Single();
         Assert.Equal("GetOrdersAsync", (string)method["name"]);
@@ -84,11 +94,14 @@ public class EditorQueriesTests(ServerFixture server)
 
         var members = (await server.PostJsonAsync("members", new { fileName = page })).AsArray();
         var strings = (await server.PostJsonAsync("members", new { fileName = page + ".cs", filter = "string" })).AsArray();
+        var unknown = (await server.PostJsonAsync("members", new { fileName = page, filter = "NoSuchType" })).AsArray();
 
         Assert.StartsWith("private void Clear()", Text(members, "Clear"));
         Assert.EndsWith("Message = \"Cleared\";\n    }", Text(members, "Clear"));
         Assert.Equal("public string Title { get; set; } = \"Orders\";", Text(members, "Title"));
         Assert.Equal(new[] { "Title", "Message" }, strings.Where(member => (string)member["kind"] == "property").Select(member => (string)member["name"]));
+        // A filter type that resolves nowhere filters nothing.
+        Assert.Equal(Names(members), Names(unknown));
     }
 
     private static string Text(JsonArray members, string name)
