@@ -248,7 +248,7 @@ namespace Radzen.Server
         }
 
         /// <summary>
-        /// Unlisted accessibilities, including ProtectedOrInternal, are reported as private.
+        /// Unlisted accessibilities are reported as private.
         /// </summary>
         private static string AccessOf(Accessibility accessibility)
         {
@@ -259,6 +259,8 @@ namespace Radzen.Server
                 case Accessibility.Protected:
                     return "protected";
                 case Accessibility.ProtectedAndInternal:
+                    return "private protected";
+                case Accessibility.ProtectedOrInternal:
                     return "protected internal";
                 case Accessibility.Internal:
                     return "internal";

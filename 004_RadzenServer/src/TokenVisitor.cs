@@ -49,9 +49,9 @@ namespace Radzen.Server
             {
                 return;
             }
-            // Tokens starting with a dollar sign are wrapped in parentheses so an interpolated
+            // C# tokens starting with a dollar sign are wrapped in parentheses so an interpolated
             // string stays one expression after the at sign.
-            if (node.Content.StartsWith("$"))
+            if (node.IsCSharp && node.Content.StartsWith("$"))
             {
                 builder.Append('(');
                 builder.Append(node.Content);

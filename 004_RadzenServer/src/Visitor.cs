@@ -225,9 +225,8 @@ namespace Radzen.Server
                 // skipped here. The matching directive attribute represents them instead.
                 if (attribute is HtmlAttributeIntermediateNode htmlAttribute && htmlAttribute.EventUpdatesAttributeName == null)
                 {
-                    // The annotation is read from the element node, not from the attribute, and
-                    // the attribute's own name is used when that annotation is missing.
-                    var attributeName = node.Annotations[ComponentMetadata.Common.OriginalAttributeName] as string ?? htmlAttribute.AttributeName;
+                    // The attribute's own name is used when it has no original-name annotation.
+                    var attributeName = htmlAttribute.Annotations[ComponentMetadata.Common.OriginalAttributeName] as string ?? htmlAttribute.AttributeName;
 
                     if (!attributeNames.Contains(attributeName))
                     {
@@ -1130,15 +1129,13 @@ namespace Radzen.Server
         }
 
         /// <summary>
-        /// The span is widened by one character on the left so that it covers the leading "@". The
-        /// line index is increased by 1 before the template-line check, which differs from the
-        /// other location writers.
+        /// The span is widened by one character on the left so that it covers the leading "@".
         /// </summary>
         protected void WriteLocation(CSharpExpressionIntermediateNode node)
         {
             if (node.Source != null)
             {
-                WriteStart(node.Source.Value.LineIndex + 1, node.Source.Value.CharacterIndex - 1);
+                WriteStart(node.Source.Value.LineIndex, node.Source.Value.CharacterIndex - 1);
                 writer.WriteNumber("line", node.Source.Value.LineIndex + line);
                 writer.WriteNumber("length", node.Source.Value.Length + 1);
             }
