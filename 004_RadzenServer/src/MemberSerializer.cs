@@ -23,11 +23,12 @@ namespace Radzen.Server
             if (targetType != null)
             {
                 // Resolution may append a probe tree to either compilation through ref, so the
-                // conversion check below uses the updated source compilation.
-                target = ResolveTypeSymbol(ref source, defaultNamespace, targetType)
-                         ?? ResolveTypeSymbol(ref project, defaultNamespace, targetType);
+                // conversion check below uses the updated source compilation. An unknown name
+                // resolves to an error type, which counts as unresolved.
+                target = ResolveTypeSymbol(ref source, defaultNamespace, targetType) is { TypeKind: not TypeKind.Error } resolved
+                         ? resolved : ResolveTypeSymbol(ref project, defaultNamespace, targetType);
 
-                if (target != null)
+                if (target != null && target.TypeKind != TypeKind.Error)
                 {
                     // The check asks whether a target value converts implicitly to the member
                     // type, not the reverse.
@@ -247,7 +248,7 @@ namespace Radzen.Server
         }
 
         /// <summary>
-        /// Unlisted accessibilities, including ProtectedOrInternal, are reported as private.
+        /// Unlisted accessibilities are reported as private.
         /// </summary>
         private static string AccessOf(Accessibility accessibility)
         {
@@ -258,6 +259,8 @@ namespace Radzen.Server
                 case Accessibility.Protected:
                     return "protected";
                 case Accessibility.ProtectedAndInternal:
+                    return "private protected";
+                case Accessibility.ProtectedOrInternal:
                     return "protected internal";
                 case Accessibility.Internal:
                     return "internal";
