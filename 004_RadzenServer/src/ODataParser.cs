@@ -302,9 +302,9 @@ namespace Radzen.Server
 
         private static ODataAction ToAction(IEdmModel edmModel, string @namespace, IEdmAction edmAction, IEdmEntityType? edmEntity = null)
         {
-            // Here the binding parameter is matched only by direct type equality. Unlike the
-            // function case, this check does not look at collection element types.
-            var parameters = edmAction.IsBound ? edmAction.Parameters.Where(p => p.Type.Definition != edmEntity) : edmAction.Parameters;
+            // As for functions, the binding parameter (the entity or a collection of it) is
+            // dropped, so only caller-supplied parameters are kept.
+            var parameters = edmAction.IsBound ? edmAction.Parameters.Where(p => !IsBound(p, edmEntity)) : edmAction.Parameters;
 
             return new ODataAction
             {

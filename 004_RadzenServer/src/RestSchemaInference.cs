@@ -109,9 +109,9 @@ public class RestSchemaInferrer
 
                             itemType = InferType(value);
 
-                            // Only a first element that is a dictionary reaches here as "object".
-                            // Arrays of primitives keep their scalar type name.
-                            if (itemType == "object")
+                            // Only a first element that is a dictionary gets a schema. Arrays of
+                            // primitives keep their scalar type name; null or an empty array stays "object".
+                            if (value is IDictionary<string, object>)
                             {
                                 var schema = InferSchema(array.GetValue(0));
 

@@ -12,6 +12,7 @@ public class ServicesTests(ServerFixture server)
         <edmx:Edmx Version="4.0" xmlns:edmx="http://docs.oasis-open.org/odata/ns/edmx"><edmx:DataServices><Schema Namespace="NW" xmlns="http://docs.oasis-open.org/odata/ns/edm">
         <EntityType Name="Category"><Key><PropertyRef Name="CategoryID"/></Key><Property Name="CategoryID" Type="Edm.Int32" Nullable="false"/><Property Name="CategoryName" Type="Edm.String"/><NavigationProperty Name="Products" Type="Collection(NW.Product)" Partner="Category"/></EntityType>
         <EntityType Name="Product"><Key><PropertyRef Name="ProductID"/></Key><Property Name="ProductID" Type="Edm.Int32" Nullable="false"/><Property Name="CategoryID" Type="Edm.Int32"/><NavigationProperty Name="Category" Type="NW.Category" Partner="Products"><ReferentialConstraint Property="CategoryID" ReferencedProperty="CategoryID"/></NavigationProperty></EntityType>
+        <Action Name="Discontinue" IsBound="true"><Parameter Name="products" Type="Collection(NW.Product)"/><Parameter Name="reason" Type="Edm.String"/></Action>
         <Function Name="TopProducts"><Parameter Name="count" Type="Edm.Int32" Nullable="false"/><ReturnType Type="Collection(NW.Product)"/></Function>
         <EntityContainer Name="C"><EntitySet Name="Categories" EntityType="NW.Category"/><EntitySet Name="Products" EntityType="NW.Product"/><FunctionImport Name="TopProducts" Function="NW.TopProducts"/></EntityContainer>
         </Schema></edmx:DataServices></edmx:Edmx>
@@ -31,6 +32,7 @@ public class ServicesTests(ServerFixture server)
         Assert.Equal("CategoryID:int*,CategoryName:string,Products:IEnumerable<Product>", Props(entities[0]));
         Assert.Equal("ProductID:int*,CategoryID:int?,Category:Category", Props(entities[1]));
         Assert.Equal("Products", (string)entities[1]["path"]);
+        Assert.Equal("Products/Discontinue(reason={reason}) reason", $"{entities[1]["actions"][0]["path"]} {string.Join(",", entities[1]["actions"][0]["parameters"].AsArray().Select(p => p["name"]))}");
         Assert.Equal("""[{"clrName":"Category","navigationClrName":"Products","clrType":null,"foreignKeys":["CategoryID"],"principalKeys":["CategoryID"],"tableClrName":"Product","principalTableClrName":"Category"}]""", entities[1]["relations"].ToJsonString(Relaxed));
         Assert.Equal("""[{"name":"TopProducts","path":"TopProducts(count={count})","parameters":[{"name":"count","type":"int","clrName":"count"}],"returnType":"SampleApp.Models.Northwind.IEnumerable<Product>"}]""", result["functions"].ToJsonString(Relaxed));
         Assert.Null(result["errors"]);
@@ -105,6 +107,9 @@ public class ServicesTests(ServerFixture server)
         Assert.Equal("""id/Id:{"ref":"int"},price/Price:{"ref":"double"},published/Published:{"ref":"bool"},createdAt/CreatedAt:{"ref":"DateTime"},author/Author:{"ref":"MyApp.Models.Author"},tags/Tags:{"items":{"ref":"string"}},comments/Comments:{"items":{"ref":"MyApp.Models.Comment"}}""", Schema("MyApp.Models.Post"));
         Assert.Equal("""name/Name:{"ref":"string"}""", Schema("MyApp.Models.Author"));
         Assert.Equal("""id/Id:{"ref":"int"},text/Text:{"ref":"string"}""", Schema("MyApp.Models.Comment"));
+
+        result = await server.PostJsonAsync("/inferSchemas", new { @namespace = "MyApp.Models", name = "Posts", data = JsonNode.Parse("""{"notes":[null],"grid":[[]]}""") });
+        Assert.Equal("""notes/Notes:{"items":{"ref":"object"}},grid/Grid:{"items":{"ref":"object"}}""", Schema("MyApp.Models.Post"));
     }
 
     [Fact]
