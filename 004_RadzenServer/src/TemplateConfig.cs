@@ -57,6 +57,9 @@ namespace Radzen.Server
                 Url = Url,
                 Icon = Icon,
                 Order = Order,
+                Transformations = Transformations,
+                Groups = Groups,
+                Rules = Rules,
                 Parameters = Parameters.ToDictionary(p => p.Key, p => p.Value.Copy()),
                 target = target
             };
@@ -578,11 +581,11 @@ namespace Radzen.Server
 
                                 if (action.Type == "add-wasm-startup-code")
                                 {
-                                    if (action.Value != null || action.Template != null)
+                                    // Without a client project there is no client startup, so the
+                                    // action is skipped, as add-wasm-service does.
+                                    if ((action.Value != null || action.Template != null) && clientCompilation != null)
                                     {
                                         var content = await GetActionContent(action, templateService, source);
-                                        // This passes clientCompilation without a null check.
-                                        // AddStartupCode then calls FindStartup on it.
                                         clientCompilation = await AddStartupCode(clientCompilation, writer, content, action.Namespaces, updatedFiles);
                                     }
                                 }
@@ -609,9 +612,7 @@ namespace Radzen.Server
                                     clientProjectChanged |= AddReference(clientProjectDocument, action);
                                 }
 
-                                // This passes the client document without a null check, unlike the
-                                // reference actions.
-                                if (action.Type == "enable-wasm-localization")
+                                if (action.Type == "enable-wasm-localization" && clientProjectDocument != null)
                                 {
                                     clientProjectChanged |= EnableWasmLocalization(clientProjectDocument);
                                 }
@@ -694,18 +695,18 @@ namespace Radzen.Server
 
                 foreach (var c in source)
                 {
+                    // When line is 0 the loop stops before the first character, so start is 0.
+                    // For later lines start lands one past the newline.
+                    if (line == lineNumber)
+                    {
+                        break;
+                    }
+
                     start++;
 
                     if (c == '\n')
                     {
                         lineNumber++;
-                    }
-
-                    // When line is 0 the loop stops after the first character, so start is 1
-                    // rather than 0. For later lines start lands one past the newline.
-                    if (line == lineNumber)
-                    {
-                        break;
                     }
                 }
 

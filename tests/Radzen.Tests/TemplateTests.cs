@@ -67,6 +67,13 @@ public class TemplateTests(ServerFixture server)
         Assert.Equal("@page \"/customers\"\n<PageTitle>Customers</PageTitle>\n\n<h1>Customers</h1>\n\n<ul>\n    <li>Id: int</li>\n    <li>Orders: IEnumerable&lt;Order&gt;</li>\n</ul>\n", File.ReadAllText(page));
         Assert.Contains("    <a href=\"counter\">Counter</a>\n    <a href=\"customers\">Customers</a>\n</nav>", File.ReadAllText(Path.Combine(sample, "Components", "Layout", "MainLayout.razor")));
         Assert.Equal(Path.Combine(sample, "SampleApp.csproj"), await built.Task.WaitAsync(TimeSpan.FromMinutes(3)));
+
+        var banner = Directory.CreateTempSubdirectory("radzen-tests").FullName;
+        Directory.CreateDirectory(Path.Combine(banner, ".radzen"));
+        File.WriteAllText(Path.Combine(banner, ".radzen", "template.json"), """{"parameters":{},"transformations":[{"actions":[{"type":"component","template":"Banner.partial.cshtml","include":["Components/Pages/Customers.razor"],"line":"0","column":"0","length":"0"}]}]}""");
+        File.WriteAllText(Path.Combine(banner, "Banner.partial.cshtml"), "<b/>\n");
+        await server.PostJsonAsync("/generate", new { source = banner, dest = sample, skipBuild = true, parameters = new { } });
+        Assert.StartsWith("<b/>\n@page \"/customers\"\n", File.ReadAllText(page));
     }
 
     [Fact]
