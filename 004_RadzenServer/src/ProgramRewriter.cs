@@ -258,8 +258,8 @@ namespace Radzen.Server
 
             // DescendantNodes includes nested statements, such as those inside blocks, lambdas or
             // if bodies, not only the top-level statements of the body. An expression-bodied
-            // method has a null Body, so this line throws for it.
-            var statements = ((BaseMethodDeclarationSyntax)main).Body.DescendantNodes().OfType<StatementSyntax>();
+            // method has a null Body, so its expression body is searched instead.
+            var statements = ((SyntaxNode)main.Body ?? main.ExpressionBody).DescendantNodes().OfType<StatementSyntax>();
 
             var configureServices = CreateConfigureMethod(compilation, model, statements, overrideLifeCycle);
 
@@ -272,7 +272,7 @@ namespace Radzen.Server
         {
             var model = compilation.GetSemanticModel(root.SyntaxTree);
 
-            var statements = ((BaseMethodDeclarationSyntax)configureServices).Body.DescendantNodes().OfType<StatementSyntax>();
+            var statements = ((SyntaxNode)configureServices.Body ?? configureServices.ExpressionBody).DescendantNodes().OfType<StatementSyntax>();
 
             // The generated method keeps the original modifiers and the ConfigureServices name but
             // gets the fixed (services, configuration) parameter list.

@@ -138,7 +138,7 @@ public class TemplateEngine
     {
         source = source.AsHostPath();
 
-        var config = await TemplateEngine.ReadConfigFileAsync(TemplateEngine.ConfigFile(source));
+        var config = await TemplateEngine.ReadConfigFileAsync(TemplateEngine.ConfigFile(source)) ?? throw new ArgumentException($"Cannot read {TemplateEngine.ConfigFile(source)}.");
 
         parameters = config.ApplyDefaults(parameters);
         config.InitMatchers();

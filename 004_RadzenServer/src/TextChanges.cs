@@ -41,7 +41,7 @@ internal static class TextChanges
 
             // Mirror case at the end: the new text ends in '\r' and the old text has '\n' just
             // past the span.
-            if (span.End < oldText.Length - 1 && newText[newText.Length - 1] == '\r' && oldText[span.End] == '\n')
+            if (span.End < oldText.Length && newText[newText.Length - 1] == '\r' && oldText[span.End] == '\n')
             {
                 span = TextSpan.FromBounds(span.Start, span.End + 1);
                 preserveLineEndingEnd = "\n";
