@@ -22,6 +22,7 @@ public class SolutionContext : IDisposable
     private IList<ProjectContext> projectContexts;
     private Action buildTask;
     private Action pendingBuildTask;
+    private readonly object buildLock = new();
     private CancellationTokenSource cancelTokenSource;
     private bool paused;
 
@@ -78,21 +79,25 @@ public class SolutionContext : IDisposable
     /// <summary>
     /// At most one build runs, with at most one queued behind it. Further requests made while one
     /// is already queued are dropped rather than replacing it. Every task passed here must end by
-    /// calling CompleteBuild, or the queue never drains.
+    /// calling CompleteBuild, or the queue never drains. Requests and completions come from
+    /// different threads, so both take the same lock.
     /// </summary>
     private void RequestBuild(Action task)
     {
-        if (buildTask == null)
+        lock (buildLock)
         {
-            buildTask = task;
-
-            buildTask.Invoke();
-        }
-        else
-        {
-            if (pendingBuildTask == null)
+            if (buildTask == null)
             {
-                pendingBuildTask = task;
+                buildTask = task;
+
+                buildTask.Invoke();
+            }
+            else
+            {
+                if (pendingBuildTask == null)
+                {
+                    pendingBuildTask = task;
+                }
             }
         }
     }
@@ -102,16 +107,19 @@ public class SolutionContext : IDisposable
     /// </summary>
     private void CompleteBuild()
     {
-        if (pendingBuildTask != null)
+        lock (buildLock)
         {
-            buildTask = pendingBuildTask;
-            pendingBuildTask = null;
+            if (pendingBuildTask != null)
+            {
+                buildTask = pendingBuildTask;
+                pendingBuildTask = null;
 
-            buildTask.Invoke();
-        }
-        else
-        {
-            buildTask = null;
+                buildTask.Invoke();
+            }
+            else
+            {
+                buildTask = null;
+            }
         }
     }
 
@@ -362,33 +370,40 @@ public class SolutionContext : IDisposable
 
     private void StopWatchingForChanges()
     {
-        foreach (var disposable in disposables)
+        // An open and the end of a build can stop and start watching at the same time.
+        lock (disposables)
         {
-            disposable.Dispose();
-        }
+            foreach (var disposable in disposables)
+            {
+                disposable.Dispose();
+            }
 
-        disposables.Clear();
+            disposables.Clear();
+        }
     }
 
     public void WatchForChanges()
     {
-        StopWatchingForChanges();
-
-        foreach (var projectContext in GetProjectContexts())
+        lock (disposables)
         {
-            var watcher = new FileSystemWatcher
+            StopWatchingForChanges();
+
+            foreach (var projectContext in GetProjectContexts())
             {
-                Path = projectContext.ProjectPath,
-                Filter = "*.*",
-                NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
-                EnableRaisingEvents = true,
-                IncludeSubdirectories = true
-            };
+                var watcher = new FileSystemWatcher
+                {
+                    Path = projectContext.ProjectPath,
+                    Filter = "*.*",
+                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
+                    EnableRaisingEvents = true,
+                    IncludeSubdirectories = true
+                };
 
-            var subscription = ObserveFileSystemChanges(watcher, projectContext);
+                var subscription = ObserveFileSystemChanges(watcher, projectContext);
 
-            disposables.Add(subscription);
-            disposables.Add(watcher);
+                disposables.Add(subscription);
+                disposables.Add(watcher);
+            }
         }
     }
 
