@@ -203,25 +203,25 @@ public class Generator
 
             foreach (Type t in propertyTypes.Concat(fieldTypes).Append(type))
             {
-                var _types = new List<Type>();
+                var typesToCollect = new List<Type>();
 
                 // Collection types themselves are not cached; only their element types are
                 // collected through the generic arguments or the array's element type.
                 if (!ReflectionHelper.IsEnumerable(t))
                 {
-                    _types.Add(t);
+                    typesToCollect.Add(t);
                 }
 
                 if (t.IsArray)
                 {
-                    _types.Insert(0, t.GetElementType()!);
+                    typesToCollect.Insert(0, t.GetElementType()!);
                 }
 
                 if (t.IsGenericType)
                 {
                     foreach (var arg in t.GetGenericArguments())
                     {
-                        _types.Insert(0, arg);
+                        typesToCollect.Insert(0, arg);
                     }
                 }
 
@@ -233,21 +233,21 @@ public class Generator
                     {
                         if (!ReflectionHelper.IsEnumerable(parameter.ParameterType))
                         {
-                            _types.Insert(0, parameter.ParameterType);
+                            typesToCollect.Insert(0, parameter.ParameterType);
                         }
                     }
                 }
 
-                foreach (Type _type in _types)
+                foreach (Type typeToCollect in typesToCollect)
                 {
-                    var t1 = Nullable.GetUnderlyingType(_type) ?? _type;
+                    var underlyingType = Nullable.GetUnderlyingType(typeToCollect) ?? typeToCollect;
 
                     // The set check stops recursion on self-referencing types.
-                    if (!IsKnownType(t1) && !t1.IsInterface && !t1.IsAbstract && !types.Contains(t1))
+                    if (!IsKnownType(underlyingType) && !underlyingType.IsInterface && !underlyingType.IsAbstract && !types.Contains(underlyingType))
                     {
-                        types.Add(t1);
+                        types.Add(underlyingType);
 
-                        Collect(t1);
+                        Collect(underlyingType);
                     }
                 }
             }
@@ -317,11 +317,11 @@ public class Generator
                     }
                 }
 
-                result[type] = (IList)typeInstances;
+                result[type] = typeInstances;
 
                 // Adding to the shared cache before filling members lets nested lookups of the
                 // same type reuse these instances.
-                cache.Add(type, (IList)typeInstances);
+                cache.Add(type, typeInstances);
             }
         }
 
