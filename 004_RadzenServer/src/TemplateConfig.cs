@@ -34,7 +34,7 @@ namespace Radzen.Server
         public string Icon { get; set; }
         public int Order { get; set; }
         public IEnumerable<Transformation> Transformations { get; set; }
-        public IEnumerable<TemplateParamegerGroup> Groups { get; set; }
+        public IEnumerable<TemplateParameterGroup> Groups { get; set; }
         public IEnumerable<Rule> Rules { get; set; }
         public IDictionary<string, TemplateParameter> Parameters { get; set; }
 
