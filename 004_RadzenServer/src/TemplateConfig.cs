@@ -147,22 +147,22 @@ namespace Radzen.Server
             }
 
             var model = compilation.GetSemanticModel(startup);
-            var newSytaxTree = startup.AddConfigure(model, code, selector);
+            var newSyntaxTree = startup.AddConfigure(model, code, selector);
 
             if (namespaces != null)
             {
                 foreach (var @namespace in namespaces)
                 {
-                    newSytaxTree = newSytaxTree.AddImport(Interpolate(@namespace));
+                    newSyntaxTree = newSyntaxTree.AddImport(Interpolate(@namespace));
                 }
             }
             // The tree is written and recompiled only when AddConfigure or AddImport returned a
             // different instance. An unchanged tree counts as no edit.
-            if (newSytaxTree != startup)
+            if (newSyntaxTree != startup)
             {
-                compilation = compilation.ReplaceSyntaxTree(startup, newSytaxTree);
-                await writer.WriteFileAsync(newSytaxTree.FilePath, newSytaxTree.ToString(), true);
-                updatedFiles.Add(newSytaxTree.FilePath);
+                compilation = compilation.ReplaceSyntaxTree(startup, newSyntaxTree);
+                await writer.WriteFileAsync(newSyntaxTree.FilePath, newSyntaxTree.ToString(), true);
+                updatedFiles.Add(newSyntaxTree.FilePath);
             }
             return compilation;
         }
@@ -176,12 +176,12 @@ namespace Radzen.Server
                 throw new ApplicationException("Cannot find the startup of the application.");
             }
 
-            var newSytaxTree = startup.DeleteCode(code);
-            if (newSytaxTree != startup)
+            var newSyntaxTree = startup.DeleteCode(code);
+            if (newSyntaxTree != startup)
             {
-                compilation = compilation.ReplaceSyntaxTree(startup, newSytaxTree);
-                await writer.WriteFileAsync(newSytaxTree.FilePath, newSytaxTree.ToString(), true);
-                updatedFiles.Add(newSytaxTree.FilePath);
+                compilation = compilation.ReplaceSyntaxTree(startup, newSyntaxTree);
+                await writer.WriteFileAsync(newSyntaxTree.FilePath, newSyntaxTree.ToString(), true);
+                updatedFiles.Add(newSyntaxTree.FilePath);
             }
             return compilation;
         }
@@ -274,21 +274,21 @@ namespace Radzen.Server
             }
 
             var model = compilation.GetSemanticModel(startup);
-            var newSytaxTree = startup.AddUse(model, code, before, after);
+            var newSyntaxTree = startup.AddUse(model, code, before, after);
 
             if (namespaces != null)
             {
                 foreach (var @namespace in namespaces)
                 {
-                    newSytaxTree = newSytaxTree.AddImport(Interpolate(@namespace));
+                    newSyntaxTree = newSyntaxTree.AddImport(Interpolate(@namespace));
                 }
             }
 
-            if (newSytaxTree != startup)
+            if (newSyntaxTree != startup)
             {
-                compilation = compilation.ReplaceSyntaxTree(startup, newSytaxTree);
-                await writer.WriteFileAsync(newSytaxTree.FilePath, newSytaxTree.ToString(), true);
-                updatedFiles.Add(newSytaxTree.FilePath);
+                compilation = compilation.ReplaceSyntaxTree(startup, newSyntaxTree);
+                await writer.WriteFileAsync(newSyntaxTree.FilePath, newSyntaxTree.ToString(), true);
+                updatedFiles.Add(newSyntaxTree.FilePath);
             }
             return compilation;
         }
