@@ -1204,11 +1204,11 @@ namespace Radzen.Server
                                     var newElement = (JsonElement)kvp.Value;
                                     var newConfig = JsonSerializer.Deserialize<Dictionary<string, object>>(newElement, options);
 
-                                    foreach (var kvpValue in newConfig)
+                                    foreach (var newEntry in newConfig)
                                     {
-                                        if (!existingConfig.ContainsKey(kvpValue.Key) || force)
+                                        if (!existingConfig.ContainsKey(newEntry.Key) || force)
                                         {
-                                            existingConfig[kvpValue.Key] = kvpValue.Value;
+                                            existingConfig[newEntry.Key] = newEntry.Value;
                                             updated = true;
                                         }
                                     }
@@ -1254,13 +1254,13 @@ namespace Radzen.Server
         public IDictionary<string, object> ApplyDefaults(IDictionary<string, object> input)
         {
             var settings = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
-            var input2 = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
+            var caseInsensitiveInput = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
 
             foreach (var item in input)
             {
                 // Add throws if the input holds two keys that differ only in case, because the
                 // copy uses a case-insensitive comparer.
-                input2.Add(item.Key, item.Value);
+                caseInsensitiveInput.Add(item.Key, item.Value);
             }
 
             foreach (var parameter in Parameters)
@@ -1270,7 +1270,7 @@ namespace Radzen.Server
 
                 // Defaults skip both the conversion and the allowed-values check; only supplied
                 // values are converted and checked.
-                if (!input2.TryGetValue(parameter.Key, out value))
+                if (!caseInsensitiveInput.TryGetValue(parameter.Key, out value))
                 {
                     value = config.Default;
                 }
