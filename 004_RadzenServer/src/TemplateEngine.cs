@@ -38,9 +38,9 @@ public class TemplateEngine
 
         // Only directories named .radzen are enumerated here. Their parent folder is the template
         // root, and that root is used as the dictionary key.
-        foreach (var configFile in Directory.EnumerateDirectories(TemplatePath, ".radzen", SearchOption.AllDirectories))
+        foreach (var configDirectory in Directory.EnumerateDirectories(TemplatePath, ".radzen", SearchOption.AllDirectories))
         {
-            var directory = Path.GetDirectoryName(configFile);
+            var directory = Path.GetDirectoryName(configDirectory);
             
             var config = await GetConfig(directory);
 
