@@ -158,12 +158,12 @@ public class TemplateEngine
         // no project context, compilation is null and security stays false.
         var security = legacy && compilation?.GetTypeByMetadataName(main?.Context?.DefaultRootNamespace + ".SecurityService") != null;
 
-        async Task FindFilesAsync(string file)
+        async Task ProcessFileAsync(string file)
         {
-            var destFileName = Path.GetRelativePath(source, file);
+            var relativeFileName = Path.GetRelativePath(source, file);
 
             // Template metadata under .radzen and partial views are never written into the output.
-            if (destFileName.Contains(".radzen") || destFileName.EndsWith(".partial.cshtml"))
+            if (relativeFileName.Contains(".radzen") || relativeFileName.EndsWith(".partial.cshtml"))
             {
                 return;
             }
@@ -171,7 +171,7 @@ public class TemplateEngine
             // Evaluate may call this callback zero or more times per source file, once for each
             // destination name it resolves. When several files match ShouldOpen, the last one
             // written wins.
-            await config.Evaluate(source, destFileName, async (destFileName) => {
+            await config.Evaluate(source, relativeFileName, async (destFileName) => {
                 destFileName = Path.Combine(dest, destFileName);
 
                 var success = await Output(client ?? server, file, destFileName, overwrite, parameters, security);
@@ -190,7 +190,7 @@ public class TemplateEngine
 
         foreach (var file in files)
         {
-            await FindFilesAsync(file);
+            await ProcessFileAsync(file);
         }
 
         if (config.Transformations != null)
