@@ -101,8 +101,8 @@ public class TemplateService
             return source;
         }
 
-        var pages = Regex.Matches(source, @"^@page.*$\n?", RegexOptions.Multiline);
-        var index = pages.Count > 0 ? pages[^1].Index + pages[^1].Length : 0;
+        var pageDirectives = Regex.Matches(source, @"^@page.*$\n?", RegexOptions.Multiline);
+        var index = pageDirectives.Count > 0 ? pageDirectives[^1].Index + pageDirectives[^1].Length : 0;
 
         return source.Insert(index, (index > 0 && source[index - 1] != '\n' ? "\n" : "") + "@attribute [Authorize]\n");
     }
