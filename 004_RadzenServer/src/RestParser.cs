@@ -115,7 +115,7 @@ public static class RestParser
         var body = string.Concat(method.DeclaringSyntaxReferences.Select(r => r.GetSyntax().ToString()));
         // The verb is the first HttpMethod.X or HttpClient call such as GetFromJsonAsync or PostAsync.
         var verb = Regex.Match(body, @"HttpMethod\.(\w+)|\.(Get|Post|Put|Delete|Patch)\w*Async\b");
-        var query = path.IndexOf('?') < 0 ? path.Length : path.IndexOf('?');
+        var queryStart = path.IndexOf('?') < 0 ? path.Length : path.IndexOf('?');
         var result = method.ReturnType is INamedTypeSymbol { Name: "Task", TypeArguments.Length: 1 } task ? task.TypeArguments[0] : null;
 
         return new RestMethod
@@ -130,7 +130,7 @@ public static class RestParser
                 Name = p.Name,
                 ClrName = p.Name,
                 ClrType = p.Type.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat),
-                Type = Regex.Match(path, $@"\{{[^}}]*\b{p.Name}\b") is { Success: true } hole ? (hole.Index < query ? RestParameterType.Path : RestParameterType.Query) : RestParameterType.Body
+                Type = Regex.Match(path, $@"\{{[^}}]*\b{p.Name}\b") is { Success: true } hole ? (hole.Index < queryStart ? RestParameterType.Path : RestParameterType.Query) : RestParameterType.Body
             }).ToList(),
             Responses = result == null ? new List<RestResponse>() : new List<RestResponse> { new RestResponse { StatusCode = 200, Schema = ToSchema(result, schemas) } }
         };
