@@ -89,12 +89,12 @@ public class RestSchemaInferrer
         ISchemaReference schemaReference = null;
 
         // Nested objects are registered in schemas before the property that refers to them is
-        // added. The cast throws if obj is not a string-keyed dictionary.
-        RestSchemaProperty[] InferSchema(object obj)
+        // added. The cast throws if sample is not a string-keyed dictionary.
+        RestSchemaProperty[] InferSchema(object sample)
         {
             var properties = new List<RestSchemaProperty>();
 
-            foreach (var entry in (IDictionary<string, object>)obj)
+            foreach (var entry in (IDictionary<string, object>)sample)
             {
                 ISchemaReference schemaProperty;
 
