@@ -96,7 +96,7 @@ public class RestSchemaInferrer
 
             foreach (var entry in (IDictionary<string, object>)sample)
             {
-                ISchemaReference schemaProperty;
+                ISchemaReference propertySchema;
 
                 switch (entry.Value)
                 {
@@ -132,7 +132,7 @@ public class RestSchemaInferrer
                             }
                         }
 
-                        schemaProperty = new RestSchemaCollectionReference
+                        propertySchema = new RestSchemaCollectionReference
                         {
                             Items = new RestSchemaReference { Ref = itemType }
                         };
@@ -153,14 +153,14 @@ public class RestSchemaInferrer
                             };
                         }
 
-                        schemaProperty = new RestSchemaReference
+                        propertySchema = new RestSchemaReference
                         {
                             Ref = schemaName
                         };
                         
                         break;
                     default:
-                        schemaProperty = new RestSchemaReference
+                        propertySchema = new RestSchemaReference
                         {
                             Ref = InferType(entry.Value)
                         };
@@ -171,7 +171,7 @@ public class RestSchemaInferrer
                 {
                     Name = entry.Key,
                     ClrName = GetPropertyName(entry.Key),
-                    Schema = schemaProperty
+                    Schema = propertySchema
                 });
             }
 
