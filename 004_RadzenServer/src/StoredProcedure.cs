@@ -63,13 +63,13 @@ WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME != '' AND CHARINDEX('aspnet',R
             {
                 while (reader.Read())
                 {
-                    var Schema = reader["ROUTINE_SCHEMA"].ToString();
-                    var Name = reader["ROUTINE_NAME"].ToString();
+                    var schema = reader["ROUTINE_SCHEMA"].ToString();
+                    var name = reader["ROUTINE_NAME"].ToString();
 
                     // SchemaAndName joins the schema and the name, each with its first letter
                     // upper-cased. For example dbo and getOrders give "DboGetOrders" before
                     // TrimAll.
-                    result.Add(new StoredProcedure() { Schema = Schema, Name = Name, SchemaAndName = Template.TrimAll(Schema.UpperFirst() + Name.UpperFirst()) });
+                    result.Add(new StoredProcedure() { Schema = schema, Name = name, SchemaAndName = Template.TrimAll(schema.UpperFirst() + name.UpperFirst()) });
                 }
             }
             });
