@@ -158,11 +158,11 @@ WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME != '' AND CHARINDEX('aspnet',R
             {
                 while (reader.Read())
                 {
-                    var parameterName = reader["name"].ToString();
+                    var columnName = reader["name"].ToString();
                     var dataType = reader["system_type_name"].ToString();
                     var nullable = (bool)reader["is_nullable"];
 
-                    result.Add(new StoredProcedureResultProperty() { Name = parameterName, Type = dataType, ClrType = dataType.ToClrType(nullable)});
+                    result.Add(new StoredProcedureResultProperty() { Name = columnName, Type = dataType, ClrType = dataType.ToClrType(nullable)});
                 }
             }
             });
