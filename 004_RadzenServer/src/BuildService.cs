@@ -83,9 +83,9 @@ public class BuildService : IDisposable
                     throw new Exception("Android SDK location is not specified.");
                 }
 
-                var emuProcess = ProcessRunner.Exec(Path.Join(androidSdkRoot, "emulator", "emulator"), "-list-avds");
+                var virtualDevices = ProcessRunner.Exec(Path.Join(androidSdkRoot, "emulator", "emulator"), "-list-avds");
                 // Uses the first listed virtual device.
-                var virtualDeviceName = emuProcess.Split(Environment.NewLine).FirstOrDefault();
+                var virtualDeviceName = virtualDevices.Split(Environment.NewLine).FirstOrDefault();
                 if (string.IsNullOrEmpty(virtualDeviceName))
                 {
                     throw new Exception("No Android Virtual Device found. Please create one.");
