@@ -89,14 +89,14 @@ public class RestSchemaInferrer
         ISchemaReference schemaReference = null;
 
         // Nested objects are registered in schemas before the property that refers to them is
-        // added. The cast throws if obj is not a string-keyed dictionary.
-        RestSchemaProperty[] InferSchema(object obj)
+        // added. The cast throws if sample is not a string-keyed dictionary.
+        RestSchemaProperty[] InferSchema(object sample)
         {
             var properties = new List<RestSchemaProperty>();
 
-            foreach (var entry in (IDictionary<string, object>)obj)
+            foreach (var entry in (IDictionary<string, object>)sample)
             {
-                ISchemaReference schemaProperty;
+                ISchemaReference propertySchema;
 
                 switch (entry.Value)
                 {
@@ -132,7 +132,7 @@ public class RestSchemaInferrer
                             }
                         }
 
-                        schemaProperty = new RestSchemaCollectionReference
+                        propertySchema = new RestSchemaCollectionReference
                         {
                             Items = new RestSchemaReference { Ref = itemType }
                         };
@@ -153,14 +153,14 @@ public class RestSchemaInferrer
                             };
                         }
 
-                        schemaProperty = new RestSchemaReference
+                        propertySchema = new RestSchemaReference
                         {
                             Ref = schemaName
                         };
                         
                         break;
                     default:
-                        schemaProperty = new RestSchemaReference
+                        propertySchema = new RestSchemaReference
                         {
                             Ref = InferType(entry.Value)
                         };
@@ -171,7 +171,7 @@ public class RestSchemaInferrer
                 {
                     Name = entry.Key,
                     ClrName = GetPropertyName(entry.Key),
-                    Schema = schemaProperty
+                    Schema = propertySchema
                 });
             }
 

@@ -34,7 +34,7 @@ namespace Radzen.Server
         public string Icon { get; set; }
         public int Order { get; set; }
         public IEnumerable<Transformation> Transformations { get; set; }
-        public IEnumerable<TemplateParamegerGroup> Groups { get; set; }
+        public IEnumerable<TemplateParameterGroup> Groups { get; set; }
         public IEnumerable<Rule> Rules { get; set; }
         public IDictionary<string, TemplateParameter> Parameters { get; set; }
 
@@ -147,22 +147,22 @@ namespace Radzen.Server
             }
 
             var model = compilation.GetSemanticModel(startup);
-            var newSytaxTree = startup.AddConfigure(model, code, selector);
+            var newSyntaxTree = startup.AddConfigure(model, code, selector);
 
             if (namespaces != null)
             {
                 foreach (var @namespace in namespaces)
                 {
-                    newSytaxTree = newSytaxTree.AddImport(Interpolate(@namespace));
+                    newSyntaxTree = newSyntaxTree.AddImport(Interpolate(@namespace));
                 }
             }
             // The tree is written and recompiled only when AddConfigure or AddImport returned a
             // different instance. An unchanged tree counts as no edit.
-            if (newSytaxTree != startup)
+            if (newSyntaxTree != startup)
             {
-                compilation = compilation.ReplaceSyntaxTree(startup, newSytaxTree);
-                await writer.WriteFileAsync(newSytaxTree.FilePath, newSytaxTree.ToString(), true);
-                updatedFiles.Add(newSytaxTree.FilePath);
+                compilation = compilation.ReplaceSyntaxTree(startup, newSyntaxTree);
+                await writer.WriteFileAsync(newSyntaxTree.FilePath, newSyntaxTree.ToString(), true);
+                updatedFiles.Add(newSyntaxTree.FilePath);
             }
             return compilation;
         }
@@ -176,12 +176,12 @@ namespace Radzen.Server
                 throw new ApplicationException("Cannot find the startup of the application.");
             }
 
-            var newSytaxTree = startup.DeleteCode(code);
-            if (newSytaxTree != startup)
+            var newSyntaxTree = startup.DeleteCode(code);
+            if (newSyntaxTree != startup)
             {
-                compilation = compilation.ReplaceSyntaxTree(startup, newSytaxTree);
-                await writer.WriteFileAsync(newSytaxTree.FilePath, newSytaxTree.ToString(), true);
-                updatedFiles.Add(newSytaxTree.FilePath);
+                compilation = compilation.ReplaceSyntaxTree(startup, newSyntaxTree);
+                await writer.WriteFileAsync(newSyntaxTree.FilePath, newSyntaxTree.ToString(), true);
+                updatedFiles.Add(newSyntaxTree.FilePath);
             }
             return compilation;
         }
@@ -274,21 +274,21 @@ namespace Radzen.Server
             }
 
             var model = compilation.GetSemanticModel(startup);
-            var newSytaxTree = startup.AddUse(model, code, before, after);
+            var newSyntaxTree = startup.AddUse(model, code, before, after);
 
             if (namespaces != null)
             {
                 foreach (var @namespace in namespaces)
                 {
-                    newSytaxTree = newSytaxTree.AddImport(Interpolate(@namespace));
+                    newSyntaxTree = newSyntaxTree.AddImport(Interpolate(@namespace));
                 }
             }
 
-            if (newSytaxTree != startup)
+            if (newSyntaxTree != startup)
             {
-                compilation = compilation.ReplaceSyntaxTree(startup, newSytaxTree);
-                await writer.WriteFileAsync(newSytaxTree.FilePath, newSytaxTree.ToString(), true);
-                updatedFiles.Add(newSytaxTree.FilePath);
+                compilation = compilation.ReplaceSyntaxTree(startup, newSyntaxTree);
+                await writer.WriteFileAsync(newSyntaxTree.FilePath, newSyntaxTree.ToString(), true);
+                updatedFiles.Add(newSyntaxTree.FilePath);
             }
             return compilation;
         }
@@ -1204,11 +1204,11 @@ namespace Radzen.Server
                                     var newElement = (JsonElement)kvp.Value;
                                     var newConfig = JsonSerializer.Deserialize<Dictionary<string, object>>(newElement, options);
 
-                                    foreach (var kvpValue in newConfig)
+                                    foreach (var newEntry in newConfig)
                                     {
-                                        if (!existingConfig.ContainsKey(kvpValue.Key) || force)
+                                        if (!existingConfig.ContainsKey(newEntry.Key) || force)
                                         {
-                                            existingConfig[kvpValue.Key] = kvpValue.Value;
+                                            existingConfig[newEntry.Key] = newEntry.Value;
                                             updated = true;
                                         }
                                     }
@@ -1254,13 +1254,13 @@ namespace Radzen.Server
         public IDictionary<string, object> ApplyDefaults(IDictionary<string, object> input)
         {
             var settings = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
-            var input2 = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
+            var caseInsensitiveInput = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
 
             foreach (var item in input)
             {
                 // Add throws if the input holds two keys that differ only in case, because the
                 // copy uses a case-insensitive comparer.
-                input2.Add(item.Key, item.Value);
+                caseInsensitiveInput.Add(item.Key, item.Value);
             }
 
             foreach (var parameter in Parameters)
@@ -1270,7 +1270,7 @@ namespace Radzen.Server
 
                 // Defaults skip both the conversion and the allowed-values check; only supplied
                 // values are converted and checked.
-                if (!input2.TryGetValue(parameter.Key, out value))
+                if (!caseInsensitiveInput.TryGetValue(parameter.Key, out value))
                 {
                     value = config.Default;
                 }
