@@ -28,7 +28,7 @@ namespace Radzen.Server {
         }
 
         [HttpPost("/connectionStrings")]
-        public IActionResult ConnectionStrngs([FromBody] Request request) {
+        public IActionResult ConnectionStrings([FromBody] Request request) {
             build.Stop();
 
             var result = compiler.GetConnectionStrings(request.FileName);
@@ -96,7 +96,7 @@ namespace Radzen.Server {
         }
 
         [HttpPost("symbols")]
-        public async Task<IActionResult> Methods([FromBody] SymbolsRequest request) {
+        public async Task<IActionResult> Symbols([FromBody] SymbolsRequest request) {
             var result = await compiler.GetSymbols(request.FileName, request.Token, request.Filter, request.Offset, request.Source);
 
             var options = new JsonSerializerOptions {
@@ -274,9 +274,9 @@ namespace Radzen.Server {
 
         [HttpPost("/databases")]
         public async Task<IActionResult> Databases([FromBody] Request request) {
-            var openApiServices = await compiler.GetDatabases(request.FileName);
+            var databases = await compiler.GetDatabases(request.FileName);
 
-            return Json(openApiServices);
+            return Json(databases);
         }
 
         [HttpPost("/odata")]
@@ -627,7 +627,7 @@ namespace Radzen.Server {
         }
 
         [HttpPost("/saveLocalization")]
-        public async Task<IActionResult> SaveLocalizatoin([FromBody] LocalizationRequest request) {
+        public async Task<IActionResult> SaveLocalization([FromBody] LocalizationRequest request) {
             await compiler.SaveLocalization(request);
 
             return Ok();
@@ -700,7 +700,7 @@ namespace Radzen.Server {
         }
 
         [HttpPost("/odataServices")]
-        public IActionResult GetOOataServices([FromBody] Request request) {
+        public IActionResult GetODataServices([FromBody] Request request) {
             try {
                 var services = compiler.GetODataServices(request.FileName);
 
