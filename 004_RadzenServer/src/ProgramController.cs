@@ -68,7 +68,7 @@ namespace Radzen.Server {
         }
 
         [HttpPost("minimize")]
-        public async Task<IActionResult> Minimize([FromBody]MiminizeRequest request) {
+        public async Task<IActionResult> Minimize([FromBody]MinimizeRequest request) {
             var value = await compiler.MinimizeType(request.FileName, request.Type);
 
             return Content(value);

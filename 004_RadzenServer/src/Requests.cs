@@ -125,7 +125,7 @@ namespace Radzen.Server
         public string FileName { get; set; }
     }
 
-    public class MiminizeRequest
+    public class MinimizeRequest
     {
         public string FileName { get; set; }
         public string Type { get; set; }
