@@ -10,16 +10,16 @@ using Radzen.Design;
 namespace Radzen.Server {
     public class ProgramController : Controller {
         private readonly ILogger logger;
-        private readonly SolutionFacade compiler;
+        private readonly SolutionFacade facade;
         private readonly DatabaseService databaseService;
         private readonly TemplateEngine templateEngine;
         private readonly Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime;
         private readonly BuildService build;
         private readonly DeployService deploy;
 
-        public ProgramController(ILogger logger, SolutionFacade compiler, DatabaseService databaseService, TemplateEngine templateEngine, Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime, BuildService build, DeployService deploy) {
+        public ProgramController(ILogger logger, SolutionFacade facade, DatabaseService databaseService, TemplateEngine templateEngine, Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime, BuildService build, DeployService deploy) {
             this.logger = logger;
-            this.compiler = compiler;
+            this.facade = facade;
             this.databaseService = databaseService;
             this.templateEngine = templateEngine;
             this.lifetime = lifetime;
@@ -31,7 +31,7 @@ namespace Radzen.Server {
         public IActionResult ConnectionStrings([FromBody] Request request) {
             build.Stop();
 
-            var result = compiler.GetConnectionStrings(request.FileName);
+            var result = facade.GetConnectionStrings(request.FileName);
 
             return Ok(result);
         }
@@ -69,35 +69,35 @@ namespace Radzen.Server {
 
         [HttpPost("minimize")]
         public async Task<IActionResult> Minimize([FromBody]MinimizeRequest request) {
-            var value = await compiler.MinimizeType(request.FileName, request.Type);
+            var value = await facade.MinimizeType(request.FileName, request.Type);
 
             return Content(value);
         }
 
         [HttpPost("infer")]
         public async Task<IActionResult> Infer([FromBody] InferRequest request) {
-            var value = await compiler.InferType(request.FileName, request.Value);
+            var value = await facade.InferType(request.FileName, request.Value);
 
             return Content(value);
         }
         
         [HttpPost("inferGeneric")]
         public async Task<IActionResult> InferGeneric([FromBody] InferGenericRequest request) {
-            var value = await compiler.InferGeneric(request.FileName, request.Value, request.Name);
+            var value = await facade.InferGeneric(request.FileName, request.Value, request.Name);
 
             return Content(value);
         }
 
         [HttpPost("relatedFiles")]
         public async Task<IActionResult> RelatedFiles([FromBody] MethodsRequest request) {
-            var result = await compiler.GetRelatedFiles(request.FileName);
+            var result = await facade.GetRelatedFiles(request.FileName);
 
             return Json(result);
         }
 
         [HttpPost("symbols")]
         public async Task<IActionResult> Symbols([FromBody] SymbolsRequest request) {
-            var result = await compiler.GetSymbols(request.FileName, request.Token, request.Filter, request.Offset, request.Source);
+            var result = await facade.GetSymbols(request.FileName, request.Token, request.Filter, request.Offset, request.Source);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -112,7 +112,7 @@ namespace Radzen.Server {
 
         [HttpPost("symbolsOf")]
         public async Task<IActionResult> GetSymbols([FromBody] GetPropertiesRequest request) {
-            var result = await compiler.GetSymbols(request.Type);
+            var result = await facade.GetSymbols(request.Type);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -127,7 +127,7 @@ namespace Radzen.Server {
 
         [HttpPost("collectionSymbols")]
         public async Task<IActionResult> CollectionSymbols([FromBody] Request request) {
-            var result = await compiler.GetCollectionSymbols(request.FileName);
+            var result = await facade.GetCollectionSymbols(request.FileName);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -144,7 +144,7 @@ namespace Radzen.Server {
         public async Task<IActionResult> DeploymentProfiles([FromBody] Request request) {
             var templates = await TemplateEngine.GetTemplates(new[] {"deploy"});
 
-            var result = await compiler.GetDeploymentProfiles(request.FileName, templates.Values);
+            var result = await facade.GetDeploymentProfiles(request.FileName, templates.Values);
 
             return Json(result);
         }
@@ -169,21 +169,21 @@ namespace Radzen.Server {
 
         [HttpPost("methods")]
         public async Task<IActionResult> Methods([FromBody] MethodsRequest request) {
-            var result = await compiler.GetMethods(request.FileName);
+            var result = await facade.GetMethods(request.FileName);
 
             return Json(result);
         }
 
         [HttpPost("overrides")]
         public async Task<IActionResult> Overrides([FromBody] MethodsRequest request) {
-            var result = await compiler.GetOverrides(request.FileName);
+            var result = await facade.GetOverrides(request.FileName);
 
             return Json(result);
         }
 
         [HttpPost("members")]
         public async Task<IActionResult> Members([FromBody] MembersRequest request) {
-            var result = await compiler.GetMembers(request.FileName, request.Filter);
+            var result = await facade.GetMembers(request.FileName, request.Filter);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -197,7 +197,7 @@ namespace Radzen.Server {
 
         [HttpPost("statements")]
         public async Task<IActionResult> Statements([FromBody] StatementsRequest request) {
-            var result = await compiler.GetStatements(request.FileName, request.Method);
+            var result = await facade.GetStatements(request.FileName, request.Method);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -213,7 +213,7 @@ namespace Radzen.Server {
         [HttpPost("/openProject")]
         public async Task<IActionResult> OpenProject([FromBody] OpenApplicationRequest request) {
             try {
-                var result = await compiler.LoadProject(request.FileName, request.OverrideLifeCycle, false);
+                var result = await facade.LoadProject(request.FileName, request.OverrideLifeCycle, false);
 
                 return Json(result);
             } catch (ApplicationException ex) {
@@ -226,7 +226,7 @@ namespace Radzen.Server {
         [HttpPost("/changeFramework")]
         public IActionResult ChangeFramework([FromBody] ChangeFrameworkRequest request) {
             try {
-                compiler.ChangeFramework(request.FileName, request.Framework, request.OverrideLifeCycle);
+                facade.ChangeFramework(request.FileName, request.Framework, request.OverrideLifeCycle);
 
                 return Ok();
             } catch (ApplicationException ex) {
@@ -239,7 +239,7 @@ namespace Radzen.Server {
         [HttpPost("/dir")]
         public IActionResult Dir([FromBody] ReadDirectoryRequest request) {
             try {
-                var result = compiler.Context.GetDirectory(request.Path);
+                var result = facade.Context.GetDirectory(request.Path);
 
                 return Json(result);
             } catch (ApplicationException ex) {
@@ -250,7 +250,7 @@ namespace Radzen.Server {
         [HttpPost("/openFile")]
         public async Task<IActionResult> OpenFile([FromBody] OpenFileRequest request) {
             try {
-                var value = await compiler.OpenFileAsync(request.FileName, request.Cache);
+                var value = await facade.OpenFileAsync(request.FileName, request.Cache);
 
                 return Content(value);
             } catch (ApplicationException ex) {
@@ -260,91 +260,91 @@ namespace Radzen.Server {
 
         [HttpPost("/updateFile")]
         public IActionResult UpdateFile([FromBody] SaveFileRequest request) {
-            compiler.UpdateFile(request.FileName, request.Source);
+            facade.UpdateFile(request.FileName, request.Source);
 
             return Ok();
         }
 
         [HttpPost("/assets")]
         public IActionResult Assets([FromBody] GetThemeRequest request) {
-            var assets = compiler.GetAssets(request.FileName, request.WWWRoot);
+            var assets = facade.GetAssets(request.FileName, request.WWWRoot);
 
             return Json(assets);
         }
 
         [HttpPost("/databases")]
         public async Task<IActionResult> Databases([FromBody] Request request) {
-            var databases = await compiler.GetDatabases(request.FileName);
+            var databases = await facade.GetDatabases(request.FileName);
 
             return Json(databases);
         }
 
         [HttpPost("/odata")]
         public IActionResult InferOData([FromBody] InferODataRequest request) {
-            var value = compiler.InferOData(request.Name, request.Data);
+            var value = facade.InferOData(request.Name, request.Data);
 
             return Json(value);
         }
 
         [HttpPost("/openapi")]
         public IActionResult InferOpenApi([FromBody] InferOpenApiRequest request) {
-            var value = compiler.InferOpenApi(request.Name, request.SpecificationUrl, request.Data);
+            var value = facade.InferOpenApi(request.Name, request.SpecificationUrl, request.Data);
 
             return Json(value);
         }
 
         [HttpPost("/images")]
         public IActionResult Images([FromBody] Request request) {
-            var images = compiler.GetImages();
+            var images = facade.GetImages();
 
             return Json(images);
         }
 
         [HttpPost("/closeFile")]
         public IActionResult CloseFile([FromBody] OpenFileRequest request) {
-            compiler.CloseFile(request.FileName);
+            facade.CloseFile(request.FileName);
 
             return Ok();
         }
 
         [HttpPost("/saveFile")]
         public async Task<IActionResult> SaveFile([FromBody] SaveFileRequest request) {
-            await compiler.SaveFile(request.FileName, request.Source);
+            await facade.SaveFile(request.FileName, request.Source);
 
             return Ok();
         }
 
         [HttpPost("/complete")]
         public async Task<IActionResult> Complete([FromBody] CompletionRequest request) {
-            var items = await compiler.Complete(request);
+            var items = await facade.Complete(request);
 
             return Ok(items);
         }
 
         [HttpPost("/signature")]
         public async Task<IActionResult> Signature([FromBody] SignatureRequest request) {
-            var items = await compiler.Signature(request);
+            var items = await facade.Signature(request);
 
             return Ok(items);
         }
 
         [HttpPost("/quickInfo")]
         public async Task<IActionResult> QuickInfo([FromBody] SignatureRequest request) {
-            var items = await compiler.QuickInfo(request);
+            var items = await facade.QuickInfo(request);
 
             return Ok(items);
         }
 
         [HttpPost("/resolve")]
         public async Task<IActionResult> Resolve([FromBody] ResolveRequest request) {
-            var item = await compiler.Resolve(request);
+            var item = await facade.Resolve(request);
 
             return Json(item);
         }
 
         [HttpPost("/properties")]
         public async Task<IActionResult> Properties([FromBody] GetPropertiesRequest request) {
-            var items = await compiler.GetProperties(request.FileName, request.Type);
+            var items = await facade.GetProperties(request.FileName, request.Type);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -359,28 +359,28 @@ namespace Radzen.Server {
 
         [HttpPost("/action")]
         public async Task<IActionResult> Action([FromBody] ActionRequest request) {
-            var items = await compiler.Action(request.FileName, request.Source, request.Range, request.Action);
+            var items = await facade.Action(request.FileName, request.Source, request.Range, request.Action);
 
             return Json(items);
         }
 
         [HttpPost("/actions")]
         public async Task<IActionResult> Actions([FromBody] ActionRequest request) {
-            var items = await compiler.GetActions(request.FileName, request.Source, request.Range);
+            var items = await facade.GetActions(request.FileName, request.Source, request.Range);
 
             return Json(items);
         }
 
         [HttpPost("/candidates")]
         public async Task<IActionResult> Candidates([FromBody] GetCandidatesRequest request) {
-            var items = await compiler.GetCandidates(request.FileName, request.Name, request.Type);
+            var items = await facade.GetCandidates(request.FileName, request.Name, request.Type);
 
             return Json(items);
         }
 
         [HttpPost("/expression")]
         public async Task<IActionResult> Expression([FromBody] GetExpressionPropertiesRequest request) {
-            var items = await compiler.GetExpressionProperties(request.FileName, request.Expression);
+            var items = await facade.GetExpressionProperties(request.FileName, request.Expression);
 
             var options = new JsonSerializerOptions {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -396,21 +396,21 @@ namespace Radzen.Server {
         [HttpPost("/routes")]
         public IActionResult Routes([FromBody] Request request) {
 
-            var result = compiler.Routes(request.FileName);
+            var result = facade.Routes(request.FileName);
 
             return Content(result);
         }
 
         [HttpPost("/cultures")]
         public async Task<IActionResult> Cultures([FromBody] Request request) {
-            var value = await compiler.GetCultures(request.FileName);
+            var value = await facade.GetCultures(request.FileName);
 
             return Json(value);
         }
 
         [HttpPost("/setCulture")]
         public async Task<IActionResult> SetCulture([FromBody] SetCultureRequest request) {
-            await compiler.SetCultureAsync(request.FileName, request.Culture);
+            await facade.SetCultureAsync(request.FileName, request.Culture);
 
             return Ok();
         }
@@ -418,7 +418,7 @@ namespace Radzen.Server {
         [HttpPost("/collect")]
         public IActionResult Collect() {
             try {
-                compiler.Collect();
+                facade.Collect();
 
                 return Ok();
             } catch (Exception ex) {
@@ -429,7 +429,7 @@ namespace Radzen.Server {
         [HttpPost("/render")]
         public async Task<IActionResult> Render([FromBody] RenderRequest request) {
             try {
-                await compiler.Render(request.FileName, request.Source, request.Layout);
+                await facade.Render(request.FileName, request.Source, request.Layout);
 
                 return Ok();
             } catch (Exception ex) {
@@ -440,7 +440,7 @@ namespace Radzen.Server {
         [HttpPost("/layouts")]
         public async Task<IActionResult> Layouts([FromBody] Request request) {
             try {
-                var layouts = await compiler.Layouts(request.FileName);
+                var layouts = await facade.Layouts(request.FileName);
 
                 return Json(layouts);
             } catch (Exception ex) {
@@ -459,7 +459,7 @@ namespace Radzen.Server {
         [HttpPost("/setTheme")]
         public async Task<IActionResult> SetTheme([FromBody] SetThemeRequest request) {
             try {
-                await compiler.SetTheme(request.FileName, request.Theme, request.Value);
+                await facade.SetTheme(request.FileName, request.Theme, request.Value);
 
                 return Ok();
             } catch (Exception ex) {
@@ -476,7 +476,7 @@ namespace Radzen.Server {
         [HttpPost("/resetTheme")]
         public async Task<IActionResult> ResetTheme([FromBody] SetThemePropertyRequest request) {
             try {
-                await compiler.ResetTheme(request.FileName);
+                await facade.ResetTheme(request.FileName);
 
                 return Ok();
             } catch (Exception ex) {
@@ -493,7 +493,7 @@ namespace Radzen.Server {
         [HttpPost("/removeThemeProperty")]
         public async Task<IActionResult> RemoveThemeProperty([FromBody] RemoveThemePropertyRequest request) {
             try {
-                await compiler.RemoveThemeProperty(request.FileName, request.Name);
+                await facade.RemoveThemeProperty(request.FileName, request.Name);
 
                 return Ok();
             } catch (Exception ex) {
@@ -504,7 +504,7 @@ namespace Radzen.Server {
         [HttpPost("/setThemeProperty")]
         public async Task<IActionResult> SetThemeProperty([FromBody] SetThemePropertyRequest request) {
             try {
-                await compiler.SetThemeProperty(request.FileName, request.Properties);
+                await facade.SetThemeProperty(request.FileName, request.Properties);
 
                 return Ok();
             } catch (Exception ex) {
@@ -515,7 +515,7 @@ namespace Radzen.Server {
         [HttpPost("/getThemeProperties")]
         public async Task<IActionResult> GetThemeProperties([FromBody] Request request) {
             try {
-                var result = await compiler.GetThemeProperties(request.FileName);
+                var result = await facade.GetThemeProperties(request.FileName);
 
                 return Json(result);
             } catch (Exception ex) {
@@ -539,15 +539,15 @@ namespace Radzen.Server {
 
         [HttpPost("/generate")]
         public async Task<IActionResult> Generate([FromBody] GenerateRequest request) {
-            var server = compiler.ServerOf(request.Dest);
+            var server = facade.ServerOf(request.Dest);
 
             try {
                 if(server != null) {
                     server.Solution.Pause();
                 }
 
-                var clientProject = compiler.WebAssemblyProject();
-                var client = clientProject != null && server != null ? compiler.ServerOf(clientProject.FilePath) : null;
+                var clientProject = facade.WebAssemblyProject();
+                var client = clientProject != null && server != null ? facade.ServerOf(clientProject.FilePath) : null;
 
                 var result = await logger?.MeasureAsync("RunAsync", () => templateEngine.RunAsync(request.Source, request.Dest, request.Overwrite, request.Parameters, server?.Context.Project, clientProject, server, client));
                 if (server != null && !request.SkipBuild) {
@@ -575,28 +575,28 @@ namespace Radzen.Server {
 
         [HttpPost("/toolbox")]
         public IActionResult Toolbox([FromBody] Request request) {
-            var value = compiler.Toolbox(request.FileName);
+            var value = facade.Toolbox(request.FileName);
 
             return Content(value);
         }
 
         [HttpPost("/delete")]
         public IActionResult Delete([FromBody] Request request) {
-            compiler.Delete(request.FileName);
+            facade.Delete(request.FileName);
 
             return Ok();
         }
 
         [HttpPost("/exportedTypes")]
         public IActionResult ExportedTypes([FromBody] Request request) {
-            var result = compiler.GetExportedTypes(request.FileName);
+            var result = facade.GetExportedTypes(request.FileName);
 
             return Json(result);
         }
 
         [HttpPost("/find")]
         public IActionResult Find([FromBody] FindRequest request) {
-            var dll = compiler.Find(request.Value);
+            var dll = facade.Find(request.Value);
 
             return Json(dll);
         }
@@ -614,21 +614,21 @@ namespace Radzen.Server {
 
         [HttpPost("/diagnostics")]
         public async Task<IActionResult> GetDiagnostics([FromBody] Request request) {
-            var diagnostics = await compiler.GetDiagnostics(request);
+            var diagnostics = await facade.GetDiagnostics(request);
 
             return Ok(diagnostics);
         }
 
         [HttpPost("/localization")]
         public IActionResult GetLocalization([FromBody] GetLocalizationRequest request) {
-            var result = compiler.GetLocalization(request);
+            var result = facade.GetLocalization(request);
 
             return Ok(result);
         }
 
         [HttpPost("/saveLocalization")]
         public async Task<IActionResult> SaveLocalization([FromBody] LocalizationRequest request) {
-            await compiler.SaveLocalization(request);
+            await facade.SaveLocalization(request);
 
             return Ok();
         }
@@ -657,11 +657,11 @@ namespace Radzen.Server {
 
         [HttpPost("/entities")]
         public IActionResult ListEntities() {
-            if (compiler.Context == null) {
+            if (facade.Context == null) {
                 return Json(Enumerable.Empty<Entity>());
             }
 
-            var result = logger.Measure("GetEntities", () => compiler.GetEntities());
+            var result = logger.Measure("GetEntities", () => facade.GetEntities());
       
             return Json(result);
         }
@@ -669,7 +669,7 @@ namespace Radzen.Server {
         [HttpPost("/inferDatabase")]
         public IActionResult InferDatabase([FromBody] InferDatabaseRequest request) {
             try {
-                var result = compiler.InferDatabase(databaseService, request);
+                var result = facade.InferDatabase(databaseService, request);
 
                 return Json(result);
             } catch (ApplicationException ex) {
@@ -680,7 +680,7 @@ namespace Radzen.Server {
         [HttpPost("/roles")]
         public async Task<IActionResult> Roles() {
             try {
-                var result = await compiler.GetRoles();
+                var result = await facade.GetRoles();
 
                 return Json(result);
             } catch(Exception ex) {
@@ -691,7 +691,7 @@ namespace Radzen.Server {
         [HttpPost("/restServices")]
         public IActionResult GetRestServices([FromBody] Request request) {
             try {
-                var services = compiler.GetRestServices(request.FileName);
+                var services = facade.GetRestServices(request.FileName);
 
                 return Json(services);
             } catch(Exception ex) {
@@ -702,7 +702,7 @@ namespace Radzen.Server {
         [HttpPost("/odataServices")]
         public IActionResult GetODataServices([FromBody] Request request) {
             try {
-                var services = compiler.GetODataServices(request.FileName);
+                var services = facade.GetODataServices(request.FileName);
 
                 return Json(services);
             } catch (Exception ex) {
@@ -713,7 +713,7 @@ namespace Radzen.Server {
         [HttpPost("/openapiServices")]
         public IActionResult GetOpenApiServices([FromBody] Request request) {
             try {
-                var services = compiler.GetOpenApiServices(request.FileName);
+                var services = facade.GetOpenApiServices(request.FileName);
 
                 return Json(services);
             } catch (Exception ex) {
