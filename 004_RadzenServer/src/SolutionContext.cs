@@ -542,9 +542,9 @@ public class SolutionContext : IDisposable
 
         // Walks the project list from the rebuilt project to the end, following the order
         // GetProjects produces.
-        var projectContexts = this.GetProjects().SkipWhile(p => p != project);
+        var dependentProjects = this.GetProjects().SkipWhile(p => p != project);
 
-        foreach (var dependentProject in projectContexts)
+        foreach (var dependentProject in dependentProjects)
         {
             var dependentContext = this.projectContexts.FirstOrDefault(context => context.Project.FilePath == dependentProject.FilePath);
 
@@ -791,13 +791,13 @@ public class SolutionContext : IDisposable
         // Roslyn names each per-target project "Name (tfm)". The text in the parentheses is used
         // first, for example "App (net8.0)" gives "net8.0". Otherwise the project file is read and
         // the last entry of TargetFramework, then TargetFrameworks, is returned.
-        var regex = System.Text.RegularExpressions.Regex.Match(project.Name, @"\(([^)]*)\)");
+        var match = System.Text.RegularExpressions.Regex.Match(project.Name, @"\(([^)]*)\)");
 
-        var projectName = regex.Groups[1].Value;
+        var targetFramework = match.Groups[1].Value;
 
-        if (!String.IsNullOrEmpty(projectName))
+        if (!String.IsNullOrEmpty(targetFramework))
         {
-            return projectName;
+            return targetFramework;
         }
 
         var doc = XDocument.Load(project.FilePath);
