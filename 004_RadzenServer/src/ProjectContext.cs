@@ -160,7 +160,7 @@ namespace Radzen.Server
 
             using (var ms = new MemoryStream())
             {
-                EmitResult result = null;;
+                EmitResult result = null;
                 // Embedded resources are attached only when compiling the project's own assembly.
                 // Other compilations passed in are emitted without them.
                 if(compilation.AssemblyName == Project.AssemblyName) 
@@ -400,11 +400,10 @@ namespace Radzen.Server
 
             // The export list is cached until the next rebuild clears it, and it is sorted by the
             // export attribute's Name.
-            var codeRefactoringProvidersToReturn = GetExports<CodeRefactoringProvider>()
+            codeRefactoringProviders = GetExports<CodeRefactoringProvider>()
                 .Sort((ExportCodeRefactoringProviderAttribute attribute) => attribute.Name)
                 .ToList();
 
-            codeRefactoringProviders = codeRefactoringProvidersToReturn;
             return codeRefactoringProviders;
         }
 
