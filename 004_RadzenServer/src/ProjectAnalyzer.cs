@@ -136,7 +136,7 @@ namespace Radzen.Server
                 // for either directive anywhere in the source.
                 if (all || Regex.IsMatch(source, @"(@inherits LayoutComponentBase|@page)"))
                 {
-                    void writeIndentedLine()
+                    void writePrefix()
                     {
                         WriteIndented($"Rendering {Path.GetRelativePath(projectContext.ProjectPath, razorFile)} ... ", 2);
                     };
@@ -146,7 +146,7 @@ namespace Radzen.Server
                     // interleave.
                     if (!parallel)
                     {
-                        writeIndentedLine();
+                        writePrefix();
                         prefixed = true;
                     }
 
@@ -158,7 +158,7 @@ namespace Radzen.Server
                     {
                         if (parallel)
                         {
-                            writeIndentedLine();
+                            writePrefix();
                         }
 
                         WriteSuccessLine(" OK.");
@@ -173,7 +173,7 @@ namespace Radzen.Server
                 // under the same lock as success lines.
                 lock (writerLock)
                 {
-                    void writeIndentedLine()
+                    void writePrefix()
                     {
                         WriteIndented($"Rendering {Path.GetRelativePath(projectContext.ProjectPath, razorFile)} ... ", 2);
                     };
@@ -181,7 +181,7 @@ namespace Radzen.Server
                     // Sequentially, the prefix may already be written before rendering began.
                     if (!prefixed)
                     {
-                        writeIndentedLine();
+                        writePrefix();
                     }
 
                     WriteErrorLine(" FAIL.");
