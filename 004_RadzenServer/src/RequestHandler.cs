@@ -133,7 +133,7 @@ namespace Radzen.Server {
 			};
 		}
 
-		public Task<IDictionary<string, object>> Stop(HttpContext context, Request Request) {
+		public Task<IDictionary<string, object>> Stop(HttpContext context, Request request) {
 			context.Response.OnCompleted(state => Task.Run(() => applicationLifetime.StopApplication()), null);
 			var result = new Dictionary<string, object>() {
 				["event"] = "Stopped"
