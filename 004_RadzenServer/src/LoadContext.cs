@@ -73,8 +73,8 @@ namespace Radzen.Server
                     var resource = Path.ChangeExtension(Path.GetFileName(projectContext.Project.OutputFilePath), ".resources");
                     if (resource == assemblyName.Name)
                     {
-                        var projectPath = Path.GetDirectoryName(projectContext.Project.OutputFilePath);
-                        return LoadFromAssemblyPath(Path.Combine(projectPath, assemblyName.CultureName, assemblyName.Name + ".dll"));
+                        var outputPath = Path.GetDirectoryName(projectContext.Project.OutputFilePath);
+                        return LoadFromAssemblyPath(Path.Combine(outputPath, assemblyName.CultureName, assemblyName.Name + ".dll"));
                     }
                 }
             }
