@@ -198,7 +198,7 @@ namespace Radzen.Server
         {
             public override Task<AuthenticationState> GetAuthenticationStateAsync()
             {
-                var identity = new ClaimsPrincipal();
+                var principal = new ClaimsPrincipal();
 
                 // Passing an authentication type makes this identity report IsAuthenticated as
                 // true.
@@ -208,9 +208,9 @@ namespace Radzen.Server
                     new Claim(ClaimTypes.Email, "admin")
                 }, IdentityConstants.ApplicationScheme);
 
-                identity.AddIdentity(claimsIdentity);
+                principal.AddIdentity(claimsIdentity);
 
-                return Task.FromResult(new AuthenticationState(identity));
+                return Task.FromResult(new AuthenticationState(principal));
             }
 
             public ValueTask<AccessTokenResult> RequestAccessToken()
