@@ -16,16 +16,16 @@ class CompilationFailedException : Exception
     {
         get
         {
-            var s = new System.Text.StringBuilder();
+            var message = new System.Text.StringBuilder();
 
             // Diagnostics with identical text are listed once, one per line. The message is
             // rebuilt on every read.
             foreach (var error in errors.Select(diagnostic => diagnostic.ToString()).Distinct())
             {
-                s.AppendLine(error);
+                message.AppendLine(error);
             }
 
-            return s.ToString();
+            return message.ToString();
         }
     }
 }
