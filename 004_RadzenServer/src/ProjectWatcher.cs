@@ -115,22 +115,22 @@ namespace Radzen.Server
 
             // Walks newest first, so result keeps the latest event per path and older ones are
             // judged against it. The returned list is also newest first.
-            foreach (var eventArgs in events.OrderByDescending(e => e.When))
+            foreach (var change in events.OrderByDescending(e => e.When))
             {
-                if (result.ContainsKey(eventArgs.FullPath))
+                if (result.ContainsKey(change.FullPath))
                 {
-                    var last = result[eventArgs.FullPath];
-                    if (last.ChangeType == WatcherChangeTypes.Created && eventArgs.ChangeType == WatcherChangeTypes.Deleted)
+                    var last = result[change.FullPath];
+                    if (last.ChangeType == WatcherChangeTypes.Created && change.ChangeType == WatcherChangeTypes.Deleted)
                     {
                         // A newest Created over an older Deleted drops both, and the path is
                         // forgotten, so still older events start afresh.
                         result.Remove(last.FullPath);
                         list.Remove(last);
                     }
-                    else if ((last.ChangeType == WatcherChangeTypes.Deleted && eventArgs.ChangeType == WatcherChangeTypes.Created) ||
-                        (last.ChangeType == WatcherChangeTypes.Created && eventArgs.ChangeType == WatcherChangeTypes.Changed) ||
-                        (last.ChangeType == WatcherChangeTypes.Changed && eventArgs.ChangeType == WatcherChangeTypes.Created) ||
-                        (eventArgs.ChangeType == WatcherChangeTypes.Deleted && File.Exists(eventArgs.FullPath)))
+                    else if ((last.ChangeType == WatcherChangeTypes.Deleted && change.ChangeType == WatcherChangeTypes.Created) ||
+                        (last.ChangeType == WatcherChangeTypes.Created && change.ChangeType == WatcherChangeTypes.Changed) ||
+                        (last.ChangeType == WatcherChangeTypes.Changed && change.ChangeType == WatcherChangeTypes.Created) ||
+                        (change.ChangeType == WatcherChangeTypes.Deleted && File.Exists(change.FullPath)))
                     {
                         // skip delete if it exists
                         // skip update if file was created
@@ -139,13 +139,13 @@ namespace Radzen.Server
                     else
                     {
                         // Any other pair, such as repeated Changed, also keeps the older event.
-                        list.Add(eventArgs);
+                        list.Add(change);
                     }
                 }
                 else
                 {
-                    result.Add(eventArgs.FullPath, eventArgs);
-                    list.Add(eventArgs);
+                    result.Add(change.FullPath, change);
+                    list.Add(change);
                 }
             }
 
