@@ -6,7 +6,7 @@ namespace Radzen.Server
     /// <summary>
     /// One declared type shared by every variable in the statement.
     /// </summary>
-    public class Declaratiton : Statement
+    public class Declaration : Statement
     {
         public override StatementKind Kind => StatementKind.Declaration;
 

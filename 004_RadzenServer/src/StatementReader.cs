@@ -70,7 +70,7 @@ namespace Radzen.Server
                 LocalDeclarationStatementSyntax { UsingKeyword.RawKind: not 0 } or LocalDeclarationStatementSyntax { Modifiers.Count: > 0 } => new Execute { Value = syntax.ToString() },
                 LocalDeclarationStatementSyntax { Declaration.Variables: [{ Initializer.Value: var value } variable] } s when Call(value) != null =>
                     ReadCall(value, new InvokeResult { Type = s.Declaration.Type.ToString(), Name = variable.Identifier.ValueText }, null),
-                LocalDeclarationStatementSyntax s => new Declaratiton
+                LocalDeclarationStatementSyntax s => new Declaration
                 {
                     Type = From(s.Declaration.Type),
                     Variables = s.Declaration.Variables.Select(variable => new Variable { Offset = offset(variable.SpanStart), Length = variable.Span.Length, Name = Token.From(variable.Identifier, offset), Value = From(variable.Initializer?.Value) }).ToList()
