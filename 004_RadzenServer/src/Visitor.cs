@@ -681,33 +681,33 @@ namespace Radzen.Server
 
                     if (changeCallback != null)
                     {
-                        var typeArgumentName = reflector.GetGenericArguments(changeCallback.PropertyType).FirstOrDefault();
+                        var valueTypeArgument = reflector.GetGenericArguments(changeCallback.PropertyType).FirstOrDefault();
 
-                        if (typeArgumentName == typeof(Arg0))
+                        if (valueTypeArgument == typeof(Arg0))
                         {
                             var typeArgument = typeArguments.ElementAtOrDefault(0);
 
                             WriteTypeArgument(typeArgument);
                         }
-                        else if (typeArgumentName == typeof(Arg1))
+                        else if (valueTypeArgument == typeof(Arg1))
                         {
                             var typeArgument = typeArguments.ElementAtOrDefault(1);
 
                             WriteTypeArgument(typeArgument);
                         }
-                        else if (typeArgumentName == typeof(Arg2))
+                        else if (valueTypeArgument == typeof(Arg2))
                         {
                             var typeArgument = typeArguments.ElementAtOrDefault(2);
 
                             WriteTypeArgument(typeArgument);
                         }
-                        else if (typeArgumentName == typeof(Arg3))
+                        else if (valueTypeArgument == typeof(Arg3))
                         {
                             var typeArgument = typeArguments.ElementAtOrDefault(3);
 
                             WriteTypeArgument(typeArgument);
                         }
-                        else if (typeArgumentName == typeof(Arg4))
+                        else if (valueTypeArgument == typeof(Arg4))
                         {
                             var typeArgument = typeArguments.ElementAtOrDefault(4);
 
@@ -993,9 +993,9 @@ namespace Radzen.Server
                         }
                     }
 
-                    if (child is TagHelperDirectiveAttributeParameterIntermediateNode parameterNode2)
+                    if (child is TagHelperDirectiveAttributeParameterIntermediateNode directiveParameterNode)
                     {
-                        var attributeName = parameterNode2.OriginalAttributeName;
+                        var attributeName = directiveParameterNode.OriginalAttributeName;
 
                         if (!attributeNames.Contains(attributeName))
                         {
@@ -1003,7 +1003,7 @@ namespace Radzen.Server
 
                             if (node.Source != null)
                             {
-                                parameterNode2.Accept(new TagHelperDirectiveAttributeParameterIntermediateNodeVisitor(writer, source, node.Source.Value, true, line: line));
+                                directiveParameterNode.Accept(new TagHelperDirectiveAttributeParameterIntermediateNodeVisitor(writer, source, node.Source.Value, true, line: line));
                             }
 
                             bindable = false;
