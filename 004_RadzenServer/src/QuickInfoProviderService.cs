@@ -203,11 +203,11 @@ public class QuickInfoProviderService
         }
 
         // Trim leading and trailing whitespaces from each line of the replaced summary
-        var statements =
+        var lines =
             replacedSummary.ToString().Split(['\n'], StringSplitOptions.None)
                 .Select(line => line.Trim());
 
-        return string.Join(Environment.NewLine, statements);
+        return string.Join(Environment.NewLine, lines);
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ public class QuickInfoProviderService
 
         var result = new QuickInfoResponse();
 
-        SourceText razorSourceText;
+        SourceText csharpSourceText;
         Document srcDocument;
         QuickInfoItem quickInfo;
 
@@ -258,8 +258,8 @@ public class QuickInfoProviderService
 
                     var start = owner.Parent;
 
-                    var TagHelperFactsService = new TagHelperFactsService();
-                    var (tagName, includeNameInParent) = TagHelperFactsService.GetNearestAncestorTagInfo(ancestors);
+                    var tagHelperFacts = new TagHelperFactsService();
+                    var (tagName, includeNameInParent) = tagHelperFacts.GetNearestAncestorTagInfo(ancestors);
 
                     var razorFacts = new RazorHtmlFactsService();
 
@@ -269,9 +269,9 @@ public class QuickInfoProviderService
                             out var containingTagNameToken, out var attributes) &&
                             containingTagNameToken.Span.IntersectsWith(absoluteIndex))
                     {
-                        var stringifiedAttributes = TagHelperFactsService.StringifyAttributes(attributes);
+                        var stringifiedAttributes = tagHelperFacts.StringifyAttributes(attributes);
 
-                        var tagHelperBinding = TagHelperFactsService.GetTagHelperBinding(tagHelperContext,
+                        var tagHelperBinding = tagHelperFacts.GetTagHelperBinding(tagHelperContext,
                             containingTagNameToken.Content,
                             stringifiedAttributes,
                             tagName,
@@ -313,9 +313,9 @@ public class QuickInfoProviderService
                     {
                         if (selectedAttributeNameLocation?.IntersectsWith(absoluteIndex) == true)
                         {
-                            var stringifiedAttributes = TagHelperFactsService.StringifyAttributes(attributes);
+                            var stringifiedAttributes = tagHelperFacts.StringifyAttributes(attributes);
 
-                            var tagHelperBinding = TagHelperFactsService.GetTagHelperBinding(tagHelperContext,
+                            var tagHelperBinding = tagHelperFacts.GetTagHelperBinding(tagHelperContext,
                                 containingTagNameToken.Content,
                                 stringifiedAttributes,
                                 tagName,
@@ -340,7 +340,7 @@ public class QuickInfoProviderService
                                     selectedAttribute = selectedAttribute.Name;
                                 }
 
-                                var boundAttributes = TagHelperFactsService.GetBoundTagHelperAttributes(tagHelperContext,
+                                var boundAttributes = tagHelperFacts.GetBoundTagHelperAttributes(tagHelperContext,
                                     selectedAttributeName,
                                     tagHelperBinding);
 
@@ -403,21 +403,21 @@ public class QuickInfoProviderService
             // From here on, positions refer to the generated C# document.
             absoluteIndex = projectedIndex; // Map to generated document
 
-            razorSourceText = SourceText.From(csharpDocument.GeneratedCode);
+            csharpSourceText = SourceText.From(csharpDocument.GeneratedCode);
         }
         else
         {
             // Converts the 1-based request position to 0-based.
-            var project_position = new LinePosition(request.Line - 1, request.Column - 1);
+            var linePosition = new LinePosition(request.Line - 1, request.Column - 1);
 
-            razorSourceText = SourceText.From(request.Source);
+            csharpSourceText = SourceText.From(request.Source);
 
-            absoluteIndex = razorSourceText.Lines.GetPosition(project_position);
+            absoluteIndex = csharpSourceText.Lines.GetPosition(linePosition);
         }
 
         // WithText returns a new document, so the project itself is left unchanged.
         srcDocument = project.Documents.FirstOrDefault(document => document.FilePath == request.FileName);
-        srcDocument = srcDocument.WithText(razorSourceText);
+        srcDocument = srcDocument.WithText(csharpSourceText);
 
         quickInfo = await QuickInfoService.GetService(srcDocument).GetQuickInfoAsync(srcDocument, absoluteIndex, CancellationToken.None);
 
