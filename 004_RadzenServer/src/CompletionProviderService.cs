@@ -51,15 +51,15 @@ namespace Radzen.Server
                     var actionResult = GetActionResultFromTextChange(change.TextChange, syntaxTree);
                     var completionText = actionResult.Text;
 
-                    var change1 = change.TextChange.NewText.Length - completionText.Length;
-                    var change2 = change.NewPosition.Value;
+                    var strippedLength = change.TextChange.NewText.Length - completionText.Length;
+                    var newPosition = change.NewPosition.Value;
 
                     // Worked example: span start 10, new position 25 and 5 stripped characters
                     // give a caret index of 10 into completionText.
-                    var index1 = change2 - change.TextChange.Span.Start - change1;
+                    var caretIndex = newPosition - change.TextChange.Span.Start - strippedLength;
 
-                    var part1 = completionText.Substring(0, index1);
-                    var part2 = completionText.Substring(index1, completionText.Length - index1);
+                    var part1 = completionText.Substring(0, caretIndex);
+                    var part2 = completionText.Substring(caretIndex, completionText.Length - caretIndex);
 
                     // "$0" marks the final caret position inside the snippet.
                     request.Item.InsertText = part1 + "$0" + part2;
@@ -98,9 +98,7 @@ namespace Radzen.Server
 
             Markdown.TaggedTextToMarkdown(description.TaggedParts, builder, new FormattingOptions(), MarkdownFormat.FirstLineAsCSharp, out var addsMarkdownLineBreaks);
 
-            var str = builder.ToString();
-
-            request.Item.Documentation = str;
+            request.Item.Documentation = builder.ToString();
 
             return request.Item;
         }
@@ -111,18 +109,17 @@ namespace Radzen.Server
         /// </summary>
         public static ActionResult GetActionResultFromTextChange(TextChange change, SyntaxTree syntaxTree)
         {
-            string str;
+            string lineBreak;
             // The line-break style is taken from the new text itself, so that splitting and
             // joining keep it unchanged.
             if (!change.NewText.Contains("\r\n"))
             {
-                str = "\n";
+                lineBreak = "\n";
             }
             else
             {
-                str = "\r\n";
+                lineBreak = "\r\n";
             }
-            var lineBreak = str;
 
             var newText = change.NewText;
             if (change.NewText.StartsWith("#pragma"))
@@ -326,8 +323,8 @@ namespace Radzen.Server
                 {
                     var hasOverride = completionList.ItemsList.Any(c =>
                     {
-                        var p = ProviderName?.GetValue(c)?.ToString();
-                        switch (p)
+                        var providerName = ProviderName?.GetValue(c)?.ToString();
+                        switch (providerName)
                         {
                             case "Microsoft.CodeAnalysis.CSharp.Completion.Providers.OverrideCompletionProvider":
                             case "Microsoft.CodeAnalysis.CSharp.Completion.Providers.PartialMethodCompletionProvider":
@@ -350,7 +347,7 @@ namespace Radzen.Server
                 var cacheId = cache.UpdateCache(document, absoluteIndex, completionList);
                 // Items that match the text already typed before the cursor are preselected. When
                 // there is no such text, nothing is preselected this way.
-                var commit = filterText != string.Empty ? completionService.FilterItems(document, completionList.ItemsList.ToImmutableArray(), filterText).Select(i => i.DisplayText).ToImmutableArray() : ImmutableArray<string>.Empty;
+                var preselectedTexts = filterText != string.Empty ? completionService.FilterItems(document, completionList.ItemsList.ToImmutableArray(), filterText).Select(i => i.DisplayText).ToImmutableArray() : ImmutableArray<string>.Empty;
 
                 var builder = ImmutableArray.CreateBuilder<char>(completionList.Rules.DefaultCommitCharacters.Length);
                 for (int i = 0; i < completionList.ItemsList.Count; i++)
@@ -378,7 +375,7 @@ namespace Radzen.Server
                         Detail = item.InlineDescription,
                         Kind = CompletionItem.KindFromTags(item.Tags),
 
-                        Preselect = item.Rules.MatchPriority == MatchPriority.Preselect || commit.Contains(item.DisplayText),
+                        Preselect = item.Rules.MatchPriority == MatchPriority.Preselect || preselectedTexts.Contains(item.DisplayText),
                         CommitCharacters = CompletionItem.BuildCommitCharacters(completionList, item.Rules.CommitCharacterRules, builder),
 
                         Data = new CompletionItem.CompletionItemData(cacheId, i),
