@@ -90,10 +90,10 @@ public class CompletionItem
     public static ImmutableArray<char> BuildCommitCharacters(
         CompletionList completions,
         ImmutableArray<CharacterSetModificationRule> characterRules,
-        ImmutableArray<char>.Builder triggerCharactersBuilder)
+        ImmutableArray<char>.Builder commitCharactersBuilder)
     {
         // Add our trigger characters
-        triggerCharactersBuilder.AddRange(completions.Rules.DefaultCommitCharacters);
+        commitCharactersBuilder.AddRange(completions.Rules.DefaultCommitCharacters);
 
         // Apply our commit char rules we got back from Roslyn
         foreach (var rule in characterRules)
@@ -103,14 +103,14 @@ public class CompletionItem
             {
                 case CharacterSetModificationKind.Add:
                     // Duplicates are not filtered, so a character can appear more than once.
-                    triggerCharactersBuilder.AddRange(rule.Characters);
+                    commitCharactersBuilder.AddRange(rule.Characters);
                     break;
                 case CharacterSetModificationKind.Remove:
-                    for (var i = 0; i < triggerCharactersBuilder.Count; i++)
+                    for (var i = 0; i < commitCharactersBuilder.Count; i++)
                     {
-                        if (rule.Characters.Contains(triggerCharactersBuilder[i]))
+                        if (rule.Characters.Contains(commitCharactersBuilder[i]))
                         {
-                            triggerCharactersBuilder.RemoveAt(i);
+                            commitCharactersBuilder.RemoveAt(i);
                             // Step back after removing, because RemoveAt shifts the next character
                             // into slot i and it would otherwise be skipped. Every copy of a
                             // listed character is removed.
@@ -121,8 +121,8 @@ public class CompletionItem
                     break;
                 // Discards the defaults and anything an earlier Add put in.
                 case CharacterSetModificationKind.Replace:
-                    triggerCharactersBuilder.Clear();
-                    triggerCharactersBuilder.AddRange(rule.Characters);
+                    commitCharactersBuilder.Clear();
+                    commitCharactersBuilder.AddRange(rule.Characters);
                     break;
             }
         }
@@ -133,17 +133,17 @@ public class CompletionItem
             // This prevents tabbing to autocomplete a suggested item. This especially wreaks havoc when trying
             // Blazor snippets, where you're tabbing into new snippet areas, but suddenly the autocomplete has inserted
             // its own thing leading to broken behavior. We allow tabbing to suggested items in other situations.
-            triggerCharactersBuilder.RemoveAll(c => c == ' ');
+            commitCharactersBuilder.RemoveAll(c => c == ' ');
         }
 
         // Take the snapshot before the clear below, or the result would be empty.
-        var triggerCharacters = triggerCharactersBuilder.ToImmutable();
+        var commitCharacters = commitCharactersBuilder.ToImmutable();
 
         // We clear this builder here because we re-use it between non-async calls to `GetCompletionItems`.
         // This allows us to avoid allocating a new builder each time, as we observe multiple calls to
         // `GetCompletionItems` per `textDocument/completion` request.
-        triggerCharactersBuilder.Clear();
+        commitCharactersBuilder.Clear();
 
-        return triggerCharacters;
+        return commitCharacters;
     }
 }
