@@ -313,15 +313,15 @@ namespace Radzen.Server
             // Takes the first generic argument of AddScoped, AddSingleton and AddTransient calls
             // in startup. For AddScoped<IFoo, Foo>() that is IFoo. Non-generic registrations are
             // skipped.
-            var collectionTypes = root.DescendantNodes().OfType<MemberAccessExpressionSyntax>().Where(node => serviceMethods.Contains(node.Name.Identifier.ValueText)).ToList().ConvertAll(node => model.GetSymbolInfo(node).Symbol).OfType<IMethodSymbol>().Where(symbol => symbol.IsGenericMethod).Select(symbol => symbol.TypeArguments[0]).ToList();
+            var serviceTypes = root.DescendantNodes().OfType<MemberAccessExpressionSyntax>().Where(node => serviceMethods.Contains(node.Name.Identifier.ValueText)).ToList().ConvertAll(node => model.GetSymbolInfo(node).Symbol).OfType<IMethodSymbol>().Where(symbol => symbol.IsGenericMethod).Select(symbol => symbol.TypeArguments[0]).ToList();
 
             var result = new Dictionary<string, IEnumerable<Design.MethodSymbol>>();
 
-            foreach (var collectionType in collectionTypes)
+            foreach (var serviceType in serviceTypes)
             {
                 var members = new HashSet<Design.SymbolData>(new Design.SymbolDataEqualityComparer());
 
-                TraverseSymbols(model, collectionType, 0, null, type =>
+                TraverseSymbols(model, serviceType, 0, null, type =>
                 {
                     var target = type as INamedTypeSymbol;
 
@@ -356,7 +356,7 @@ namespace Radzen.Server
                         method.ServiceType = Design.ServiceType.Collection;
                     }
 
-                    result[collectionType.ToString()] = methods;
+                    result[serviceType.ToString()] = methods;
                 }
             }
 
@@ -384,11 +384,11 @@ namespace Radzen.Server
                 }
             }
 
-            foreach (var (compilation, @classDeclaration) in classes)
+            foreach (var (compilation, classDeclaration) in classes)
             {
                 var model = compilation.GetSemanticModel(classDeclaration.SyntaxTree);
 
-                var typeSymbol = model.GetDeclaredSymbol(@classDeclaration);
+                var typeSymbol = model.GetDeclaredSymbol(classDeclaration);
 
                 // Only for the file being edited, with a real cursor offset, are locals and
                 // parameters in scope at the cursor listed.
