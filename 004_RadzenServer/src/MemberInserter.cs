@@ -73,13 +73,13 @@ namespace Radzen.Server
 
             if (target != null)
             {
-                var j = 0;
+                var column = 0;
                 for (var i = target.Offset - 1; i > 0 && source[i] != '\n'; i--)
                 {
-                    j++;
+                    column++;
                 }
 
-                indent = Math.Max(1, j / 4);
+                indent = Math.Max(1, column / 4);
             }
 
             code = Template.Indent(code, indent);
@@ -147,13 +147,13 @@ namespace Radzen.Server
 
             if (target != null)
             {
-                var j = 0;
+                var column = 0;
                 for (var i = target.Offset - 1; i > 0 && source[i] != '\n'; i--)
                 {
-                    j++;
+                    column++;
                 }
 
-                indent = Math.Max(1, j / 4);
+                indent = Math.Max(1, column / 4);
                 insertPoint = target.Offset + target.Length;
             }
             else
