@@ -61,8 +61,7 @@ public class TextRange
                 if (originalLineNumber >= realCodeLineNumber)
                 {
                     var span = lineDirective.GetLocation().GetLineSpan();
-                    var lp = span.StartLinePosition;
-                    var offset = lp.Line - realCodeLineNumber;
+                    var offset = span.StartLinePosition.Line - realCodeLineNumber;
                     return offset + originalLineNumber + 1;
                 }
             }
