@@ -40,13 +40,13 @@ namespace Radzen.Server
         /// <summary>
         /// SyntaxToken is a struct and cannot be null, so this overload has no placeholder case.
         /// </summary>
-        public static Token From(SyntaxToken expression, Func<int, int> offset)
+        public static Token From(SyntaxToken token, Func<int, int> offset)
         {
             return new Token()
             {
-                Offset = offset(expression.SpanStart),
-                Length = expression.Span.Length,
-                Value = expression.ToString()
+                Offset = offset(token.SpanStart),
+                Length = token.Span.Length,
+                Value = token.ToString()
             };
         }
     }
