@@ -14,20 +14,20 @@ namespace Radzen.Server
 
             // Only the direct parent is checked, so a nested class or a class outside any
             // namespace yields false.
-            var standard = classDeclaration.Parent as NamespaceDeclarationSyntax;
+            var namespaceDeclaration = classDeclaration.Parent as NamespaceDeclarationSyntax;
 
-            if (standard != null)
+            if (namespaceDeclaration != null)
             {
-                @namespace = standard.Name.ToString();
+                @namespace = namespaceDeclaration.Name.ToString();
                 return true;
             }
             else
             {
-                var file = classDeclaration.Parent as FileScopedNamespaceDeclarationSyntax;
+                var fileScopedNamespace = classDeclaration.Parent as FileScopedNamespaceDeclarationSyntax;
 
-                if (file != null)
+                if (fileScopedNamespace != null)
                 {
-                    @namespace = file.Name.ToString();
+                    @namespace = fileScopedNamespace.Name.ToString();
                     return true;
                 }
             }
