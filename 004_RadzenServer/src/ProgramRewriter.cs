@@ -116,9 +116,7 @@ namespace Radzen.Server
             var newClass = SyntaxFactory.ClassDeclaration(ClassName)
                 .AddMembers(configureServices).NormalizeWhitespace();
 
-            var newProgram = root.AddMembers(newClass).NormalizeWhitespace();
-
-            return newProgram;
+            return root.AddMembers(newClass).NormalizeWhitespace();
         }
 
         /// <summary>
@@ -128,7 +126,7 @@ namespace Radzen.Server
         /// </summary>
         static bool ValidStatement(Compilation compilation, SemanticModel model, IEnumerable<ITypeSymbol> knownTypes, StatementSyntax statement)
         {
-            var descedants = statement.DescendantNodesAndSelf().OfType<MemberAccessExpressionSyntax>();
+            var memberAccesses = statement.DescendantNodesAndSelf().OfType<MemberAccessExpressionSyntax>();
 
             bool IsKnownType(ITypeSymbol source)
             {
@@ -180,7 +178,7 @@ namespace Radzen.Server
                 return false;
             }
 
-            return descedants.Any(IsKnownMemberAccess) || statement.DescendantNodesAndSelf().OfType<ArgumentSyntax>().Any(IsKnownArgument);
+            return memberAccesses.Any(IsKnownMemberAccess) || statement.DescendantNodesAndSelf().OfType<ArgumentSyntax>().Any(IsKnownArgument);
         }
 
         public static MethodDeclarationSyntax CreateConfigureMethod(Compilation compilation, SemanticModel model, IEnumerable<StatementSyntax> statements, bool overrideLifeCycle)
@@ -263,9 +261,7 @@ namespace Radzen.Server
 
             var configureServices = CreateConfigureMethod(compilation, model, statements, overrideLifeCycle);
 
-            var newProgram = root.ReplaceNode(program, program.AddMembers(configureServices)).NormalizeWhitespace();
-
-            return newProgram;
+            return root.ReplaceNode(program, program.AddMembers(configureServices)).NormalizeWhitespace();
         }
 
         public static SyntaxNode RewriteConfigure(Compilation compilation, SyntaxNode root, ClassDeclarationSyntax startup, MethodDeclarationSyntax configureServices, bool overrideLifeCycle)
@@ -280,9 +276,7 @@ namespace Radzen.Server
 
             // The method is replaced inside startup before startup is replaced in root. This works
             // because configureServices is a node of that same startup instance.
-            var newStartup = root.ReplaceNode(startup, startup.ReplaceNode(configureServices, newMethod)).NormalizeWhitespace();
-
-            return newStartup;
+            return root.ReplaceNode(startup, startup.ReplaceNode(configureServices, newMethod)).NormalizeWhitespace();
         }
     }
 }
