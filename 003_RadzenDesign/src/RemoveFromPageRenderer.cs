@@ -1,10 +1,10 @@
-using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
+using Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;
 
 public class RemoveFromPageRenderer : ComponentRenderer
 {
-    public override MSScript.IntermediateNodeReference Render(MSScript.IntermediateNodeReference reference, MSScript.ComponentIntermediateNode component)
+    public override IntermediateNodeReference Render(IntermediateNodeReference reference, ComponentIntermediateNode component)
     {
         var parent = reference.Parent;
 

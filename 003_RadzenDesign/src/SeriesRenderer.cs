@@ -1,15 +1,14 @@
 using Microsoft.AspNetCore.Razor.Language.Intermediate;
-using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;
 
 public class SeriesRenderer : ComponentRenderer
 {
-    public override MSScript.IntermediateNodeReference Render(MSScript.IntermediateNodeReference reference, MSScript.ComponentIntermediateNode component)
+    public override IntermediateNodeReference Render(IntermediateNodeReference reference, ComponentIntermediateNode component)
     {
         // Sample data is injected only when the series has no Data attribute; series that already
         // bind data are left untouched.
-        if (component.FindDescendantNodes<MSScript.ComponentAttributeIntermediateNode>().FirstOrDefault(node => node.AttributeName == "Data") == null)
+        if (component.FindDescendantNodes<ComponentAttributeIntermediateNode>().FirstOrDefault(node => node.AttributeName == "Data") == null)
         {
             // Four quarterly points, so the chart shows a visible shape; the text and value names
             // must match the two property names set below.

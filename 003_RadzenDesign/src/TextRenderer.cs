@@ -1,10 +1,10 @@
-using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
+using Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;
 
 public class TextRenderer : ComponentRenderer
 {
-    public override MSScript.IntermediateNodeReference Render(MSScript.IntermediateNodeReference reference, MSScript.ComponentIntermediateNode component)
+    public override IntermediateNodeReference Render(IntermediateNodeReference reference, ComponentIntermediateNode component)
     {
         var textAttribute = FindProperty(component, node => node.AttributeName == "Text");
         // Child content wins over Text, so a default is added only when there is none.

@@ -1,14 +1,13 @@
 using Microsoft.AspNetCore.Razor.Language.Intermediate;
-using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;
 
 public class TimeLineRenderer : ComponentRenderer
 {
-    public override MSScript.IntermediateNodeReference Render(MSScript.IntermediateNodeReference reference, MSScript.ComponentIntermediateNode component)
+    public override IntermediateNodeReference Render(IntermediateNodeReference reference, ComponentIntermediateNode component)
     {
         // Items declared in markup are kept; placeholders are added only when absent.
-        var itemsAttribute = component.FindDescendantNodes<MSScript.ComponentChildContentIntermediateNode>().FirstOrDefault(node => node.AttributeName == "Items");
+        var itemsAttribute = component.FindDescendantNodes<ComponentChildContentIntermediateNode>().FirstOrDefault(node => node.AttributeName == "Items");
         if (itemsAttribute == null)
         {
             itemsAttribute = CreateChildContent("Items", "Microsoft.AspNetCore.Components.RenderFragment");

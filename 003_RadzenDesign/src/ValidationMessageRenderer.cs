@@ -1,21 +1,21 @@
 using System.Linq;
-using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
+using Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;
 
 public class ValidationMessageRenderer : ComponentRenderer
 {
-    public override MSScript.IntermediateNodeReference Render(MSScript.IntermediateNodeReference reference, MSScript.ComponentIntermediateNode component)
+    public override IntermediateNodeReference Render(IntermediateNodeReference reference, ComponentIntermediateNode component)
     {
         // Replaced by a plain div so the message shows without a real edit context.
-        var replacement = new MSScript.MarkupElementIntermediateNode { TagName = "div" };
-        var htmlAttributeIntermediateNode = new MSScript.HtmlAttributeIntermediateNode { AttributeName = "class" };
-        var csharpExpressionAttributeValueIntermediateNode = new MSScript.CSharpExpressionAttributeValueIntermediateNode();
+        var replacement = new MarkupElementIntermediateNode { TagName = "div" };
+        var htmlAttributeIntermediateNode = new HtmlAttributeIntermediateNode { AttributeName = "class" };
+        var csharpExpressionAttributeValueIntermediateNode = new CSharpExpressionAttributeValueIntermediateNode();
         // An interpolated-string expression, so it renders as the literal class
         // validation-message.
-        var iToken = new MSScript.IntermediateToken() { Content = "$\"validation-message\"", Kind = MSScript.TokenKind.CSharp };
+        var iToken = new IntermediateToken() { Content = "$\"validation-message\"", Kind = TokenKind.CSharp };
 
-        var markupBlockIntermediateNode = new MSScript.MarkupBlockIntermediateNode() { Content = "ValidationMessage" };
+        var markupBlockIntermediateNode = new MarkupBlockIntermediateNode() { Content = "ValidationMessage" };
 
         csharpExpressionAttributeValueIntermediateNode.Children.Add(iToken);
         htmlAttributeIntermediateNode.Children.Add(csharpExpressionAttributeValueIntermediateNode);
@@ -24,7 +24,7 @@ public class ValidationMessageRenderer : ComponentRenderer
 
         // Style is matched case-insensitively and its name normalized so the div gets a valid
         // lowercase style attribute.
-        var attribute = component.Children.OfType<MSScript.ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName.Equals("style", StringComparison.OrdinalIgnoreCase));
+        var attribute = component.Children.OfType<ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName.Equals("style", StringComparison.OrdinalIgnoreCase));
         if (attribute != null)
         {
             attribute.AttributeName = "style";

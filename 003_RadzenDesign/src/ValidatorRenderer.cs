@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Razor.Language.Intermediate;
 using System.Linq;
 using System.Reflection;
-using MSScript = Microsoft.AspNetCore.Razor.Language.Intermediate;
 
 namespace Radzen.Design;
 
@@ -10,16 +9,16 @@ namespace Radzen.Design;
 /// </summary>
 public class ValidatorRenderer : ComponentRenderer
 {
-    public override MSScript.IntermediateNodeReference Render(MSScript.IntermediateNodeReference reference, MSScript.ComponentIntermediateNode component)
+    public override IntermediateNodeReference Render(IntermediateNodeReference reference, ComponentIntermediateNode component)
     {
-        var replacement = new MSScript.MarkupElementIntermediateNode { TagName = "div" };
-        var htmlAttributeIntermediateNode = new MSScript.HtmlAttributeIntermediateNode { AttributeName = "class" };
+        var replacement = new MarkupElementIntermediateNode { TagName = "div" };
+        var htmlAttributeIntermediateNode = new HtmlAttributeIntermediateNode { AttributeName = "class" };
 
-        var popupAttribute = component.Children.OfType<MSScript.ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.PropertyName == "Popup");
+        var popupAttribute = component.Children.OfType<ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.PropertyName == "Popup");
         // Without a Popup attribute the expression defaults to false, leaving out the popup class.
-        var popupExpression = popupAttribute?.FindDescendantNodes<MSScript.IntermediateToken>().FirstOrDefault()?.Content ?? "false";
-        var csharpExpressionAttributeValueIntermediateNode = new MSScript.CSharpExpressionAttributeValueIntermediateNode();
-        var iToken = popupAttribute?.FindDescendantNodes<MSScript.IntermediateToken>().FirstOrDefault();
+        var popupExpression = popupAttribute?.FindDescendantNodes<IntermediateToken>().FirstOrDefault()?.Content ?? "false";
+        var csharpExpressionAttributeValueIntermediateNode = new CSharpExpressionAttributeValueIntermediateNode();
+        var iToken = popupAttribute?.FindDescendantNodes<IntermediateToken>().FirstOrDefault();
         // ContentFactory is set through reflection, so the token produces its content lazily from
         // the captured popup expression.
         var contentFactoryProperty = iToken?.GetType().GetProperty("ContentFactory");
@@ -35,36 +34,36 @@ public class ValidatorRenderer : ComponentRenderer
         else
         {
             // No Popup attribute means a fixed class with no popup variant.
-            iToken = new MSScript.IntermediateToken() { Content = "$\"rz-message rz-messages-error\"", Kind = MSScript.TokenKind.CSharp };
+            iToken = new IntermediateToken() { Content = "$\"rz-message rz-messages-error\"", Kind = TokenKind.CSharp };
         }
 
         csharpExpressionAttributeValueIntermediateNode.Children.Add(iToken);
         htmlAttributeIntermediateNode.Children.Add(csharpExpressionAttributeValueIntermediateNode);
         replacement.Children.Add(htmlAttributeIntermediateNode);
-        var attribute = component.Children.OfType<MSScript.ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName.Equals("style", StringComparison.OrdinalIgnoreCase));
+        var attribute = component.Children.OfType<ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName.Equals("style", StringComparison.OrdinalIgnoreCase));
         if (attribute != null)
         {
             attribute.AttributeName = "style";
             replacement.Children.Add(attribute);
         }
 
-        var textAttribute = component.Children.OfType<MSScript.ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName == "Text");
+        var textAttribute = component.Children.OfType<ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName == "Text");
         if (textAttribute != null)
         {
             // An expression Text is re-emitted as a C# expression so it is evaluated, not shown as
             // source.
-            if (textAttribute.Children.FirstOrDefault() is MSScript.CSharpExpressionIntermediateNode)
+            if (textAttribute.Children.FirstOrDefault() is CSharpExpressionIntermediateNode)
             {
-                var element = new MSScript.CSharpExpressionIntermediateNode { Source = textAttribute.Source };
+                var element = new CSharpExpressionIntermediateNode { Source = textAttribute.Source };
 
                 var t1 = GetContent(textAttribute);
-                element.Children.Add(new MSScript.IntermediateToken() { Content = t1, Kind = MSScript.TokenKind.CSharp });
+                element.Children.Add(new IntermediateToken() { Content = t1, Kind = TokenKind.CSharp });
 
                 replacement.Children.Add(element);
             }
 
             // Literal Text is moved over unchanged.
-            if (textAttribute.Children.FirstOrDefault() is MSScript.HtmlContentIntermediateNode)
+            if (textAttribute.Children.FirstOrDefault() is HtmlContentIntermediateNode)
             {
                 replacement.Children.Add(textAttribute.Children.FirstOrDefault());
             }
@@ -83,13 +82,13 @@ public class ValidatorRenderer : ComponentRenderer
                     // Interpolation turns a null Text into an empty string.
                     var textValue = $"{defaultTextValue.GetValue(instance)}";
 
-                    var htmlIntermediateNode = new MSScript.HtmlContentIntermediateNode
+                    var htmlIntermediateNode = new HtmlContentIntermediateNode
                     {
                     };
-                    htmlIntermediateNode.Children.Add(new MSScript.IntermediateToken()
+                    htmlIntermediateNode.Children.Add(new IntermediateToken()
                     {
                         Content = textValue,
-                        Kind = MSScript.TokenKind.Html
+                        Kind = TokenKind.Html
                     });
 
                     replacement.Children.Add(htmlIntermediateNode);
