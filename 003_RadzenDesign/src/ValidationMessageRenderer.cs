@@ -13,11 +13,11 @@ public class ValidationMessageRenderer : ComponentRenderer
         var csharpExpressionAttributeValueIntermediateNode = new CSharpExpressionAttributeValueIntermediateNode();
         // An interpolated-string expression, so it renders as the literal class
         // validation-message.
-        var iToken = new IntermediateToken() { Content = "$\"validation-message\"", Kind = TokenKind.CSharp };
+        var token = new IntermediateToken() { Content = "$\"validation-message\"", Kind = TokenKind.CSharp };
 
         var markupBlockIntermediateNode = new MarkupBlockIntermediateNode() { Content = "ValidationMessage" };
 
-        csharpExpressionAttributeValueIntermediateNode.Children.Add(iToken);
+        csharpExpressionAttributeValueIntermediateNode.Children.Add(token);
         htmlAttributeIntermediateNode.Children.Add(csharpExpressionAttributeValueIntermediateNode);
         replacement.Children.Add(htmlAttributeIntermediateNode);
         replacement.Children.Add(markupBlockIntermediateNode);

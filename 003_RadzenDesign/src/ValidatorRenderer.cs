@@ -18,26 +18,26 @@ public class ValidatorRenderer : ComponentRenderer
         // Without a Popup attribute the expression defaults to false, leaving out the popup class.
         var popupExpression = popupAttribute?.FindDescendantNodes<IntermediateToken>().FirstOrDefault()?.Content ?? "false";
         var csharpExpressionAttributeValueIntermediateNode = new CSharpExpressionAttributeValueIntermediateNode();
-        var iToken = popupAttribute?.FindDescendantNodes<IntermediateToken>().FirstOrDefault();
+        var token = popupAttribute?.FindDescendantNodes<IntermediateToken>().FirstOrDefault();
         // ContentFactory is set through reflection, so the token produces its content lazily from
         // the captured popup expression.
-        var contentFactoryProperty = iToken?.GetType().GetProperty("ContentFactory");
+        var contentFactoryProperty = token?.GetType().GetProperty("ContentFactory");
 
-        if (iToken != null)
+        if (token != null)
         {
             // Content is cleared so the factory's value is the one used.
-            iToken.Content = null;
+            token.Content = null;
             // The emitted expression adds rz-message-popup only when the popup expression is true
             // at runtime.
-            contentFactoryProperty.SetValue(iToken, new System.Func<object, string>(node => $"$\"rz-message rz-messages-error{{({popupExpression} ? \" rz-message-popup\": \"\")}}\""));
+            contentFactoryProperty.SetValue(token, new System.Func<object, string>(node => $"$\"rz-message rz-messages-error{{({popupExpression} ? \" rz-message-popup\": \"\")}}\""));
         }
         else
         {
             // No Popup attribute means a fixed class with no popup variant.
-            iToken = new IntermediateToken() { Content = "$\"rz-message rz-messages-error\"", Kind = TokenKind.CSharp };
+            token = new IntermediateToken() { Content = "$\"rz-message rz-messages-error\"", Kind = TokenKind.CSharp };
         }
 
-        csharpExpressionAttributeValueIntermediateNode.Children.Add(iToken);
+        csharpExpressionAttributeValueIntermediateNode.Children.Add(token);
         htmlAttributeIntermediateNode.Children.Add(csharpExpressionAttributeValueIntermediateNode);
         replacement.Children.Add(htmlAttributeIntermediateNode);
         var attribute = component.Children.OfType<ComponentAttributeIntermediateNode>().FirstOrDefault(attribute => attribute.AttributeName.Equals("style", StringComparison.OrdinalIgnoreCase));
@@ -56,8 +56,8 @@ public class ValidatorRenderer : ComponentRenderer
             {
                 var element = new CSharpExpressionIntermediateNode { Source = textAttribute.Source };
 
-                var t1 = GetContent(textAttribute);
-                element.Children.Add(new IntermediateToken() { Content = t1, Kind = TokenKind.CSharp });
+                var expression = GetContent(textAttribute);
+                element.Children.Add(new IntermediateToken() { Content = expression, Kind = TokenKind.CSharp });
 
                 replacement.Children.Add(element);
             }
@@ -78,9 +78,9 @@ public class ValidatorRenderer : ComponentRenderer
                 var instance = Activator.CreateInstance(type);
                 if (instance != null)
                 {
-                    var defaultTextValue = type.GetProperty("Text");
+                    var textProperty = type.GetProperty("Text");
                     // Interpolation turns a null Text into an empty string.
-                    var textValue = $"{defaultTextValue.GetValue(instance)}";
+                    var textValue = $"{textProperty.GetValue(instance)}";
 
                     var htmlIntermediateNode = new HtmlContentIntermediateNode
                     {
