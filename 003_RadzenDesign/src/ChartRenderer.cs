@@ -30,13 +30,13 @@ namespace Radzen.Design
                 
                 // Four quarterly points, Q1 through Q4, with values from 34000 to 48000, so the
                 // preview shows a visible line.
-                var categories = "new [] { new {text = \"Q1\", value = 42000}, new {text = \"Q2\", value = 34000}, new {text = \"Q3\", value = 44000}, new {text = \"Q4\", value = 48000} }";
+                var data = "new [] { new {text = \"Q1\", value = 42000}, new {text = \"Q2\", value = 34000}, new {text = \"Q3\", value = 44000}, new {text = \"Q4\", value = 48000} }";
 
                 // A null TItem argument leaves the item type to be inferred from the
                 // anonymous-type Data expression.
                 SetTypeArgument(series, "TItem", null);
 
-                SetProperty(series, CreateBoundProperty(series, "Data", categories, "System.Collections.Generic.IEnumerable<TItem>"));
+                SetProperty(series, CreateBoundProperty(series, "Data", data, "System.Collections.Generic.IEnumerable<TItem>"));
                 
                 // Value and category names must match the anonymous type's members, "value" and
                 // "text".
