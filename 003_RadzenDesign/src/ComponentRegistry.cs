@@ -7,11 +7,11 @@ namespace Radzen.Design
     {
         private ComponentRegistry()
         {
-            var type = typeof(ICustomComponentRegistry);
+            var registryInterface = typeof(ICustomComponentRegistry);
 
             // Types are discovered only in assemblies already loaded when Default is first built;
             // any loaded later are never scanned.
-            foreach (var t in AppDomain.CurrentDomain.GetAssemblies().Where(assembly => !assembly.IsDynamic).SelectMany(assembly =>
+            foreach (var registryType in AppDomain.CurrentDomain.GetAssemblies().Where(assembly => !assembly.IsDynamic).SelectMany(assembly =>
             {
                 try
                 {
@@ -22,11 +22,11 @@ namespace Radzen.Design
                 {
                     return Enumerable.Empty<Type>();
                 }
-            }).Where(t => type.IsAssignableFrom(t) && t.IsClass))
+            }).Where(t => registryInterface.IsAssignableFrom(t) && t.IsClass))
             {
                 // Each registry type must have a public parameterless constructor, or
                 // CreateInstance throws and Default fails to initialize.
-                var instance = Activator.CreateInstance(t) as ICustomComponentRegistry;
+                var instance = Activator.CreateInstance(registryType) as ICustomComponentRegistry;
 
                 // Registration order follows assembly load order, so later registrations of the
                 // same names build on or override earlier ones, depending on Add.
