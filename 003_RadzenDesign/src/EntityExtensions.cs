@@ -17,9 +17,9 @@ public static class EntityExtensions
 
     public static string NavigationPropertyType(this Entity entity, EntityProperty property)
     {
-        var setName = entity.Type.Split(".").SkipLast(1);
+        var namespaceParts = entity.Type.Split(".").SkipLast(1);
 
-        return string.Join(".", setName) + "." + property.Type.Split(".").Last();
+        return string.Join(".", namespaceParts) + "." + property.Type.Split(".").Last();
     }
 
     public static string MemberAccess(this Entity entity, EntityProperty property) => Field(entity) + "." + property.Name;
