@@ -57,8 +57,7 @@ public class SymbolConverter : JsonConverter<SymbolData>
         // Deserializing to the concrete subtype, not SymbolData, keeps this converter from being
         // chosen again and recursing.
         var json = document.RootElement.GetRawText();
-        var result = (SymbolData)JsonSerializer.Deserialize(json, subType, options);
-        return result;
+        return (SymbolData)JsonSerializer.Deserialize(json, subType, options);
     }
 
     public override void Write(Utf8JsonWriter writer, SymbolData value, JsonSerializerOptions options)
