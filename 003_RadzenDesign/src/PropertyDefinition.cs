@@ -32,15 +32,15 @@ namespace Radzen.Design
 
         public PropertyDefinition WithTypeArgumentList(string argument)
         {
-            return WithAttribute<TypeArgumentPropertyListAttribute>(property =>
+            return WithAttribute<TypeArgumentPropertyListAttribute>(attribute =>
             {
-                property.Argument = argument;
+                attribute.Argument = argument;
             });
         }
 
         public PropertyDefinition WithPropertyList(string name)
         {
-            return WithAttribute<PropertyListAttribute>(property => property.Property = name);
+            return WithAttribute<PropertyListAttribute>(attribute => attribute.Property = name);
         }
 
         public PropertyDefinition WithPathPicker()
