@@ -97,7 +97,7 @@ namespace Radzen.Server
                     continue;
                 }
 
-                var childContent = (c as IntermediateNode).Children.OfType<ComponentChildContentIntermediateNode>().FirstOrDefault(c => c.AttributeName == "ChildContent");
+                var childContent = c.Children.OfType<ComponentChildContentIntermediateNode>().FirstOrDefault(c => c.AttributeName == "ChildContent");
 
                 if (childContent is null || !childContent.Children.Any())
                 {
@@ -246,7 +246,7 @@ namespace Radzen.Server
                 }
 
                 // Removes directive attributes with a ':' modifier, for example bind:event.
-                foreach (var directive in (c as IntermediateNode).Children.OfType<TagHelperDirectiveAttributeIntermediateNode>().Where(a => a.AttributeName.Contains(':')).ToList())
+                foreach (var directive in c.Children.OfType<TagHelperDirectiveAttributeIntermediateNode>().Where(a => a.AttributeName.Contains(':')).ToList())
                 {
                     c.Children.Remove(directive);
                 }
