@@ -111,7 +111,7 @@ namespace Radzen.Server
 
             // Markup and text inside RadzenMarkdown are not annotated. The component itself still
             // is.
-            var containers = components.Where(c => c.Node is ComponentIntermediateNode n && n.TagName == "RadzenMarkdown").Select(c => c.Node as ComponentIntermediateNode).ToList();
+            var markdownComponents = components.Where(c => c.Node is ComponentIntermediateNode n && n.TagName == "RadzenMarkdown").Select(c => c.Node as ComponentIntermediateNode).ToList();
 
             // Order matters. Serialize writes only a path for any path already in visited, so
             // whichever node is serialized first for a path gets the full JSON.
@@ -129,7 +129,7 @@ namespace Radzen.Server
 
             foreach (var element in documentNode.FindDescendantReferences<MarkupElementIntermediateNode>())
             {
-                if (element.Node is MarkupElementIntermediateNode m && (m.TagName == "style" || containers.Any(l => Contains(l, element.Node))))
+                if (element.Node is MarkupElementIntermediateNode m && (m.TagName == "style" || markdownComponents.Any(markdown => Contains(markdown, element.Node))))
                 {
                     continue;
                 }
@@ -155,7 +155,7 @@ namespace Radzen.Server
                     continue;
                 }
 
-                if (containers.Any(l => Contains(l, content.Node)))
+                if (markdownComponents.Any(markdown => Contains(markdown, content.Node)))
                 {
                     continue;
                 }
