@@ -133,12 +133,12 @@ public static class DesignTime
         return members.OrderBy(m => m.GetDependencyCount(members));
     }
 
-    private static List<StatementSyntax> CreateComponentInitializer(ClassDeclarationSyntax root,
+    private static List<StatementSyntax> CreateComponentInitializer(ClassDeclarationSyntax component,
         Compilation compilation, string @namespace)
     {
         var statements = new List<StatementSyntax>();
 
-        var members = GetMembers(root, @namespace, compilation);
+        var members = GetMembers(component, @namespace, compilation);
 
         var componentType = compilation.GetTypeByMetadataName("Microsoft.AspNetCore.Components.ComponentBase");
 
@@ -320,12 +320,12 @@ public static class DesignTime
 
         if (!includeParameters)
         {
-            var parameterAttributes = attributes.Any(
+            var hasParameterAttribute = attributes.Any(
                 attribute => attribute.AttributeClass.Name == "ParameterAttribute" ||
                 attribute.AttributeClass.Name == "CascadingParameterAttribute"
             );
 
-            return !parameterAttributes;
+            return !hasParameterAttribute;
         }
 
         // This check is reached only when includeParameters is true. A property with an
