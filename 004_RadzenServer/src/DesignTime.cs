@@ -412,22 +412,22 @@ public static class DesignTime
 
         public int GetDependencyCount(IEnumerable<IMemberSymbol> members)
         {
-            var propertyCount = 0;
+            var dependencyCount = 0;
 
             // A partial property can have several declarations, and each one adds its own distinct
             // names to the count.
             foreach (var reference in symbol.DeclaringSyntaxReferences)
             {
-                var referencedProperties = reference.GetSyntax()
+                var referencedMembers = reference.GetSyntax()
                     .DescendantNodes()
                     .OfType<IdentifierNameSyntax>()
                     .Where(identifier => members.Any(member => member.Name == identifier.Identifier.ValueText))
                     .Select(identifier => identifier.Identifier.ValueText).Distinct();
 
-                propertyCount += referencedProperties.Count();
+                dependencyCount += referencedMembers.Count();
             }
 
-            return propertyCount;
+            return dependencyCount;
         }
     }
 
