@@ -36,13 +36,13 @@ internal class TagHelperDirectiveAttributeIntermediateNodeVisitor : Intermediate
     {
         // Falls back to the first HTML content child when the attribute node itself has no source
         // span.
-        var source = node.Source ?? node.Children.OfType<HtmlContentIntermediateNode>().FirstOrDefault()?.Source;
+        var span = node.Source ?? node.Children.OfType<HtmlContentIntermediateNode>().FirstOrDefault()?.Source;
 
-        if (source != null)
+        if (span != null)
         {
             // The character just before the value tells whether it was quoted; assumes the value
             // never starts at index 0.
-            var quote = this.source.Substring(source.Value.AbsoluteIndex - 1, 1);
+            var quote = this.source.Substring(span.Value.AbsoluteIndex - 1, 1);
 
             var name = node.OriginalAttributeName;
 
@@ -53,8 +53,8 @@ internal class TagHelperDirectiveAttributeIntermediateNodeVisitor : Intermediate
 
             // Moves start back to the attribute name. For name "@bind", a double quote and value
             // at 20, start is 20 - 7 = 13.
-            writer.WriteNumber("start", source.Value.CharacterIndex - (name + "=" + quote).Length);
-            writer.WriteNumber("line", source.Value.LineIndex + this.line);
+            writer.WriteNumber("start", span.Value.CharacterIndex - (name + "=" + quote).Length);
+            writer.WriteNumber("line", span.Value.LineIndex + this.line);
 
             // A double quote is the default, so "sep" is only written for a single quote or for no
             // quote.
@@ -64,7 +64,7 @@ internal class TagHelperDirectiveAttributeIntermediateNodeVisitor : Intermediate
             }
 
             // Adds the name, "=" and both quotes; with no quote only name and "=" are added.
-            writer.WriteNumber("length", source.Value.Length + (name + "=" + quote + quote).Length);
+            writer.WriteNumber("length", span.Value.Length + (name + "=" + quote + quote).Length);
         }
     }
 
