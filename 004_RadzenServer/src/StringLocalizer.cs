@@ -34,10 +34,10 @@ namespace Radzen.Server
                     throw new ArgumentNullException("name");
                 }
 
-                string str = GetStringSafely(name);
+                string value = GetStringSafely(name);
 
                 // ResourceNotFound is true only when no text was found.
-                return new LocalizedString(name, str ?? name, str == null, fileName);
+                return new LocalizedString(name, value ?? name, value == null, fileName);
             }
         }
 
