@@ -133,12 +133,12 @@ public static class DesignTime
         return members.OrderBy(m => m.GetDependencyCount(members));
     }
 
-    private static List<StatementSyntax> CreateComponentInitializer(ClassDeclarationSyntax root,
+    private static List<StatementSyntax> CreateComponentInitializer(ClassDeclarationSyntax component,
         Compilation compilation, string @namespace)
     {
         var statements = new List<StatementSyntax>();
 
-        var members = GetMembers(root, @namespace, compilation);
+        var members = GetMembers(component, @namespace, compilation);
 
         var componentType = compilation.GetTypeByMetadataName("Microsoft.AspNetCore.Components.ComponentBase");
 
@@ -320,12 +320,12 @@ public static class DesignTime
 
         if (!includeParameters)
         {
-            var parameterAttributes = attributes.Any(
+            var hasParameterAttribute = attributes.Any(
                 attribute => attribute.AttributeClass.Name == "ParameterAttribute" ||
                 attribute.AttributeClass.Name == "CascadingParameterAttribute"
             );
 
-            return !parameterAttributes;
+            return !hasParameterAttribute;
         }
 
         // This check is reached only when includeParameters is true. A property with an
@@ -412,22 +412,22 @@ public static class DesignTime
 
         public int GetDependencyCount(IEnumerable<IMemberSymbol> members)
         {
-            var propertyCount = 0;
+            var dependencyCount = 0;
 
             // A partial property can have several declarations, and each one adds its own distinct
             // names to the count.
             foreach (var reference in symbol.DeclaringSyntaxReferences)
             {
-                var referencedProperties = reference.GetSyntax()
+                var referencedMembers = reference.GetSyntax()
                     .DescendantNodes()
                     .OfType<IdentifierNameSyntax>()
                     .Where(identifier => members.Any(member => member.Name == identifier.Identifier.ValueText))
                     .Select(identifier => identifier.Identifier.ValueText).Distinct();
 
-                propertyCount += referencedProperties.Count();
+                dependencyCount += referencedMembers.Count();
             }
 
-            return propertyCount;
+            return dependencyCount;
         }
     }
 
