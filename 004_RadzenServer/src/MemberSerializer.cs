@@ -23,12 +23,10 @@ namespace Radzen.Server
             if (targetType != null)
             {
                 // Resolution may append a probe tree to either compilation through ref, so the
-                // conversion check below uses the updated source compilation. An unknown name
-                // resolves to an error type, which counts as unresolved.
-                target = ResolveTypeSymbol(ref source, defaultNamespace, targetType) is { TypeKind: not TypeKind.Error } resolved
-                         ? resolved : ResolveTypeSymbol(ref project, defaultNamespace, targetType);
+                // conversion check below uses the updated source compilation.
+                target = ResolveTargetType(ref source, ref project, defaultNamespace, targetType);
 
-                if (target != null && target.TypeKind != TypeKind.Error)
+                if (target != null)
                 {
                     // The check asks whether a target value converts implicitly to the member
                     // type, not the reverse.
@@ -48,6 +46,17 @@ namespace Radzen.Server
             // Declarations can come from several compilations and files, so the merged list is
             // ordered by offset.
             return result.OrderBy(member => member.Offset).ToList();
+        }
+
+        /// <summary>
+        /// Resolves the type in source first, then in project. An unknown name resolves to an
+        /// error type, which counts as unresolved and gives null.
+        /// </summary>
+        public static ITypeSymbol ResolveTargetType(ref CSharpCompilation source, ref CSharpCompilation project, string defaultNamespace, string targetType)
+        {
+            var target = ResolveTypeSymbol(ref source, defaultNamespace, targetType) is { TypeKind: not TypeKind.Error } resolved ? resolved : ResolveTypeSymbol(ref project, defaultNamespace, targetType);
+
+            return target?.TypeKind == TypeKind.Error ? null : target;
         }
 
         /// <summary>

@@ -374,11 +374,10 @@ namespace Radzen.Server
             if (targetType != null)
             {
                 // The type is resolved in source first, then in project. Either call may replace
-                // the compilation passed by ref. An unknown name resolves to an error type, which
-                // counts as unresolved.
-                var target = MemberSerializer.ResolveTypeSymbol(ref source, defaultNamespace, targetType) is { TypeKind: not TypeKind.Error } resolved ? resolved : MemberSerializer.ResolveTypeSymbol(ref project, defaultNamespace, targetType);
+                // the compilation passed by ref.
+                var target = MemberSerializer.ResolveTargetType(ref source, ref project, defaultNamespace, targetType);
 
-                if (target != null && target.TypeKind != TypeKind.Error)
+                if (target != null)
                 {
                     hasImplicitConversion = new Func<ITypeSymbol, bool>(destination => source.ClassifyConversion(destination, target).IsImplicit);
                 }
